@@ -1,0 +1,94 @@
+using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime;
+
+namespace FmLlm;
+
+internal static partial class AddrMap
+{
+    /// <summary>
+    /// Guards the lazy fill of _starts and _names and every lookup, so concurrent requests see both
+    /// arrays together.
+    /// </summary>
+    private static readonly object Lock = new();
+    private static ulong[] _starts;
+    private static string[] _names;  // parallel to _starts, sorted by start
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint GetModuleHandleW(string name);
+
+    /// <summary>
+    /// Base address of GameAssembly.dll, reported in hex; zero when that module is not loaded.
+    /// </summary>
+    public static ulong Base => (ulong)GetModuleHandleW("GameAssembly.dll");
+
+    private static string Str(nint p) => p == nint.Zero ? "" : Marshal.PtrToStringAnsi(p) ?? "";
+
+    /// The outermost il2cpp declaring class of `klass`.
+    private static nint OuterMost(nint klass)
+    {
+        var cur = klass;
+        while (true)
+        {
+            var next = IL2CPP.il2cpp_class_get_declaring_type(cur);
+            if (next == nint.Zero) return cur;
+            cur = next;
+        }
+    }
+
+    public static System.Collections.Generic.Dictionary<string, object> Resolve(
+        System.Collections.Generic.IEnumerable<string> rvas)
+    {
+        lock (Lock)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            // The timer starts before the fill, so buildSeconds is near zero on every call after
+            // the first.
+            if (_starts == null) Build();
+            var result = new System.Collections.Generic.Dictionary<string, object>
+            {
+                ["methods"] = _starts.Length,
+                ["base"] = Base.ToString("X"),
+                ["buildSeconds"] = System.Math.Round(sw.Elapsed.TotalSeconds, 2),
+            };
+            var resolved = new System.Collections.Generic.List<object>();
+            foreach (var raw in rvas)
+            {
+                // Removes every "0x" or "0X" in the text, not only a leading one; blank entries
+                // are skipped and produce no result.
+                var k = raw.Trim().Replace("0x", "").Replace("0X", "");
+                if (k.Length == 0) continue;
+                ulong rva;
+                try { rva = System.Convert.ToUInt64(k, 16); }
+                catch
+                {
+                    resolved.Add(new System.Collections.Generic.Dictionary<string, object>
+                    {
+                        ["rva"] = raw, ["error"] = "not hex",
+                    });
+                    continue;
+                }
+                // Example: starts 1000, 1400, 2000 and rva 1500 give ~2, so idx 1, the method at
+                // 1400, offset +0x100.
+                var idx = System.Array.BinarySearch(_starts, rva);
+                if (idx < 0) idx = ~idx - 1;  // the method containing rva starts before it
+                // An rva below the first start gives ~0 - 1 = -1 and reports method null.
+                if (idx < 0)
+                    resolved.Add(new System.Collections.Generic.Dictionary<string, object>
+                    {
+                        ["rva"] = k, ["method"] = null,
+                    });
+                else
+                    resolved.Add(new System.Collections.Generic.Dictionary<string, object>
+                    {
+                        ["rva"] = k,
+                        ["method"] = _names[idx],
+                        ["start"] = _starts[idx].ToString("X"),
+                        ["offset"] = "+0x" + (rva - _starts[idx]).ToString("X"),
+                        ["nextStart"] = idx + 1 < _starts.Length ? _starts[idx + 1].ToString("X") : null,
+                    });
+            }
+            result["resolved"] = resolved;
+            return result;
+        }
+    }
+}
