@@ -57,6 +57,75 @@ static partial class ChatPanel
 
     // === 反馈 ===
 
+    // /feedback/*: the panel driven the way its buttons drive it, on the main thread. Work done
+    // here counts as the bridge's (Runner.InJob), so it carries no screenshot unless
+    // [Debug] AllowScreenshot is on.
+    internal static string FeedbackRoute(string path, Dictionary<string, string> q)
+    {
+        string S(string k) => q.TryGetValue(k, out var v) ? v ?? "" : null;
+        return Runner.RunOnMain(() =>
+        {
+            switch (path)
+            {
+                case "/feedback/state":
+                    break;
+                case "/feedback/open":
+                    // from names the opener in the log header; "chat" toggles like the header link.
+                    RequestFeedback(string.IsNullOrEmpty(S("from")) ? "bridge" : S("from"));
+                    break;
+                case "/feedback/close":
+                    if (!CloseFeedbackInstead()) return Json.Err("the feedback panel is not open");
+                    break;
+                case "/feedback/set":
+                {
+                    // Only the keys given change; the boxes follow the same rules as their clicks.
+                    if (S("text") is { } text)
+                    {
+                        _fbDraft = text;
+                        try { if (_fbText != null) _fbText.value = text; } catch { }
+                    }
+                    if (S("contact") is { } contact)
+                    {
+                        _fbContactDraft = contact;
+                        try { if (_fbContact != null) _fbContact.value = contact; } catch { }
+                    }
+                    if (S("shot") is { } shot && _fbShot != null && !_fbSending) _fbWantShot = shot == "1";
+                    if (S("log") is { } log && !_fbSending) _fbWantLog = log == "1";
+                    RefreshFeedback();
+                    break;
+                }
+                case "/feedback/send":
+                    if (!_fbOpen) return Json.Err("the feedback panel is not open");
+                    if (_fbSending) return Json.Err("a send is already on its way");
+                    SendFeedback();
+                    break;
+                case "/feedback/view":
+                    if (!_fbOpen) return Json.Err("the feedback panel is not open");
+                    ViewLog();
+                    break;
+                case "/feedback/url":
+                {
+                    // Empty goes back to [Update] Url + /feedback. Only loopback or the update
+                    // server's own host may be named.
+                    string url = (S("url") ?? "").Trim();
+                    if (url.Length > 0 && !NetCheck.FeedbackUrlAllowed(url, Plugin.UpdateUrl.Value))
+                        return Json.Err("not allowed: the feedback address must be on this machine or on the update server's host");
+                    FeedbackUrlOverride = url;
+                    Plugin.L.LogInfo("Feedback: address " + (url.Length > 0 ? "set to " + url : "back to the update server's"));
+                    break;
+                }
+                case "/feedback/ua":
+                    // test=1 sends as fm-llm-test, so the server files it apart.
+                    FeedbackTestUa = S("test") == "1";
+                    RefreshFeedback();
+                    break;
+                default:
+                    return Json.Err("unknown route " + path);
+            }
+            return Json.Ok(FeedbackState());
+        });
+    }
+
     static Dictionary<string, object> FeedbackState()
     {
         string R(VisualElement el)
