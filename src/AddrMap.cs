@@ -35,6 +35,41 @@ internal static partial class AddrMap
         }
     }
 
+    /// <summary>
+    /// Fills the table from the il2cpp runtime: every method of every class of every assembly in the
+    /// domain, named "Namespace.Outer/Class::Method", keyed by its code pointer (the first word of the
+    /// method info) less the GameAssembly.dll base. Methods without code (or with code below the
+    /// module) are left out; where several share one start, the first met keeps it.
+    /// </summary>
+    private static void Build()
+    {
+        var gaBase = Base;
+        var table = new System.Collections.Generic.SortedDictionary<ulong, string>();
+        uint count = 0;
+        var assemblies = IL2CPP.il2cpp_domain_get_assemblies(IL2CPP.il2cpp_domain_get(), ref count);
+        for (int a = 0; a < count && gaBase != 0; a++)
+        {
+            var image = IL2CPP.il2cpp_assembly_get_image(Marshal.ReadIntPtr(assemblies, a * nint.Size));
+            uint classes = IL2CPP.il2cpp_image_get_class_count(image);
+            for (uint c = 0; c < classes; c++)
+            {
+                var klass = IL2CPP.il2cpp_image_get_class(image, c);
+                var outer = OuterMost(klass);
+                var ns = Str(IL2CPP.il2cpp_class_get_namespace(outer));
+                var cls = (ns.Length > 0 ? ns + "." : "") + (outer != klass ? Str(IL2CPP.il2cpp_class_get_name(outer)) + "/" : "") + Str(IL2CPP.il2cpp_class_get_name(klass));
+                nint iter = nint.Zero, method;
+                while ((method = IL2CPP.il2cpp_class_get_methods(klass, ref iter)) != nint.Zero)
+                {
+                    var code = (ulong)Marshal.ReadIntPtr(method);   // the method info starts with its code pointer
+                    if (code <= gaBase) continue;
+                    table.TryAdd(code - gaBase, cls + "::" + Str(IL2CPP.il2cpp_method_get_name(method)));
+                }
+            }
+        }
+        _starts = System.Linq.Enumerable.ToArray(table.Keys);
+        _names = System.Linq.Enumerable.ToArray(table.Values);
+    }
+
     public static System.Collections.Generic.Dictionary<string, object> Resolve(
         System.Collections.Generic.IEnumerable<string> rvas)
     {

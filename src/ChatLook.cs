@@ -309,7 +309,7 @@ internal static class ChatLook
 
     // One message row: colored speaker (or player) label, wrapping bubble,
     // avatar + measure-and-grow height.
-    public static VisualElement Row(string line, Action onEdit, Action onRetract)
+    public static VisualElement Row(string line, Action onEdit = null, Action onRetract = null)
     {
         // Only the full-width colon separates speaker from text. A leading colon (i == 0) leaves
         // no speaker and keeps the whole line as the body.

@@ -299,6 +299,24 @@ internal static partial class ChatPanel
         try { _mNotice?.RemoveFromHierarchy(); } catch { }
         _mNotice = null;
     }
+    // The one-time note about usage statistics: put above the transcript while the reports wait for
+    // it, and counted as on screen once it has been seen for about a second. After "Turn off" the
+    // switched-off note takes its place once; a rebuilt column gets the note again.
+    static void TickMetricsNotice() {
+        if (_mNoticeDone || _scroll == null) return;
+        if (_mNotice != null && !Alive(_mNotice)) _mNotice = null;
+        if (_mNotice == null) {
+            if (!_mNoticeOff && !Metrics.NoticePending()) return;
+            if (!ShownNow() || _busy || _fbOpen || !Alive(_scroll) || _scroll.parent == null) return;
+            _mNotice = BuildMetricsNotice(_mNoticeOff);
+            _scroll.parent.Insert(_scroll.parent.IndexOf(_scroll), _mNotice);
+            _mNoticeActive = true;
+            return;
+        }
+        if (_mNoticeOff || !NoticeVisible()) return;
+        if (!_mNoticeLogged) { _mNoticeLogged = true; Plugin.L.LogInfo("Metrics: the notice is on screen in the chat column"); }
+        if (++_mNoticeSeen == 60) Metrics.NoticeShown();
+    }
     static VisualElement BuildMetricsNotice(bool off) {
         var box = new VisualElement { name = "fmllm-metrics-notice" };
         var st = box.style;
@@ -354,6 +372,23 @@ internal static partial class ChatPanel
     static void NegoHold(bool on, string negName) { if (on == _negoHold) return; _negoHold = on;
         Plugin.L.LogInfo(on ? $"Negotiation: waiting for the index; the header says '{negName}', the column is on '{_context}': lines to the person wait"
                             : "Negotiation: lines to the person no longer wait"); }
+    // The negotiation page: a page newly on show (another element or another showing) starts its
+    // check. Until the check decides, lines to the person wait while the header names somebody
+    // other than the column's person.
+    static void TickNego() {
+        var tool = NegoUi.Tool();
+        if (tool == null) { NegoHold(false, ""); return; }
+        if (tool.El.Pointer == _negoPtr && tool.Shows == _negoShows) return;
+        if (tool.El.Pointer != _negoSeenPtr || tool.Shows != _negoSeenShows) {
+            _negoSeenPtr = tool.El.Pointer; _negoSeenShows = tool.Shows;
+            float now = Time.realtimeSinceStartup;
+            _negoSince = now;
+            _negoShownAt = NegoBind.ShownAt(now, tool.LastT);
+        }
+        string negName = NegoBind.ParseHeader(NegoHeader(tool.El)).Item2;
+        NegoHold(NegoBind.HoldWhileWaiting(negName, _context), negName);
+        DecideNego(tool);
+    }
     static void DecideNego(UiTracker.SiPanel tool) {
         float age = Time.realtimeSinceStartup - _negoSince;
         string negName = NegoBind.ParseHeader(NegoHeader(tool.El)).Item2;  // "" when unreadable
@@ -377,8 +412,8 @@ internal static partial class ChatPanel
             } else poUid = 0;
         }
         var judge = NegoBind.Judge(poUid, poNames, negName, ContextUid, _context, _pendingProfile, age);
-        // None leaves the check undecided, so it runs again and age keeps growing.
-        if (judge.Act == NegoBind.Act.None) return;
+        // Wait leaves the check undecided, so it runs again and age keeps growing.
+        if (judge.Act == NegoBind.Act.Wait) return;
         bool direct = false;   // the negotiation's player is not the one the direct talk is bound to
         if (judge.Act == NegoBind.Act.Same || judge.Act == NegoBind.Act.GiveUp) {
             // Same or GiveUp normally just close the check; only when a direct talk is bound to

@@ -49,7 +49,7 @@ namespace FmLlm
             catch { }
             if (hit == 0)
             {
-                System.Collections.Generic.List<(ulong key, string type, string name)> any = UiTracker.BindKeysUnder(root);
+                System.Collections.Generic.List<(ulong key, string path, string r)> any = UiTracker.BindKeysUnder(root, 1);
                 if (any.Count > 0) hit = any[0].key;
             }
             if (hit == 0) return 0;
@@ -80,6 +80,33 @@ namespace FmLlm
             }
             catch (Exception e) { Plugin.L.LogWarning("Negotiation player node: " + e.Message); }
             return 0;
+        }
+
+        // The offer form watcher. A form that went away lets the column go (LeaveOffer, with its
+        // grace); the attached form only has its late header read again; a form newly in sight is
+        // pending from its first sight until it attaches, which happens while the column is shown. A
+        // form the column was attached to and then left (a direct talk took the column) is not taken
+        // again while it stays up.
+        private static void TickOffer()
+        {
+            UiTracker.SiPanel tool = OfferUi.Tool();
+            if (tool == null)
+            {
+                _pendPtr = IntPtr.Zero; _doneFormPtr = IntPtr.Zero;
+                if (_offerPtr != IntPtr.Zero || ContextScreen == "TransferOfferTool") LeaveOffer();
+                return;
+            }
+            _leaveSince = 0;
+            bool attached = tool.El.Pointer == _offerPtr && ContextScreen == "TransferOfferTool";
+            if (attached && OfferUi.Guard(tool) == _offerGuard)
+            {
+                if (_offerHeaderPending) RetryOfferHeader(tool);
+                return;
+            }
+            if (!attached && tool.El.Pointer == _doneFormPtr && OfferUi.RootKey(tool) == _doneFormRoot) return;
+            if (!ShownNow()) return;
+            if (_pendPtr != tool.El.Pointer) { _pendPtr = tool.El.Pointer; _pendSince = UnityEngine.Time.realtimeSinceStartup; }
+            OpenOfferIfShown();
         }
 
         private static void EnsureOfferAttached()
@@ -224,7 +251,7 @@ namespace FmLlm
                 // carries on. Any other value besides auto and club is reset only when a new
                 // conversation starts.
                 if ((newConversation && Target is not ("auto" or "club")) || Target is "player" or "agent" or "both") SetTarget("auto");
-                if (show) Show(focus: true);
+                if (show) Show(on: true);
                 if (_title != null) _title.text = Lang.T("对方俱乐部 · ", "Club · ") + (club.Length > 0 ? club : "?");
                 // The 20-second window for reading a late header restarts on every attach.
                 // Retrying is needed only while the club name is missing.
@@ -366,7 +393,7 @@ namespace FmLlm
             {
                 // Only an idle pop-out can be requested. The returned string is what the
                 // /popout/request route answers.
-                if (Pop.Phase != PopPhase.Idle) return "already " + Pop.Phase;
+                if (Pop.Phase != PopPhase.None) return "already " + Pop.Phase;
                 if (BusyBlock()) return "busy";
                 string caps = UpdateFlow.ServiceCapsSeen;
                 // No capabilities and no live service means "no service". A live service with an
@@ -429,7 +456,7 @@ namespace FmLlm
             if (!_popHidden) return;
             _popHidden = false;
             try { if (_fab != null) _fab.text = FabLook().Item1; } catch { }
-            if (_root != null) Show(focus: true);
+            if (_root != null) Show(on: true);
             if (say) Say("系统", PopoutStrings.Back);
             Plugin.L.LogInfo("Chat pop-out ended (" + why + "): the column is back in the game");
         }
@@ -496,7 +523,7 @@ namespace FmLlm
                 case "/popout/want":
                     // Polling keeps a requested or open pop-out alive. In Idle the route only
                     // reports the phase.
-                    if (Pop.Phase != PopPhase.Idle) Pop.Beat(PopClock.Now);
+                    if (Pop.Phase != PopPhase.None) Pop.Beat(PopClock.Now);
                     return Json.Ok(new System.Collections.Generic.Dictionary<string, object>
                     {
                         ["phase"] = Pop.Phase.ToString().ToLowerInvariant(),
@@ -506,44 +533,31 @@ namespace FmLlm
                     return Runner.RunOnMain(() =>
                     {
                         // A view request counts as a beat too.
-                        if (Pop.Phase != PopPhase.Idle) Pop.Beat(PopClock.Now);
+                        if (Pop.Phase != PopPhase.None) Pop.Beat(PopClock.Now);
                         return Json.Ok(PopoutView());
                     });
                 case "/popout/ack":
                     // "on" counts only when it is exactly "1".
                     return Runner.RunOnMain(() => Json.Ok(PopoutAck(q.ContainsKey("on") && q["on"] == "1", q.Get(CardFields.Reason))));
                 case "/popout/act":
-                    return Runner.RunOnMain(() => Json.Encode(PopoutView()));
+                    return Runner.RunOnMain(() => Json.Ok(PopoutAct(q.Get("what"))));
                 case "/popout/draft":
-                    return Runner.RunOnMain(() => string.IsNullOrEmpty(_dialog0Accepted) ? Json.Err(Msg.NoDraft)
-                        : Json.Encode(new { text = _dialog0Accepted, revision = _revision[0],
-                            submittable = _submittableReasons.Count == 0, reasons = _submittableReasons }));
+                    return Runner.RunOnMain(() => Json.Ok(PopoutDraftIn(q.Get("text"))));
                 case "/popout/submit":
                     return Runner.RunOnMain(() =>
                     {
-                        if (Pop.Phase != PopPhase.Idle) Pop.Beat(PopClock.Now);
-                        // Pending and awaiting entries for dialogs 1 to 3 expire before the draft
-                        // is read. A failure on one dialog does not stop the others.
-                        for (int k = 1; k <= 3; k++)
-                        {
-                            try { ExpirePending(k); } catch { }
-                            try { ExpireAwaiting(k); } catch { }
-                        }
-                        string text = _dialog0Accepted;
-                        if (text.Length == 0) return Json.Err(Msg.NoDraft);
-                        // The revision is read before submitting, so the answer names the revision
-                        // the text belonged to.
-                        int rev = _revision[0];
+                        if (Pop.Phase != PopPhase.None) Pop.Beat(PopClock.Now);
+                        string text = q.Get("text");
                         string sub = "";
-                        try { sub = PopoutSubmit(_dialog0Accepted, rev); }
-                        catch (Exception)
+                        try { sub = PopoutSubmit(text); }
+                        catch (Exception e)
                         {
-                            return Json.Err(Msg.ButtonFailed);
+                            return Json.Err("submit failed: " + e.Message);
                         }
-                        // A non-empty result from PopoutSubmit is the reason for the refusal and
-                        // is passed back as it stands.
-                        if (sub != "") return Json.Ok(new Dictionary<string, object>{["submitted"] = false, ["reason"] = sub});
-                        return Json.Encode(new Dictionary<string, object>{["submitted"] = true, ["text"] = text, ["revision"] = rev});
+                        // "sent" means the line went out; any other result is the reason it did
+                        // not, passed back as it stands.
+                        if (sub != "sent") return Json.Ok(new Dictionary<string, object>{["submitted"] = false, ["reason"] = sub});
+                        return Json.Ok(new Dictionary<string, object>{["submitted"] = true, ["text"] = text});
                     });
                 case "/popout/state":
                     return Runner.RunOnMain(() => Json.Ok(PopoutStateDict()));
@@ -556,7 +570,7 @@ namespace FmLlm
         {
             var r = Pop.Ack(on, PopClock.Now);
             Plugin.L.LogInfo("Pop-out ack on=" + on + " (" + reason + "): " + r);
-            if (r == PopoutState.AckResult.Placed) EnterOut();
+            if (r == PopoutState.AckResult.Entered) EnterOut();
             else if (r == PopoutState.AckResult.Left)
             {
                 // Leaving before the column was ever out means the pop-out did not happen.
@@ -568,5 +582,19 @@ namespace FmLlm
             }
             return r.ToString().ToLowerInvariant();
         }
+    }
+
+    /// <summary>Reading the bridge's query fields.</summary>
+    internal static class QueryExt
+    {
+        /// <summary>The field's value, "" when it is absent.</summary>
+        internal static string Get(this Dictionary<string, string> q, string key) =>
+            q != null && q.TryGetValue(key, out var v) && v != null ? v : "";
+    }
+
+    /// <summary>Field names the pop-out window sends.</summary>
+    internal static class CardFields
+    {
+        internal const string Reason = "reason";
     }
 }

@@ -81,6 +81,23 @@ internal static partial class ChatPanel {
     }
 
 
+    // /popout/bg: the background setting walked as opening (step=enter) and closing (step=leave) a
+    // window do, without moving the column. set=0|1 first writes it, as the visitor might meanwhile.
+    private static string PopoutTest(string path, Dictionary<string, string> q) {
+        try {
+            string set = q.Get("set"), step = q.Get("step");
+            if (step.Length > 0 && step != "enter" && step != "leave") return Json.Err(path + ": step=enter|leave");
+            if (set.Length > 0) Application.runInBackground = set == "1";
+            bool was = Application.runInBackground;
+            bool? to = step == "enter" ? Pop.EnterBackground(was) : step == "leave" ? Pop.LeaveBackground(was) : null;
+            // As in EnterOut and LeaveOut, a null answer leaves the setting alone.
+            if (to.HasValue) Application.runInBackground = to.Value;
+            return Json.Ok(new Dictionary<string, object> {
+                ["step"] = step, ["was"] = was, ["written"] = to, ["now"] = SafeBackground(), ["saved"] = Pop.SavedBackground,
+            });
+        } catch (Exception e) { return Json.Err(path + ": " + e.Message); }
+    }
+
     // State of the pop-out, for diagnostics.
     private static Dictionary<string, object> PopoutStateDict() {
         return new Dictionary<string, object> {
@@ -301,7 +318,7 @@ internal static partial class ChatPanel {
             _quick!.Clear();
             // With no items the strip is hidden and sticky is ignored.
             if (_quickItems.Count == 0) { _quick!.style.display = DisplayStyle.None; return; }
-            var head = ChatLook.Text(Lang.T("快捷回复 · 点一下就发出去", "Quick replies · click one to send it", "빠른 답장 · 누르면 바로 전송됩니다"), 11, ChatLook.Muted, wrap: false);
+            var head = ChatLook.Text(Lang.T("快捷回复 · 点一下就发出去", "Quick replies · click one to send it", "빠른 답장 · 누르면 바로 전송됩니다"), 11, ChatLook.Muted);
             head.style.marginBottom = 2f;
             head.style.whiteSpace = WhiteSpace.NoWrap;
             head.style.overflow = Overflow.Hidden;

@@ -482,6 +482,9 @@ namespace FmLlm
             public int Line = -1;
             public string ContextKeyHex;
             public float T;
+            // When it was queued and the binding it was queued under (a message is queued as it is made).
+            public float At = Time.realtimeSinceStartup;
+            public long Binding = ChatPanel.Binding();
             public string Mode = BindMode;
             public int DirectIndex = DirectIndexNow, DirectGen = DirectGenNow;
             public string Shown = DirectShownNow;
@@ -567,6 +570,24 @@ namespace FmLlm
             // Compares the native pointers, so two wrapper objects for the same element still
             // match. _root must be set before this is called.
             return e.parent != null && e.parent.Pointer == _root.Pointer;
+        }
+
+        /// <summary>
+        /// A part of the column sits directly in it.
+        /// </summary>
+        internal static bool InColumn(VisualElement e) => e != null && _root != null && IsOnRoot(e);
+
+        // The column's size and one description per child, in order, for the logs and the health state.
+        internal static string LayoutDump()
+        {
+            if (_root == null) return "no column";
+            try
+            {
+                var parts = new List<string> { $"column {Num(_root.layout.width)}x{Num(_root.layout.height)}" };
+                for (int i = 0; i < _root.hierarchy.childCount; i++) parts.Add(Describe(_root.hierarchy.ElementAt(i), i));
+                return string.Join(" | ", parts);
+            }
+            catch (Exception e) { return "failed: " + e.Message; }
         }
 
         internal static void BannerButton(string label, Action click, Color bg, Color hover, string name)

@@ -145,7 +145,7 @@ namespace FmLlm
             catch { return false; }
         }
 
-        public static void Show(bool on)
+        public static void Show(bool on = true)
         {
             if (_root == null) Build();
             if (_root == null) return;

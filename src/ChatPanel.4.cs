@@ -777,6 +777,27 @@ internal static partial class ChatPanel
         }
     }
 
+    // The target chips follow who has the column: a direct talk speaks to its one person, so the
+    // row is hidden; the club chip shows only on the transfer offer form. While the feedback panel
+    // has the card, it owns what shows.
+    static void SyncTargetRow()
+    {
+        if (TargetButtons.Count == 0 || _fbOpen) return;
+        try
+        {
+            bool direct = DirectNow, offer = ContextScreen == "TransferOfferTool";
+            foreach (var (key, chip) in TargetButtons)
+            {
+                var want = key != "club" || offer ? DisplayStyle.Flex : DisplayStyle.None;
+                if (chip.style.display.value != want) chip.style.display = want;
+            }
+            var row = TargetButtons["auto"].parent;
+            var rowWant = direct ? DisplayStyle.None : DisplayStyle.Flex;
+            if (row != null && row.style.display.value != rowWant) row.style.display = rowWant;
+        }
+        catch (Exception e) { Plugin.L.LogWarning("Target row: " + e.Message); }
+    }
+
     private static void EndButton()
     {
         if (BusyBlock())

@@ -63,7 +63,7 @@ internal static partial class ChatPanel
     private static Button FeedbackButton()
     {
         // While BusyBlock reports busy, the click does nothing.
-        var b = ChatLook.Pill(Lang.T("反馈", "Feedback"), () => { if (BusyBlock()) return; RequestFeedback("chat"); }, UnityEngine.Color.clear, UnityEngine.Color.clear, size: HeadLinkSize, pad: 13);
+        var b = ChatLook.Pill(Lang.T("反馈", "Feedback"), () => { if (BusyBlock()) return; RequestFeedback("chat"); }, UnityEngine.Color.clear, UnityEngine.Color.clear, size: HeadLinkSize, radius: 13);
         ChatLook.TextStyle(b); b.name = "fmllm-feedback"; HeadLinkStyle(b);
         return b;
     }
@@ -322,7 +322,7 @@ internal static partial class ChatPanel
         if (!ok)
         {
             // A texture that failed to decode is destroyed here, since nothing else will own it.
-            if (tex != null) try { Object.Destroy(tex); } catch { }
+            if (tex != null) try { UnityEngine.Object.Destroy(tex); } catch { }
             _fbShotNote = Lang.T("截图读不出来", "the screenshot couldn't be read");
             Plugin.L.LogWarning($"Feedback: the capture ({raw.Length} bytes) couldn't be decoded; nothing attached");
             return;

@@ -407,6 +407,58 @@ internal static partial class ChatPanel
         }
     }
 
+    // One chat step per frame; a step that throws is logged once and the others still run.
+    private static readonly System.Collections.Generic.HashSet<string> TickFailed = new();
+    private static void TickStep(string what, System.Action step)
+    {
+        try { step(); }
+        catch (System.Exception e) { if (TickFailed.Add(what)) Plugin.L.LogWarning("Chat tick (" + what + "): " + e.Message); }
+    }
+
+    /// <summary>The chat's frame (Runner calls it every frame; the feedback panel has its own tick there).</summary>
+    internal static void Tick()
+    {
+        // These run with or without a column: the pop-out's heartbeat, update news, the host and
+        // layout, who the column is about, and what waits to be sent.
+        TickStep("popout", TickPopout);
+        TickStep("update", TickUpdate);
+        TickStep("host", FollowHost);
+        TickStep("language", RebuildOnLanguage);
+        TickStep("profile", TickProfile);
+        // A talk end parked for the person's details is settled (or dropped) once the wait is over.
+        TickStep("pending end", () => { if (_pendingEnd != null && !WaitingForPerson()) OnProfileSettled(); });
+        TickStep("direct", DirectTick);
+        TickStep("nego", () => { if (ShownNow()) TickNego(); });
+        TickStep("offer", TickOffer);
+        TickStep("held", TickHeld);
+        if (_root == null) return;
+        TickStep("input", TickInput);
+        TickStep("quick", QuickTick);
+        // A text put back in the box gets its caret at the end once the countdown runs out.
+        TickStep("caret", () =>
+        {
+            if (_cursorToEndFrames <= 0 || --_cursorToEndFrames > 0 || _input == null) return;
+            int n = (_input.value ?? "").Length;
+            _input.SelectRange(n, n);
+        });
+        // New rows pull the view to the bottom for a few frames while they lay out.
+        TickStep("stick", () =>
+        {
+            if (_stickFrames <= 0 || _scroll == null) return;
+            _stickFrames--;
+            var sv = _scroll.verticalScroller;
+            sv.value = sv.highValue;
+        });
+        TickStep("scroll", TickScrollWatch);
+        TickStep("look", TickLook);
+        // Two bad checks in a row repair the layout, so they are half a second apart.
+        TickStep("health", () => { if (Time.frameCount % 30 == 7) TickHealth(); });
+        TickStep("contacts", ContactsTick);
+        TickStep("contacts front", () => { if (Time.frameCount % 90 == 48) ContactsBringToFront(); });
+        TickStep("metrics notice", TickMetricsNotice);
+        TickStep("auto update notice", TickAutoUpdateNotice);
+    }
+
     // Called often; it REBUILDS (Detach + Build) only when the real host is a different
     // panel than the one the column is in.
     private static void FollowHost()
@@ -474,10 +526,10 @@ internal static partial class ChatPanel
     private static void RebuildIfNeeded(bool forceCheck)
     {
         var plan = ClassicLayout.CheckRebuild(
-            built: _root != null, classic: Classic, builtClassic: _builtClassic,
+            hasColumn: _root != null, classicNow: Classic, builtClassic: _builtClassic,
             directNow: DirectNow,
-            timeToCheck: forceCheck || Time.frameCount % 30 == 0,
-            langNow: Lang.Ui, builtUi: _builtUi);
+            checkLanguage: forceCheck || Time.frameCount % 30 == 0,
+            uiNow: Lang.Ui, builtUi: _builtUi);
         // Leaving direct mode can happen even when no rebuild follows.
         if (plan.LeaveDirect) LeaveDirectForClassic();
         if (!plan.Rebuild) return;

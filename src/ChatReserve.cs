@@ -154,6 +154,48 @@ internal static class ChatReserve
         _writes++;
     }
 
+    /// <summary>Make room for the open, docked column (host: the panel tree, chat: the column) or give it back:
+    /// scale the game's container from its top-left corner, move its bottom, and narrow the column to the plan.</summary>
+    internal static void Sync(VisualElement host, VisualElement chat)
+    {
+        if (!(Plugin.ReserveSpace?.Value ?? false)) { Release("switched off"); return; }
+        if (ChatPanel.Classic) { Release("classic layout"); return; }
+        if (ChatDrag.Floating) { Release("column floating"); return; }
+        bool shown;
+        try { shown = Alive(chat) && chat.style.display.value != DisplayStyle.None; } catch { shown = false; }
+        if (!shown) { Release("column hidden"); return; }
+        var c = FindContainer(host);
+        if (c == null) { Release("container not found"); return; }
+        // Another container (the game rebuilt its document): what was ours goes back on the old one first.
+        if (_c != null && (!Alive(_c) || _c.Pointer != c.Pointer)) Release("container changed");
+        _plan = PlanNow(host);
+        try { _w = host.layout.width; _h = host.layout.height; } catch { }
+        if (!_plan.Make) { Release(_plan.Why); return; }
+        if (!_saved)
+        {
+            // The container's own values, before our first write, for Release.
+            _oBottom = c.style.bottom; _oScale = c.style.scale; _oOrigin = c.style.transformOrigin;
+            _saved = true;
+        }
+        _c = c;
+        bool wasOurs = Active && OursAll(c);
+        _s = _plan.S; _bottom = _plan.Bottom; _cw = _plan.ColumnW;
+        if (!OursAll(c))
+        {
+            // Active with our values gone means the game put its own back: written again, and said a few times only.
+            if (Active && !wasOurs && _resetLogs++ < 3) Plugin.L.LogInfo("ChatReserve: the game reset the container's scale or bottom; written again");
+            try { Write(c); }
+            catch (Exception e) { _lastErr = e.Message; Plugin.L.LogWarning("ChatReserve write: " + e.Message); Release("write failed"); return; }
+        }
+        SetColumn(chat, _cw);
+        _transientSince = -1;
+        _why = "room made";
+        if (Active) return;
+        Active = true;
+        LastMadeAt = Time.realtimeSinceStartup;
+        Plugin.L.LogInfo($"Chat room made: game at {_s:0.###}, bottom {_bottom:0.#}, column {_cw:0}");
+    }
+
     /// <summary>Hand the window back and take our hands off.</summary>
     internal static void Release(string why)
     {

@@ -124,7 +124,7 @@ internal static class Fonts
         var seen = new HashSet<System.IntPtr>();
         var unreadable = 0;
         _walked = 0;
-        foreach (var (_, _, e) in UiTracker.Walk())
+        foreach (var (_, _, e) in UiTracker.Walk(-1, 100000))
         {
             _walked++;
             if (UiTracker.TypeName(e) != "SIText") continue;

@@ -27,8 +27,8 @@ internal static class GameClock
             return (gp + hits[0] + 8 + BitConverter.ToInt32(b, 0), "");
         });
         // A failed lookup zeroes the address, so no stale location is reused.
-        _addr = r.ok ? r.found : 0L;
-        _why = r.why;
+        _addr = r.ok ? r.addr : 0L;
+        _why = r.fail;
         return r.ok;
     }
 

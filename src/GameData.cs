@@ -547,6 +547,140 @@ internal static partial class GameData
         return s;
     }
 
+    // VirtualQuery answers: only committed, private, plain read-write memory is walked (the game's heap)
+    const uint MEM_COMMIT = 0x1000, MEM_PRIVATE = 0x20000, PAGE_READWRITE = 0x04;
+    const int ScanChunk = 0x100000;
+
+    /// <summary>
+    /// The background build. Walks the committed private read-write memory for objects whose first
+    /// word is the player or player-and-non-player vtable, and for staff person parts (person vtable
+    /// at +0x100 with the second one 0x28 further on), keeps those that look like real people,
+    /// settles duplicate uids by PersonScore, and swaps the finished maps in under Gate.
+    /// </summary>
+    static unsafe void BuildIndex(int genAtStart)
+    {
+        var sw = Stopwatch.StartNew();
+        nint buf = 0;
+        try
+        {
+            long vtA = _gp + VT_PLAYER, vtP = _gp + VT_PNP;
+            // staff are looked for only when their layout was found
+            bool staff = VT_NP_PERSON != 0 && VT_NP_SECOND != 0;
+            long vtS = _gp + VT_NP_PERSON, vtS2 = _gp + VT_NP_SECOND;
+            bool Wanted(long v) => v == vtA || v == vtP || (staff && v == vtS);
+            // addresses only: a managed list of the vtable words would be met by the next walk
+            var found = new List<long>();
+            // The chunks are copied into native memory, so the walk never meets its own copies of the
+            // vtable words in the managed heap; the buffer's own range is skipped.
+            buf = (nint)NativeMemory.Alloc(ScanChunk);
+            long bufEnd = buf + ScanChunk;
+            int mbiSize = Marshal.SizeOf<MBI>();
+            long at = 0x10000;
+            bool capped = false;
+            while (!capped && VirtualQuery((nint)at, out var mbi, mbiSize) != 0)
+            {
+                long start = mbi.BaseAddress, end = start + mbi.RegionSize;
+                if (end <= at) break;
+                if (mbi.State == MEM_COMMIT && mbi.Type == MEM_PRIVATE && mbi.Protect == PAGE_READWRITE)
+                    for (long o = start, n; o < end && !capped; o += n)
+                    {
+                        if (o >= buf && o < bufEnd) { n = bufEnd - o; continue; }
+                        n = Math.Min(ScanChunk, end - o);
+                        if (o < buf && o + n > buf) n = buf - o;   // stop short of the buffer
+                        if (!ReadProcessMemoryPtr(Self, (nint)o, buf, (nint)n, out var got)) continue;
+                        long* w = (long*)buf;
+                        for (long i = 0, words = (long)got / 8; i < words; i++)
+                        {
+                            if (!Wanted(w[i])) continue;
+                            found.Add(o + 8 * i);
+                            if (found.Count >= MaxCandidates) { capped = true; break; }
+                        }
+                    }
+                at = end;
+            }
+            NativeMemory.Free((void*)buf); buf = 0;
+
+            var byUid = new Dictionary<uint, (long obj, long vt)>();
+            var uidByAddr = new Dictionary<long, uint>();
+            var uidByPersonIndex = new Dictionary<int, uint>();
+            var idxByUid = new Dictionary<uint, int>();
+            var dups = new Dictionary<uint, List<(long, long, int)>>();
+            var staffByUid = new Dictionary<uint, long>();
+            var staffIdxByUid = new Dictionary<uint, int>();
+            var staffDups = new Dictionary<uint, List<(long, int)>>();
+            var score = new Dictionary<long, int>();
+            int Score(long person) => score.TryGetValue(person, out var s) ? s : score[person] = PersonScore(person);
+            foreach (var addr in found)
+            {
+                // The word may have changed since the chunk was copied, so the candidate is read again.
+                long vt = U64(addr);
+                if (!Wanted(vt)) continue;
+                if (vt == vtS)
+                {
+                    // a staff person part: the second vtable, then the identity block at +8
+                    if (U64(addr + (NP_SECOND_OFF - NP_PERSON_OFF)) != vtS2 || !LooksLikeRealPerson(addr)) continue;
+                    var sb = Read(addr + 8, 8);
+                    if (sb.Length < 8) continue;
+                    int sIdx = BitConverter.ToInt32(sb, 0); uint sUid = BitConverter.ToUInt32(sb, 4);
+                    if (sUid == 0) continue;
+                    if (staffByUid.TryGetValue(sUid, out var had))
+                    {
+                        if (!staffDups.TryGetValue(sUid, out var sl)) staffDups[sUid] = sl = new List<(long, int)> { (had, staffIdxByUid[sUid]) };
+                        sl.Add((addr, sIdx));
+                        // the better-scored copy stays; on a tie the first one met
+                        if (Score(addr) <= Score(had)) continue;
+                        uidByAddr.Remove(had); uidByAddr.Remove(had - NP_PERSON_OFF);
+                    }
+                    staffByUid[sUid] = addr; staffIdxByUid[sUid] = sIdx;
+                    uidByAddr[addr] = sUid; uidByAddr[addr - NP_PERSON_OFF] = sUid;
+                    continue;
+                }
+                // a player object: its person part must carry the matching person vtable
+                long person = addr + (vt == vtA ? 0x288 : 0x380);
+                if (U64(person) != _gp + (vt == vtA ? VT_PLAYER_PERSON : VT_PNP_PERSON) || !LooksLikeRealPerson(person)) continue;
+                var idB = Read(person + 8, 8);
+                if (idB.Length < 8) continue;
+                int idx = BitConverter.ToInt32(idB, 0); uint uid = BitConverter.ToUInt32(idB, 4);
+                if (uid == 0) continue;
+                if (byUid.TryGetValue(uid, out var prev))
+                {
+                    long prevPerson = prev.obj + (prev.vt == vtA ? 0x288 : 0x380);
+                    if (!dups.TryGetValue(uid, out var l)) dups[uid] = l = new List<(long, long, int)> { (prev.obj, prev.vt, idxByUid[uid]) };
+                    l.Add((addr, vt, idx));
+                    if (Score(person) <= Score(prevPerson)) continue;
+                    uidByAddr.Remove(prev.obj); uidByAddr.Remove(prevPerson);
+                    if (uidByPersonIndex.TryGetValue(idxByUid[uid], out var pu) && pu == uid) uidByPersonIndex.Remove(idxByUid[uid]);
+                }
+                byUid[uid] = (addr, vt); idxByUid[uid] = idx; uidByPersonIndex[idx] = uid;
+                uidByAddr[addr] = uid; uidByAddr[person] = uid;
+            }
+            // Staff take a person index only where no player holds it, so a player-and-non-player
+            // resolves to its player entry.
+            foreach (var (sUid, sIdx) in staffIdxByUid) uidByPersonIndex.TryAdd(sIdx, sUid);
+
+            lock (Gate)
+            {
+                _byUid = byUid; _uidByAddr = uidByAddr; _uidByPersonIndex = uidByPersonIndex; _idxByUid = idxByUid;
+                _dups = dups; _staffByUid = staffByUid; _staffIdxByUid = staffIdxByUid; _staffDups = staffDups;
+                _indexGen = genAtStart;
+            }
+            IndexState = "ready";
+            Plugin.L.LogInfo($"GameData: index built for generation {genAtStart} in {sw.ElapsedMilliseconds} ms: {byUid.Count} players, {staffByUid.Count} staff, "
+                + $"{dups.Count + staffDups.Count} duplicate uids, {found.Count} candidates" + (capped ? $" (stopped at {MaxCandidates})" : ""));
+        }
+        catch (Exception e)
+        {
+            IndexState = "failed: " + e.Message;
+            Plugin.L.LogWarning("GameData: index build failed: " + e);
+        }
+        finally
+        {
+            if (buf != 0) NativeMemory.Free((void*)buf);
+            _buildFramesNote = $"{_buildFrames} frames during the last build ({sw.ElapsedMilliseconds} ms): max {_buildFrameMaxMs:F1} ms, mean {(_buildFrames > 0 ? _buildFrameSumMs / _buildFrames : 0):F1} ms";
+            Volatile.Write(ref _indexingFlag, 0);
+        }
+    }
+
     /// <summary>
     /// Gives exactly one entry per requested index, in request order. An index with no uid, or
     /// whose player fails the identity check, gives a "missing" entry instead.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SI.Bindable;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;

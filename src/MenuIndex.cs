@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SI.Bindable;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using SI.Bindable;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 
 namespace FmLlm;
@@ -69,7 +69,8 @@ internal static class NegoStage
         {
             var bindings = GameSubsystems.Get<BindingSubsystem>();
             // Null when there is no binding subsystem, and the walk below then finds nothing.
-            IReadOnlyNode? n = bindings?.GetNode(new Key(key));
+            var nodeKey = new Key(key);
+            IReadOnlyNode? n = bindings?.GetNode(ref nodeKey);
             // Walk up from the row's node and look, from the third ancestor on, for a child
             // named "negotiation"; the type bound to it tells the stage.
             for (int i = 0; n != null && i <= 6 && stage == null; i++, n = n.Parent)

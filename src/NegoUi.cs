@@ -545,6 +545,49 @@ namespace FmLlm
             }
         }
 
+        // The look before, for telling a settled page from one still drawing.
+        private static string _pwLook = "";
+
+        /// <summary>
+        /// One look at the promises page. The table as first seen settled is PromisesFirst; a
+        /// settled table that differs from the last one recorded after the agent's lines changed is
+        /// PromisesAgent (the same change with his lines unchanged is the manager's own edit). Each
+        /// record bumps PromisesSeq. A new panel or showing starts the watch again, and only another
+        /// player drops what was seen.
+        /// </summary>
+        private static void WatchPromises(UiTracker.SiPanel tool)
+        {
+            if (tool.El.Pointer != _pwPanel || tool.Shows != _pwShows)
+            {
+                _pwPanel = tool.El.Pointer; _pwShows = tool.Shows;
+                _pwTries = 0; _pwIdTries = 0; _pwStable = 0; _pwLook = "";
+                string id = WatchId(tool.El);
+                if (id.Length == 0 || id != _pwId)
+                {
+                    _pwId = id; PromisesFirst = null; PromisesAgent = null; _pwAgentSig = null; _pwEdited = false;
+                }
+            }
+            _pwTries++;
+            // The player line can be drawn after the page: it is read again for up to 20 looks.
+            if (_pwId.Length == 0 && _pwIdTries < 20) { _pwIdTries++; _pwId = WatchId(tool.El); }
+            var (buttons, agent) = ButtonsAndAgent(tool.El);
+            bool promises = buttons.Any(b => PromisePageButton.IsMatch(Bare(b)));
+            bool terms = buttons.Any(IsTermsButton), settled = buttons.Any(IsSettledButton);
+            // A page that is not surely the promises page records nothing.
+            if (!NegoStage.OnPromisesPage(Rows(tool.El), promises, terms, settled, false, "watch")) { _pwStable = 0; _pwLook = ""; return; }
+            var table = TableNow(tool.El);
+            string agentSig = string.Join("\n", agent);
+            string look = agentSig + "\u0001" + string.Join("\n", table.Select(kv => kv.Key + "=" + kv.Value));
+            if (look != _pwLook) { _pwLook = look; _pwStable = 0; return; }
+            // Three equal looks in a row (a second) mean the page has settled; it is handled once.
+            if (++_pwStable != 2 || table.Count == 0) return;
+            if (PromisesFirst == null) { PromisesFirst = table; _pwAgentSig = agentSig; PromisesSeq++; return; }
+            var last = PromisesAgent ?? PromisesFirst;
+            if (table.Count == last.Count && table.All(kv => last.TryGetValue(kv.Key, out var v) && v == kv.Value)) return;
+            if (agentSig != _pwAgentSig) { PromisesAgent = table; _pwAgentSig = agentSig; PromisesSeq++; }
+            else _pwEdited = true;
+        }
+
         /// <summary>
         /// One walk doing both Buttons and AgentLines. An element that is a button is never also
         /// read as agent text.

@@ -68,6 +68,45 @@ static partial class OfferUi
         catch { return false; }
     }
 
+    /// <summary>
+    /// The loan test by the offer's own data (TransferOfferType, checked against the form's
+    /// elements), kept per form, data generation and editor once confirmed; while the data says
+    /// nothing, or its reader is switched off, the loan elements alone answer.
+    /// </summary>
+    internal static bool IsLoanForm(VisualElement root)
+    {
+        if (root == null) return false;
+        try
+        {
+            var tool = Tool();
+            if (tool != null && tool.El.Pointer == root.Pointer && DataGate.On("offertype"))
+            {
+                string guard = Guard(tool);
+                if (_kindMemo.key == root.Pointer && _kindMemo.gen == GameData.Generation && _kindMemo.target == guard)
+                    return _kindMemo.kind == "loan";
+                var (kind, confirmed) = OfferData.KindChecked(tool);
+                if (kind != null)
+                {
+                    if (confirmed) _kindMemo = (root.Pointer, GameData.Generation, kind, guard);
+                    return kind == "loan";
+                }
+            }
+        }
+        catch { }
+        return OfferData.LoanElements(root);
+    }
+
+    /// <summary>
+    /// Whether an ancestor of the element, strictly between it and the root, is a combobox or a
+    /// dropdown: such texts and controls belong to that control. The element itself does not count.
+    /// </summary>
+    static bool InsideControl(VisualElement el, VisualElement root)
+    {
+        for (var v = el?.parent; v != null && (root == null || v.Pointer != root.Pointer); v = v.parent)
+            if (TypeName(v) is "FMCombobox" or "SIDropdown") return true;
+        return false;
+    }
+
     static bool OnLoanForm()
     {
         var tool = Tool();
@@ -206,7 +245,7 @@ static partial class OfferUi
     /// Texts to the right of a header start, within its height vertically, are read in x order. The
     /// first start giving a non-empty first part wins.
     /// </summary>
-    static (string, string) HeaderText(VisualElement root)
+    internal static (string club, string player) Header(VisualElement root)
     {
         var texts = NegoUi.Descendants(root, 60000).Where(d => TypeName(d) == "SIText" && Visible(d)).ToList();
         foreach (var d in texts)

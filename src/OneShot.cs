@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using SI.Bindable;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 
 namespace FmLlm

@@ -11,9 +11,10 @@ internal static class DataGate
 {
     /// <summary>
     /// Off is never stored: State and Status report it only while the toggle is off, and the stored
-    /// tier is kept underneath.
+    /// tier is kept underneath. The structure readers report finer states: NotReady (nothing to read yet),
+    /// Pending (read, not yet confirmed by the elements), Confirmed (read and confirmed), Mismatch (read, does not fit).
     /// </summary>
-    internal enum St { Off, Unverified, Ok, Failed }
+    internal enum St { Off, Unverified, Ok, Failed, NotReady, Pending, Confirmed, Mismatch }
 
     /// <summary>
     /// One reader's counts and tier. Last keeps at most the 8 newest difference lines, and Gen

@@ -357,6 +357,46 @@ internal static partial class RivalsProbe
         public List<string>? Stack;
     }
 
+    /// <summary>
+    /// Addresses of objects whose first word is the vtable at game+vtRva (at most max), from a walk of
+    /// the committed writable memory. The chunks are copied into native memory, whose own range is
+    /// skipped, and this thread's stack (whose locals hold the vtable too) is left out, so the walk
+    /// never meets its own copies.
+    /// </summary>
+    internal static unsafe List<long> ScanVtable(long vtRva, int max)
+    {
+        var hits = new List<long>();
+        long vt = GameData.Base + vtRva;
+        if (GameData.Base == 0 || max <= 0) return hits;
+        const int chunk = 0x100000;
+        nint self = GetCurrentProcess(), buf = (nint)NativeMemory.Alloc(chunk);
+        GetCurrentThreadStackLimits(out nint lo, out nint hi);
+        try
+        {
+            long at = 0x10000;
+            while (hits.Count < max && VirtualQuery((nint)at, out var m, Marshal.SizeOf<MBI>()) != 0)
+            {
+                long start = m.BaseAddress, end = start + m.RegionSize;
+                if (end <= at) break;
+                // committed (0x1000) and writable: read-write, write-copy or execute-read-write
+                if (m.State == 0x1000 && (m.Protect == 0x04 || m.Protect == 0x08 || m.Protect == 0x40))
+                    for (long o = start, n; o < end && hits.Count < max; o += n)
+                    {
+                        if (o >= buf && o < buf + chunk) { n = buf + chunk - o; continue; }
+                        n = Math.Min(chunk, end - o);
+                        if (o < buf && o + n > buf) n = buf - o;   // stop short of the buffer
+                        if (!ReadProcessMemoryPtr(self, (nint)o, buf, (nint)n, out var got)) continue;
+                        long* w = (long*)buf;
+                        for (long i = 0; i < (long)got / 8 && hits.Count < max; i++)
+                            if (w[i] == vt && (o + 8 * i < lo || o + 8 * i >= hi)) hits.Add(o + 8 * i);
+                    }
+                at = end;
+            }
+        }
+        finally { NativeMemory.Free((void*)buf); }
+        return hits;
+    }
+
     [DllImport("kernel32.dll")] private static extern nint GetCurrentProcess();
     [DllImport("kernel32.dll")] private static extern nint VirtualQuery(nint addr, out MBI mbi, nint len);
     private struct MBI { public nint BaseAddress; public nint AllocationBase; public uint AllocationProtect; public ushort PartitionId; public nint RegionSize; public uint State; public uint Protect; public uint Type; }

@@ -228,7 +228,7 @@ internal static class Routes
                 // each key resolves to.
                 return Runner.RunOnMain(() => Json.Ok(
                     UiTracker.BindKeysUnder(UiTracker.Resolve(I(q, "panel", 0), S(q, "path"), S(q, "ptr")), I(q, "max", 20))
-                        .Select(k => new Dictionary<string, object?> { ["key"] = k.key.ToString("X"), ["path"] = k.path, ["rect"] = k.rect, ["asUid"] = GameData.UidFromKey(k.key).uid, ["how"] = GameData.UidFromKey(k.key).how }) .ToList()));
+                        .Select(k => new Dictionary<string, object?> { ["key"] = k.Key.ToString("X"), ["path"] = k.Path, ["rect"] = k.R, ["asUid"] = GameData.UidFromKey(k.Key).uid, ["how"] = GameData.UidFromKey(k.Key).how }) .ToList()));
             case "/convo/state":
                 return Runner.RunOnMain(() => Json.Ok(ConvoUi.State(S(q, "player") == "1")));
             case "/convo/choose":

@@ -80,7 +80,7 @@ namespace FmLlm
                     var acked = OneShot.Get(name, addr, r.ValuePath, got.Tag);
                     // The age runs from when the ask went out, not from when the answer arrived.
                     // An answer that took 1.5 s is therefore already 1.5 s old.
-                    if (acked.ok) { got.Value = RowValueCheck.Parse(acked.value); got.ValueAt = got.AskedAt; }
+                    if (acked.Got) { got.Value = RowValueCheck.Parse(acked.Value); got.ValueAt = got.AskedAt; }
                 }
                 // A new ask goes out at most once per 30-frame bucket per row. Inside a bucket,
                 // calls only poll.
@@ -89,7 +89,7 @@ namespace FmLlm
                     got.Tag = morph; got.AskedAt = now;
                     var r2 = OneShot.Get(name, addr, r.ValuePath, morph);
                     // An answer on the same call is stamped as fresh now.
-                    if (r2.ok) { got.Value = RowValueCheck.Parse(r2.value); got.ValueAt = now; }
+                    if (r2.Got) { got.Value = RowValueCheck.Parse(r2.Value); got.ValueAt = now; }
                 }
                 // With no reading yet, now minus -infinity is +infinity, which is above MaxAge, so
                 // the result is null.

@@ -8,6 +8,11 @@ internal static class TalkFitMath
     /// </summary>
     internal const int Confirm = 3;
 
+    /// <summary>
+    /// Fit modes: 0 is not styled yet, then one line or wrapping.
+    /// </summary>
+    internal const int OneLine = 1, Wrap = 2;
+
     /// <summary>World units per layout unit; 1 when either height is unusable.</summary>
     internal static float Scale(float worldHeight, float layoutHeight)
     {
@@ -36,5 +41,16 @@ internal static class TalkFitMath
         // One disagreeing reading restarts the count at 0.
         streak = agrees ? streak + 1 : 0;
         return streak >= Confirm;
+    }
+
+    /// <summary>The mode after one reading: it changes only once <see cref="Confirm"/> settled readings in a
+    /// row want the other mode (an unstyled button takes the mode they want); unsettled readings change nothing.</summary>
+    internal static int Next(int mode, bool tight, bool settled, ref int streak)
+    {
+        if (!settled) return mode;
+        int want = tight ? Wrap : OneLine;
+        if (!Step(ref streak, want != mode)) return mode;
+        streak = 0;
+        return want;
     }
 }
