@@ -483,6 +483,11 @@ namespace FmLlm
             return SettledButton.IsMatch(Bare(b));
         }
 
+        internal static bool IsPromisesButton(string b)
+        {
+            return PromisePageButton.IsMatch(Bare(b));
+        }
+
         private static string WatchId(VisualElement root)
         {
             foreach (var d in Descendants(root, 6000))

@@ -11,8 +11,23 @@ using UnityEngine;
 
 namespace FmLlm.Host;
 
-public sealed class GameHost
+public sealed partial class GameHost
 {
+    /// The host's game actions, typed on its standard input as "name arg ...": each runs on the
+    /// main thread and answers one line. Other files of the host add theirs.
+    public static readonly Dictionary<string, Func<GameHost, string[], string>> Commands = new()
+    {
+        ["help"] = (_, _) => string.Join(" ", Commands.Keys.Order()),
+        ["key"] = (h, a) =>
+        {
+            // Pressed for the next frame: "key F8" is F8 as the player presses it.
+            if (a.Length < 1 || !Enum.TryParse<UnityEngine.InputSystem.Key>(a[0], true, out var k)) return "key <name>, e.g. key F8";
+            Engine.PressKey(k);
+            h.AfterFrame(() => Engine.ReleaseKey(k));
+            return "pressed " + k;
+        },
+    };
+
     public const int FramesPerSecond = 60;
 
     public string RunDir { get; }
@@ -26,9 +41,10 @@ public sealed class GameHost
     public GameImage Game { get; private set; }
 
     private readonly ConcurrentQueue<Action> _onMain = new();
+    private readonly ConcurrentQueue<Action> _afterFrame = new();
     private readonly ManualResetEventSlim _stopped = new(false);
     private volatile bool _stop;
-    private Process _server;
+    private readonly List<Process> _children = new();
 
     public GameHost(string runDir, int bridgePort = 18765, int serverPort = 18766)
     {
@@ -55,7 +71,7 @@ public sealed class GameHost
             File.WriteAllText(ConfigFile,
                 $"[Debug]\n\nBridgePort = {BridgePort}\n\n[Service]\n\nDir = {ServiceDir}\n\n" +
                 $"[Update]\n\nUrl = http://127.0.0.1:{ServerPort}/\n");
-        if (startServer) StartServer();
+        if (startServer) StartChild("Server.dll", ServerPort.ToString(), Path.Combine(RunDir, "server"));
 
         // The game's module and its people in memory.
         Game = GameImage.Load(RunDir, Path.Combine(AppContext.BaseDirectory, "people.json"));
@@ -64,6 +80,9 @@ public sealed class GameHost
         Engine.SetDevices(keyboard: true, mouse: true);
         Engine.SetVersions("24.0.0", "2021.3.0f1");
         Engine.CreatePanel("MainUIDocument");
+        // The parts of the stand-in game and its surroundings, each in its own file of the host.
+        SetUpService();
+        SetUpScreens();
 
         var main = new Thread(Loop) { Name = "main", IsBackground = true };
         var loaded = new ManualResetEventSlim(false);
@@ -93,6 +112,18 @@ public sealed class GameHost
         return result;
     }
 
+    /// Runs one command line on the main thread and gives its answer.
+    public string Command(string line)
+    {
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return "";
+        if (!Commands.TryGetValue(words[0], out var cmd)) return "unknown command; help lists them";
+        return OnMain(() => cmd(this, words[1..]));
+    }
+
+    /// Runs work on the main thread after the next frame (e.g. letting go of a key).
+    public void AfterFrame(Action work) => _afterFrame.Enqueue(work);
+
     private void Loop()
     {
         var clock = Stopwatch.StartNew();
@@ -103,6 +134,7 @@ public sealed class GameHost
             double now = clock.Elapsed.TotalSeconds;
             Engine.Frame((float)(now - last));
             last = now;
+            while (_afterFrame.TryDequeue(out var a)) a();
             double wait = 1.0 / FramesPerSecond - (clock.Elapsed.TotalSeconds - now);
             if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
         }
@@ -110,18 +142,26 @@ public sealed class GameHost
         _stopped.Set();
     }
 
-    private void StartServer()
+    partial void SetUpService();
+    partial void SetUpScreens();
+
+    /// Starts a stand-in program that lies beside the host; it is stopped with the host.
+    public Process StartChild(string dll, params string[] args)
     {
-        var dll = Path.Combine(AppContext.BaseDirectory, "Server.dll");
         var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false };
-        foreach (var a in new[] { dll, ServerPort.ToString(), Path.Combine(RunDir, "server") }) psi.ArgumentList.Add(a);
-        _server = Process.Start(psi);
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        var p = Process.Start(psi);
+        lock (_children) _children.Add(p);
+        return p;
     }
 
     public void Stop()
     {
         _stop = true;
         _stopped.Wait(5000);
-        try { if (_server is { HasExited: false }) _server.Kill(true); } catch { }
+        lock (_children)
+            foreach (var p in _children)
+                try { if (!p.HasExited) p.Kill(true); } catch { }
     }
 }

@@ -1,0 +1,222 @@
+// Stands in for the game's transfer offer form (TransferOfferTool), as the manager's own bid for
+// another club's player (buying) or as the counter to another club's bid for one of his players
+// (selling). A "To: Club (Player)" header; in a scrolling list, the Basics, Add-ons and Clauses
+// sections, their rows (a label, then an amount combobox and/or dropdowns, a delete icon on what
+// can go; a clause without a control is a line with its delete icon), and "+ Add" dropdowns that
+// open menus of what can be added (a player exchange through submenus of clubs and players); below
+// the list the Entire Offer row (negotiable, deadline) and the bar buttons. The screen's node holds
+// the offer under transfer-offer/transferoffer (HumanIsBuying, TransferOfferType), the clubs
+// (BuyingClub, SellingClub, Human.Club, each with its Name), the Player with its Name, the amounts
+// under items.<id>.Value and the exchanged people under exchange.<id>.
+using FM.UI;
+using SI.Bindable;
+using SI.Core;
+using StandIn.Native;
+using UnityEngine.UIElements;
+
+namespace StandIn.Screens;
+
+public sealed class TransferOffer : GameScreen
+{
+    sealed class Item
+    {
+        public string Id = "", Section = "", Label = "", Kind = "flag";
+        public long Amount, Step = 1;
+        public bool Percent, Removable;
+        public string Target;
+        public string[] Targets;
+        public PersonData Person;
+    }
+
+    static readonly (string Section, string Caption)[] Sections = { ("basic", "Basics"), ("fees", "Add-ons"), ("clauses", "Clauses") };
+
+    public PersonData Player { get; }
+    public bool Buying { get; }
+    public ClubData Buyer { get; private set; }
+    public ClubData Seller { get; private set; }
+    readonly List<Item> _items = new();
+    VisualElement _list;
+    int _next, _remappers;
+
+    /// buying: the manager bids for another club's player; else another club bids for his.
+    public TransferOffer(PersonData player, bool buying) { Player = player; Buying = buying; }
+
+    static ReferenceTypedValue Ref(Il2CppSystem.Object o) => new(o);
+    static DatabaseRecordReference ClubRef(ClubData c) => new(DatabaseTableType.None, c.Index);
+
+    protected internal override void Build()
+    {
+        var p = Player;
+        var own = Game.HumanClub;
+        var theirs = Buying ? Game.ClubOf(p) : Game.OtherClub(own);
+        if (own == null || theirs == null || theirs.Key == own.Key || !Buying && p.Club != own.Key) throw new ArgumentException($"no offer between two clubs for {p.Name}");
+        Buyer = Buying ? own : theirs;
+        Seller = Buying ? theirs : own;
+
+        Key = NewNode("transfer-offer-editor");
+        var offer = Bindings.SetAt(Key, "transfer-offer.transferoffer", Ref(new Il2CppSystem.Object()));
+        Bindings.SetAt(offer, "HumanIsBuying", new BooleanTypedValue(Buying));
+        Bindings.SetAt(offer, "TransferOfferType", new NumericTypedValue(1));
+        foreach (var (path, club) in new[] { ("BuyingClub", Buyer), ("SellingClub", Seller), ("Human.Club", own) })
+        {
+            var n = Bindings.SetAt(Key, path, Ref(ClubRef(club)));
+            Bindings.SetAt(n, "Name", new ReferenceTypedValue(club.Name));
+        }
+        Bindings.SetAt(Key, "Human", Ref(new PersonReference(Game.Human.Index)));
+        var player = Bindings.SetAt(Key, "Player", Ref(new PersonReference(p.Index)));
+        Bindings.SetAt(player, "Name", new ReferenceTypedValue(p.Name));
+
+        long fee = Math.Max(250_000, p.Ca * 40_000L);
+        New(new Item { Section = "basic", Label = "Transfer Fee", Kind = "money", Amount = fee, Step = 250_000,
+            Target = "Upfront", Targets = new[] { "Upfront", "Over 12 Months", "Over 24 Months" } });
+        New(new Item { Section = "fees", Label = "Appearance Fee", Kind = "money", Amount = 50_000, Step = 5_000, Removable = true });
+        New(new Item { Section = "clauses", Label = "Sell-On Clause", Kind = "money", Amount = 10, Step = 5, Percent = true, Removable = true });
+        New(new Item { Section = "clauses", Label = "Friendly Match", Removable = true });
+
+        Panel = NewPanel("TransferOfferTool", 60, 60, 1400, 900);
+        Panel.Add(Ui.Text("offer-header", $"To: {theirs.Name} ({p.Name})", 0, 18).At(20, 16, 0, 0));
+        var scroll = new ScrollView { name = "offer-sections" }.At(20, 60, 1100, 620);
+        _list = scroll;
+        Panel.Add(scroll);
+        Dropdown negotiable = null, deadline = null;
+        negotiable = new Dropdown("offer-negotiable", "Negotiable", 180, Game.Menus,
+            () => Choices(new[] { "Negotiable", "Non-Negotiable" }, x => negotiable.Text.text = x));
+        deadline = new Dropdown("offer-deadline", "In 3 Days", 180, Game.Menus,
+            () => Choices(new[] { "In 1 Day", "In 3 Days", "In 1 Week" }, x => deadline.Text.text = x));
+        Panel.Add(Ui.Row("entire-offer", 44).At(20, 700, 0, 0)
+            .With(Ui.Text("entire-offer-label", "Entire Offer", 280), negotiable.Drop, deadline.Drop.Gap(left: 12)));
+        var bar = Ui.Row("offer-buttons", 40).At(20, 820, 0, 0);
+        if (Buying)
+            bar.With(Ui.Button("make-offer", "Make Offer", Done, 160), Ui.Button("cancel-offer", "Cancel", Done, 120));
+        else
+            bar.With(Ui.Button("reject-offer", "Reject Offer", Done, 160), Ui.Button("negotiate-offer", "Negotiate Offer", () => { }, 180),
+                Ui.Button("accept-offer", "Accept Offer", Done, 160));
+        Panel.Add(bar);
+        Redraw();
+    }
+
+    void Done() { if (Game.Current == this) Game.Close(); }
+
+    void New(Item i)
+    {
+        i.Id = "i" + _next++;
+        _items.Add(i);
+        if (i.Kind == "money") Bindings.SetAt(Key, $"items.{i.Id}.Value", new NumericTypedValue(i.Amount));
+        else if (i.Person != null) Bindings.SetAt(Key, $"exchange.{i.Id}", Ref(new PersonReference(i.Person.Index)));
+        else Bindings.SetAt(Key, $"items.{i.Id}", null);
+    }
+
+    void Redraw()
+    {
+        Unbind(_list);
+        _list.Clear();
+        _remappers = 0;
+        foreach (var (section, caption) in Sections)
+        {
+            _list.Add(Ui.Text("section-title", caption, 0, 16).Gap(top: 10));
+            foreach (var i in _items.Where(x => x.Section == section)) _list.Add(RowOf(i));
+            if (section == "fees") _list.Add(AddControl("fees-add-dropdown", FeeMenu));
+            if (section == "clauses") _list.Add(AddControl("clauses-add-dropdown", ClauseMenu));
+        }
+        BindAdded();
+    }
+
+    VisualElement RowOf(Item i)
+    {
+        var row = Ui.Row("offer-row", 44).With(Ui.Text("offer-label", i.Label, 280));
+        var bound = new BindingRoot { name = "item-binding", Path = (i.Person != null ? "exchange." : "items.") + i.Id };
+        bound.style.flexDirection = FlexDirection.Row;
+        bound.style.alignItems = Align.Center;
+        if (i.Kind == "money")
+        {
+            bound.Add(new MoneyBox("Value", i.Amount, i.Step, v => i.Percent ? v + "%" : Ui.Money(v), v =>
+            {
+                i.Amount = v;
+                Bindings.SetAt(Key, $"items.{i.Id}.Value", new NumericTypedValue(v));
+            }).Combo);
+            if (i.Targets != null)
+            {
+                Dropdown d = null;
+                d = new Dropdown("payment-dropdown", i.Target, 180, Game.Menus, () => Choices(i.Targets, x => { i.Target = x; d.Text.text = x; }));
+                bound.Add(d.Drop.Gap(left: 12));
+            }
+        }
+        else if (i.Kind == "exchange")
+        {
+            // The exchanged person's name follows the remapper's node; the menu changes who it is.
+            var remapper = new BindingRemapper { name = "exchange-person-name-remapper" + _remappers++, Path = "exchange." + i.Id };
+            var d = new Dropdown("exchange-dropdown", i.Person.Name, 240, Game.Menus, () => ExchangeMenu(p => Exchange(i, p)), "value", remapper);
+            row.Add(d.Drop);
+        }
+        row.Add(bound);
+        if (i.Removable) row.Add(Ui.Glyph("ui-concepts-delete_small", "×", 22, () => Remove(i)).Gap(left: 8));
+        return row;
+    }
+
+    VisualElement AddControl(string name, Func<List<MenuEntry>> menu)
+    {
+        var d = new Dropdown("add-dropdown", "+ Add", 120, Game.Menus, menu, "secondary-combobox-text");
+        return Ui.Row(name, 36).With(d.Drop);
+    }
+
+    static List<MenuEntry> Choices(string[] options, Action<string> pick) =>
+        options.Select(x => new MenuEntry(x, () => pick(x))).ToList();
+
+    bool Has(string label) => _items.Any(i => i.Label == label);
+
+    MenuEntry Fee(string label, double type, long amount, long step) =>
+        new(label, () => Add(new Item { Section = "fees", Label = label, Kind = "money", Amount = amount, Step = step, Removable = true }))
+            { Type = type, Disabled = Has(label) };
+
+    List<MenuEntry> FeeMenu() => new()
+    {
+        Fee("Appearance Fee", 1, 50_000, 5_000),
+        Fee("Goal Bonus", 2, 25_000, 5_000),
+        Fee("International Cap Fee", 3, 25_000, 5_000),
+        Fee("Promotion Fee", 4, 100_000, 25_000),
+        new("Player Exchange") { Type = 5, Sub = ExchangeMenu(p => Add(new Item
+            { Section = "fees", Label = "Player Exchange", Kind = "exchange", Person = p, Removable = true })) },
+    };
+
+    /// The clubs, each with a submenu of its players (the one offered for is left out).
+    List<MenuEntry> ExchangeMenu(Action<PersonData> pick) =>
+        Game.Data.Clubs.Select(c => new MenuEntry(c.Name)
+        {
+            Sub = Game.PlayersOf(c).Where(p => p.Uid != Player.Uid).Select(p => new MenuEntry(p.Name, () => pick(p))).ToList(),
+        }).ToList();
+
+    List<MenuEntry> ClauseMenu()
+    {
+        MenuEntry Flag(string label, double type) =>
+            new(label, () => Add(new Item { Section = "clauses", Label = label, Removable = true })) { Type = type, Disabled = Has(label) };
+        return new()
+        {
+            new("Sell-On Clause", () => Add(new Item { Section = "clauses", Label = "Sell-On Clause", Kind = "money", Amount = 10, Step = 5,
+                Percent = true, Removable = true })) { Type = 11, Disabled = Has("Sell-On Clause") },
+            Flag("Friendly Match", 12),
+            Flag("Relegation Release Clause", 13),
+            Flag("Matching Offer Clause", 14),
+        };
+    }
+
+    void Add(Item i)
+    {
+        New(i);
+        Redraw();
+    }
+
+    void Exchange(Item i, PersonData p)
+    {
+        i.Person = p;
+        Bindings.SetAt(Key, $"exchange.{i.Id}", Ref(new PersonReference(p.Index)));
+        Redraw();
+    }
+
+    void Remove(Item i)
+    {
+        _items.Remove(i);
+        var node = Bindings.Resolve(Key, (i.Person != null ? "exchange." : "items.") + i.Id);
+        if (node.IsValid) Bindings.Remove(ref node);
+        Redraw();
+    }
+}

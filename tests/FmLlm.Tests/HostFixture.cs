@@ -1,0 +1,39 @@
+using System.Net.Http;
+using System.Text.Json;
+using FmLlm.Host;
+using Xunit;
+
+namespace FmLlm.Tests;
+
+/// The plugin started once for the test run, the way the host starts it (its state is static, so
+/// one plugin per process): own run folder and ports, so a host started by hand doesn't clash.
+public sealed class HostFixture : IDisposable
+{
+    // FMLLM_TEST_PORT moves both, for test runs side by side.
+    public static readonly int BridgePort = int.TryParse(Environment.GetEnvironmentVariable("FMLLM_TEST_PORT"), out var p) ? p : 28765;
+    public static readonly int ServerPort = BridgePort + 1;
+    public GameHost Host { get; }
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(60) };
+
+    public HostFixture()
+    {
+        var run = Path.Combine(Path.GetTempPath(), "fmllm-tests-" + Environment.ProcessId);
+        if (Directory.Exists(run)) Directory.Delete(run, true);
+        Host = new GameHost(run, BridgePort, ServerPort);
+        Host.Start();
+    }
+
+    /// GET on the bridge; the answer's JSON.
+    public JsonElement Get(string pathAndQuery, params (string, string)[] headers)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{BridgePort}{pathAndQuery}");
+        foreach (var (k, v) in headers) req.Headers.TryAddWithoutValidation(k, v);
+        var text = _http.Send(req).Content.ReadAsStringAsync().Result;
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    public void Dispose() => Host.Stop();
+}
+
+[CollectionDefinition("host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture> { }
