@@ -232,9 +232,10 @@ static class PromiseHook {
         if (row == null || !ulong.TryParse(row.Keys[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ulong node) || node == 0) return "";
         string label = Bare(row.Label), tag = $"{row.Keys[0]}:{GameData.Generation}";
         string listPath = row.ValuePath[..^Prop.Length] + "ComponentInfo.PossibleValues";
-        // The value is asked again every 30 frames; the list once per row and data generation.
+        // The value is asked again every 30 frames; the list (dumped three deep: the list, its entries,
+        // their RowData) once per row and data generation.
         var (nowOk, nowText) = OneShot.Get("playtime.now", node, row.ValuePath, $"{tag}:{Time.frameCount / 30}");
-        var (listOk, list) = OneShot.Get("playtime.list", node, listPath, tag, 2);
+        var (listOk, list) = OneShot.Get("playtime.list", node, listPath, tag, 3);
         if (!nowOk || !listOk || !int.TryParse((nowText ?? "").Trim(), out int now)) return "";
         string verdict = PlayTimeRank.Verdict(a.PlayTime, now, PlayTimeRank.Possible(list));
         if (verdict == null) {

@@ -498,18 +498,21 @@ internal static class SettingsTab
             var f = _host!.worldBound;
             var btn = _tabButtons!.worldBound;
             var area = _content!.worldBound;
+            // The game can be scaled down (room made for the chat): world distances are divided by
+            // the host's scale to give the offsets and sizes inside it.
+            float k = _host.layout.width > 0 ? f.width / _host.layout.width : 1f;
 
             // 页签紧挨在游戏那排按钮右边
-            _tab!.style.left = new StyleLength(btn.xMax - f.x + 6);
-            _tab.style.top = new StyleLength(btn.y - f.y);
-            _tab.style.height = new StyleLength(btn.height);
+            _tab!.style.left = new StyleLength((btn.xMax - f.x + 6) / k);
+            _tab.style.top = new StyleLength((btn.y - f.y) / k);
+            _tab.style.height = new StyleLength(btn.height / k);
 
             // The page takes exactly the game's content rectangle, so it covers that content and
             // nothing else.
-            _page!.style.left = new StyleLength(area.x - f.x);
-            _page.style.top = new StyleLength(area.y - f.y);
-            _page.style.width = new StyleLength(area.width);
-            _page.style.height = new StyleLength(area.height);
+            _page!.style.left = new StyleLength((area.x - f.x) / k);
+            _page.style.top = new StyleLength((area.y - f.y) / k);
+            _page.style.width = new StyleLength(area.width / k);
+            _page.style.height = new StyleLength(area.height / k);
         }
         catch { }
     }

@@ -83,6 +83,7 @@ public sealed partial class GameHost
         // The parts of the stand-in game and its surroundings, each in its own file of the host.
         SetUpService();
         SetUpScreens();
+        SetUpSite();
 
         var main = new Thread(Loop) { Name = "main", IsBackground = true };
         var loaded = new ManualResetEventSlim(false);
@@ -144,6 +145,7 @@ public sealed partial class GameHost
 
     partial void SetUpService();
     partial void SetUpScreens();
+    partial void SetUpSite();
 
     /// Starts a stand-in program that lies beside the host; it is stopped with the host.
     public Process StartChild(string dll, params string[] args)

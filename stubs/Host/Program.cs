@@ -1,6 +1,6 @@
 // The host's command line:
 //   dotnet run --project stubs/Host [-- run-folder] [--port=N] [--server-port=N] [--no-server] [--no-input]
-// Starts the plugin as the game would and runs until Ctrl+C or the end of standard input; each
+// Starts the plugin as the game would and runs until Ctrl+C, SIGTERM or the end of standard input; each
 // line typed is one of the host's game actions (help lists them).
 using FmLlm.Host;
 
@@ -14,8 +14,10 @@ Console.WriteLine($"Running in {host.RunDir}; bridge on http://127.0.0.1:{host.B
 
 using var stop = new ManualResetEventSlim(false);
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
+using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+    System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
 if (!opts.Contains("--no-input"))
-        new Thread(() =>
+    new Thread(() =>
     {
         string line;
         while ((line = Console.ReadLine()) != null)

@@ -1,5 +1,5 @@
 // The stand-in game's screens (stubs/Game/Screens) in the main UI document, and the game actions
-// the player takes on them: "show portal|player <uid>|staff <uid>|card <uid>|nego <uid>|offer
+// the player takes on them: "show portal|prefs|player <uid>|staff <uid>|card <uid>|nego <uid>|offer
 // buy|sell <uid>" opens a screen over the portal, "close" closes it, "click <name or caption>"
 // clicks a button on it. The portal is shown on the first frame after the plugin loaded, as the
 // career's first screen after a save loads.
@@ -26,9 +26,10 @@ public sealed partial class GameHost
 
     string ShowCommand(string[] a)
     {
-        const string use = "show portal | player <uid> | staff <uid> | card <uid> | nego <uid> | offer buy|sell <uid>";
+        const string use = "show portal | prefs | player <uid> | staff <uid> | card <uid> | nego <uid> | offer buy|sell <uid>";
         if (a.Length == 0) return use;
         if (a[0] == "portal") { Screens.ShowPortal(); return "shown PortalScreen"; }
+        if (a[0] == "prefs") return "shown " + Screens.Open(new Preferences()).Panel.PanelID.name;
         bool offer = a[0] == "offer";
         if (a.Length < (offer ? 3 : 2) || !uint.TryParse(a[^1], out var uid) || Game.Data.Person(uid) is not { } p) return use;
         GameScreen s = a[0] switch

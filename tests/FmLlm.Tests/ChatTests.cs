@@ -3,10 +3,10 @@ using Xunit;
 
 namespace FmLlm.Tests;
 
-// The chat column with the stand-in dialogue service (stubs/Service, started from the service
-// folder's run.bat as the host does): each job as the player and the service reach it, through the
-// game's screens, the column's controls and the bridge. Each test leaves the column closed, on the
-// portal, talking to "auto".
+// The chat column with the stand-in dialogue service (stubs/Service, started as the player does:
+// the settings page's Start button runs the service folder's run.bat): each job as the player and
+// the service reach it, through the game's screens, the column's controls and the bridge. Each test
+// leaves the column closed, on the portal, talking to "auto"; the service keeps running.
 [Collection("host")]
 public class ChatTests : IDisposable
 {
@@ -16,8 +16,12 @@ public class ChatTests : IDisposable
     public ChatTests(HostFixture f)
     {
         this.f = f;
-        if (!Chat.GetProperty("serviceAlive").GetBoolean()) f.Host.StartService();
-        Until(() => Chat, c => c.GetProperty("serviceAlive").GetBoolean());
+        if (Chat.GetProperty("serviceAlive").GetBoolean()) return;
+        var (state, start) = ServiceRow();
+        Assert.Equal(f.Host.OnMain(() => Lang.T("没在运行", "Not running")), Text(state));
+        ClickAt(start);
+        Until(() => Text(state), t => t == f.Host.OnMain(() => Lang.T("运行中", "Running")));
+        f.Host.Command("close");
     }
 
     public void Dispose()
@@ -178,6 +182,20 @@ public class ChatTests : IDisposable
     }
 
     [Fact]
+    public void SettingsPageShowsTheRunningServiceAndHidesStart()
+    {
+        // The Start button (in the constructor) ran run.bat; the service holds its lock and polls.
+        var (state, start) = ServiceRow();
+        Assert.Equal(f.Host.OnMain(() => Lang.T("运行中", "Running")), Text(state));
+        Assert.True(D($"/tree?panel=0&depth=0&path={start}").TryGetProperty("hidden", out var hidden) && hidden.GetBoolean());
+        var lockFile = Path.Combine(f.Host.ServiceDir, "state", $"service-{HostFixture.BridgePort}.lock");
+        var pid = JsonDocument.Parse(File.ReadAllText(lockFile)).RootElement.GetProperty("pid").GetInt32();
+        Assert.False(System.Diagnostics.Process.GetProcessById(pid).HasExited);
+        Assert.Contains("direct,popout,cardread,selfrestart", D("/update/state").GetProperty("serviceCaps").GetString());
+        f.Host.Command("close");
+    }
+
+    [Fact]
     public void ChatStateAndHealthDescribeTheColumn()
     {
         Open(Daniel);
@@ -197,7 +215,22 @@ public class ChatTests : IDisposable
     List<string> Lines() => Chat.GetProperty("transcript").EnumerateArray().Select(e => e.GetString()).ToList();
 
     JsonElement Find(string name) => D("/find?name=" + name).EnumerateArray().First(e => e.GetProperty("n").GetString() == name);
-    void Click(string name) => Assert.StartsWith("clicked", D($"/click?panel=0&path={Find(name).GetProperty("p").GetString()}").GetString());
+    void Click(string name) => ClickAt(Find(name).GetProperty("p").GetString());
+    void ClickAt(string path) => Assert.StartsWith("clicked", D($"/click?panel=0&path={path}").GetString());
+    string Text(string path) => D($"/tree?panel=0&depth=0&path={path}").GetProperty("x").GetString();
+
+    // The service row of the plugin's settings page (Preferences, then its tab): the state label
+    // and the Start button beside it, by their paths.
+    (string State, string Start) ServiceRow()
+    {
+        f.Host.Command("show prefs");
+        // The plugin adds its tab within a few frames of the screen showing.
+        ClickAt(Until(() => D("/find?name=fmllm-settings-tab").EnumerateArray().Select(e => e.GetProperty("p").GetString()).FirstOrDefault(), p => p != null));
+        var caption = f.Host.OnMain(() => Lang.T("启动", "Start"));
+        var start = Until(() => D("/find?panel=0&shown=0&text=" + Uri.EscapeDataString(caption)).EnumerateArray()
+            .FirstOrDefault(e => e.GetProperty("t").GetString() == "Button" && e.GetProperty("x").GetString() == caption), e => e.ValueKind != JsonValueKind.Undefined).GetProperty("p").GetString();
+        return (start[..start.LastIndexOf('/')] + "/0", start);
+    }
 
     // The person's page, then its talk button; the column is about him once his details are read.
     void Open(uint uid)

@@ -88,10 +88,10 @@ public class ScreensTests(HostFixture f) : IDisposable
         var s = D("/offer/state");
         Assert.Equal(("Harbour City", "Marco Bellini", true), (s.GetProperty("club").GetString(), s.GetProperty("player").GetString(), s.GetProperty("buying").GetBoolean()));
         string g = "&guard=" + s.GetProperty("offerGuard").GetString();
-        D("/offer/type?label=Transfer%20Fee&value=6000000" + g);
-        Assert.Equal("set 'Transfer Fee' €5,720,000 -> 6000000", Until(() => D("/offer/state?lite=1").GetProperty("lastType").GetString(), t => t.Length > 0));
+        D("/offer/type?label=Fee&value=6000000" + g);
+        Assert.Equal("set 'Fee' €5,720,000 -> 6000000", Until(() => D("/offer/state?lite=1").GetProperty("lastType").GetString(), t => t.Length > 0));
         D("/offer/step?label=Appearance%20Fee&delta=-1" + g);
-        Op("/offer/pick?label=Transfer%20Fee&option=Over%2012%20Months" + g, "/offer/op");
+        Op("/offer/pick?label=Fee&option=Over%2012%20Months" + g, "/offer/op");
         Assert.Contains("Appearance Fee", Op("/offer/list?menu=fees", "/offer/op").GetProperty("disabled").EnumerateArray().Select(x => x.GetString()));
         Op("/offer/add?menu=fees&path=Player%20Exchange%20>%20Northbridge%20Town%20>%20Daniel%20Okafor", "/offer/op");
         Assert.Contains("Liam Carver", Op("/offer/options?label=Player%20Exchange&path=Northbridge%20Town", "/offer/op").GetProperty("options").EnumerateArray().Select(x => x.GetString()));
@@ -100,15 +100,15 @@ public class ScreensTests(HostFixture f) : IDisposable
         Op("/offer/remove?label=Friendly%20Match", "/offer/op");
         Assert.Contains("no row 'Nope'", f.Get("/offer/type?label=Nope&value=1").GetProperty("error").GetString());
         s = D("/offer/state?lite=1");
-        Assert.Equal((6000000, "Over 12 Months", 45000), (Row(s, "Transfer Fee").GetProperty("raw").GetInt32(), Row(s, "Transfer Fee").GetProperty("target").GetString(), Row(s, "Appearance Fee").GetProperty("raw").GetInt32()));
+        Assert.Equal((6000000, "Over 12 Months", 45000), (Row(s, "Fee").GetProperty("raw").GetInt32(), Row(s, "Fee").GetProperty("target").GetString(), Row(s, "Appearance Fee").GetProperty("raw").GetInt32()));
 
         // Another club's bid for Tom: the counter is open to negotiate under the sell guard.
         f.Host.Command($"show offer sell {Tom}");
         s = D("/offer/state");
         Assert.Equal((false, true), (s.GetProperty("buying").GetBoolean(), s.GetProperty("counterable").GetBoolean()));
-        long fee = Row(s, "Transfer Fee").GetProperty("raw").GetInt64();
-        Assert.StartsWith("stepped", D($"/offer/step?label=Transfer%20Fee&delta=2&sell_guard={s.GetProperty("sellGuard").GetString()}").GetString());
-        Assert.Equal(fee + 500_000, Row(D("/offer/state?lite=1"), "Transfer Fee").GetProperty("raw").GetInt64());
+        long fee = Row(s, "Fee").GetProperty("raw").GetInt64();
+        Assert.StartsWith("stepped", D($"/offer/step?label=Fee&delta=2&sell_guard={s.GetProperty("sellGuard").GetString()}").GetString());
+        Assert.Equal(fee + 500_000, Row(D("/offer/state?lite=1"), "Fee").GetProperty("raw").GetInt64());
     }
 
     [Fact]
@@ -119,7 +119,7 @@ public class ScreensTests(HostFixture f) : IDisposable
         Assert.EndsWith("element under pointer: Button:selection", D($"/input/click?path={selection}").GetString());
         Until(() => D("/debug/inputmgr").GetProperty("focused").GetString(), x => x == "TextInputBase:unity-text-input");
         Assert.Equal("typing 7 chars into TextInputBase:unity-text-input", D("/input/type?text=7000000&enter=1").GetString());
-        Until(() => Row(D("/offer/state?lite=1"), "Transfer Fee").GetProperty("raw").GetInt64(), v => v == 7_000_000);
+        Until(() => Row(D("/offer/state?lite=1"), "Fee").GetProperty("raw").GetInt64(), v => v == 7_000_000);
         var r = D("/find?name=preview")[0].GetProperty("r").GetString().Split(',').Select(float.Parse).ToArray();
         Assert.EndsWith("starting on SIText:preview", D($"/input/drag?x1={r[0] + 5}&y1={r[1] + 5}&x2={r[0] + 60}&y2={r[1] + 5}").GetString());
         Assert.Equal("submit sent to SIButton", D($"/input/submit?path={D("/find?name=cancel-offer")[0].GetProperty("p").GetString()}").GetString());

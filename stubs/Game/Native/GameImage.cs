@@ -12,9 +12,11 @@
 //   img.Data                                 the people file as read (PeopleFile)
 //   img.ObjectOf(uid), img.PersonOf(uid)     object start / person part (player +0x288, staff +0x100,
 //                                            manager +0); 0 for an unknown uid
-//   img.Team(clubKey), img.ContractManager   TEAM object of a club, the CONTRACT_MANAGER object
+//   img.Team(clubKey), img.Club(clubKey)     TEAM object of a club (its first team), the club's record
+//   img.ContractManager                      the CONTRACT_MANAGER object
 //   img.Vtable(rttiName, offset)             absolute vtable address of a class at a locator offset
-//   img.Code(name)                           absolute address of a code piece in .text (see Pieces)
+//   img.Code(name)                           absolute address of a code piece in .text (see Pieces); the
+//                                            functions they stand for are played by GameCode
 //   img.Date (get/set)                       the game date, the word the date-load pattern points at
 //   img.Morale(uid), img.RelationLevel(uid, toUid)   live values (the plugin may write them)
 using System.Runtime.InteropServices;
@@ -32,7 +34,7 @@ public sealed unsafe class GameImage
     public long ContractManager { get; private set; }
 
     readonly Dictionary<uint, (long obj, long person)> _people = new();
-    readonly Dictionary<string, long> _teams = new();
+    readonly Dictionary<string, long> _teams = new(), _clubs = new();
     // vtable RVAs, not addresses: no managed copy of a vtable address for the memory scans to meet
     readonly Dictionary<(string, uint), long> _vtables = new();
     readonly Dictionary<string, long> _code = new();
@@ -53,16 +55,75 @@ public sealed unsafe class GameImage
     };
     const int Slots = 40;
 
-    // Code pieces in .text, each 16-byte aligned. A {data:date} or {text:piece} token is a 4-byte
-    // rip-relative displacement to that target, counted from the end of those 4 bytes.
+    // Code pieces in .text, each 16-byte aligned: the byte patterns, immediates and call sites the
+    // plugin's hooks look for, as few as each check needs. A {data:date} or {text:piece} token is a
+    // 4-byte rip-relative displacement to that target, counted from the end of those 4 bytes (after
+    // E8/E9 it makes a call or jump to that piece); @hex pads the piece with CC up to that offset.
     static readonly (string Name, string Bytes)[] Pieces =
     {
         ("ret", "C3"),
         ("ret2", "B0 02 C3"),   // mov al, 2; ret: FULL_TRANSFER_OFFER slot 14
         // movzx r14d, word [rip+date]; mov r8d, r14d; and r8d, 0x1FF
         ("dateload", "44 0F B7 35 {data:date} 45 89 F0 41 81 E0 FF 01 00 00 C3"),
-        // the contract queue's use: begin/end at +0x18/+0x20 of the CONTRACT_MANAGER, then a call
+        // the contract queue's walk: begin/end at +0x18/+0x20 of the CONTRACT_MANAGER, then a call
         ("queueuse", "49 8B 4C 24 18 49 8B 54 24 20 49 89 D0 49 29 C8 49 C1 F8 03 E8 {text:ret} C3"),
+        // a player's interest in a club (GAME_ACTUAL_PLAYER slot 26): its prologue, then its constants
+        ("interest", "41 57 41 56 41 55 41 54 56 57 55 53 48 83 EC 78 48 8B 05 00 00 00 00 " +
+            "B8 14 00 01 00 B8 F0 00 10 00 B8 A0 86 01 00 B8 AF 47 00 00 C3"),
+        // the talk outcome chooser: prologue, constants, and the statement type read at +0xF1
+        ("talk", "55 41 57 41 56 41 55 41 54 56 57 53 48 81 EC 98 00 00 00 48 8D AC 24 80 00 00 00 48 C7 45 10 FE FF FF FF " +
+            "4D 89 CF 4C 89 C3 48 89 55 C8 48 89 CF 48 83 3D 00 00 00 00 00 4C 89 4D D8 " +
+            "B8 37 01 00 00 B8 87 04 00 00 B8 07 00 F0 00 B8 DB 05 00 00 B8 A0 28 00 00 B8 A1 28 00 00 " +
+            "@F1 0F B6 93 80 00 00 00 48 89 F9 41 89 F0 E8 {text:ret} C3"),
+        // the contract evaluation: A reads the bar at +0x43C and +0x440; B converts the bar to float
+        ("contractA", "8B 81 3C 04 00 00 44 8B 91 40 04 00 00 41 83 FA 02 C3"),
+        ("contractB", "41 57 41 56 56 57 55 53 48 83 EC 38 0F 29 74 24 20 44 89 C3 48 89 CE 0F 57 F6 F3 0F 2A B1 3C 04 00 00 C3"),
+        // the agent's rating of a promise: reads the required rating at +0x448
+        ("promise", "41 57 41 56 56 57 55 53 48 83 EC 38 48 89 D7 44 89 C3 48 89 CE 8B 81 48 04 00 00 C3"),
+        // the offer commit (make offer, commit, a sale's new bid)
+        ("submit", "55 41 57 41 56 41 55 41 54 56 57 53 48 81 EC 28 01 00 00 48 8D AC 24 80 00 00 00 0F 29 B5 90 00 00 00 " +
+            "48 C7 85 88 00 00 00 FE FF FF FF 48 89 CF 48 8B 0A 48 85 C9 0F 84 00 00 00 00 48 89 D6 45 89 C7 C3"),
+        // the selling club's answer to a bid: its prologue, the valuation's call site (E8 at +0x402)
+        // and the named-price checks at +0xD8A and +0x148C
+        ("respond", "41 57 41 56 41 55 41 54 56 57 55 53 48 81 EC 58 01 00 00 66 44 0F 29 94 24 40 01 00 00 " +
+            "66 44 0F 29 8C 24 30 01 00 00 66 44 0F 29 84 24 20 01 00 00 66 0F 29 BC 24 10 01 00 00 66 0F 29 B4 24 00 01 00 00 " +
+            "48 8B 05 00 00 00 00 48 31 E0 48 89 84 24 F8 00 00 00 48 85 D2 0F 84 00 00 00 00 4C 89 C7 48 89 D3 48 89 CD " +
+            "44 88 4C 24 44 48 8B 42 08 48 63 40 08 4C 8B A4 02 88 00 00 00 4D 85 E4 74 11 49 8B 04 24 4C 89 E1 " +
+            "FF 90 88 00 00 00 84 C0 74 03 45 31 E4 4C 8B 37 49 8B 76 40 4D 8B 7E 50 " +
+            "@3F6 4C 89 EA 41 B8 FF FF FF FF 45 31 C9 E8 {text:value} " +
+            "@D8A 48 8B B3 F8 00 00 00 48 85 F6 0F 84 00 00 00 00 48 8B 4E 50 48 85 C9 0F 84 00 00 00 00 4C 39 71 08 0F 85 00 00 00 00 4C 39 69 10 " +
+            "@148C 48 8B 46 50 48 85 C0 74 17 8B 40 04 3B 44 24 60 C3"),
+        // a club's valuation of a player, and an offer's status write
+        ("value", "41 57 41 56 41 55 41 54 56 57 55 53 48 81 EC 48 01 00 00 0F 29 B4 24 30 01 00 00 44 89 CB 44 89 C5 49 89 D4 " +
+            "48 89 CF 48 8B B4 24 B0 01 00 00 48 8B 05 00 00 00 00 C3"),
+        ("status", "41 57 41 56 41 55 41 54 56 57 55 53 48 83 EC 58 48 8B 05 00 00 00 00 48 31 E0 48 89 44 24 50 0F B6 81 8D 00 00 00 38 C2 C3"),
+        // the buying club's decision on a counter-offer, with the sites SellHook checks inside it:
+        // the counter-offer fetch, its frame slot, the withdraw, ceiling and extra calls, the accept
+        // path (a jump whose target calls submit at +0x233) and the raised bid's submit
+        ("decide", "41 57 41 56 41 55 41 54 56 57 55 53 48 81 EC 48 02 00 00 66 44 0F 29 84 24 30 02 00 00 " +
+            "66 0F 29 BC 24 20 02 00 00 0F 29 B4 24 10 02 00 00 48 89 CF 48 8B 05 00 00 00 00 48 31 " +
+            "E0 48 89 84 24 08 02 00 00 48 8B 0A 48 85 C9 74 00 48 83 79 40 00 0F 84 00 00 00 00 48 " +
+            "8B 41 38 48 85 C0 0F 84 00 00 00 00 48 89 D6 83 78 0C FF 74 00 45 89 C4 45 89 CD " +
+            "@22E 48 63 40 64 48 85 C0 0F 88 00 00 00 00 48 8B 51 38 48 8B 49 40 48 29 D1 48 C1 F9 03 48 39 C1 0F 86 00 00 00 00 48 8B 1C C2 " +
+            "@286 48 89 9C 24 F8 01 00 00 " +
+            "@FEB 48 89 F9 4C 89 FA 45 31 C0 45 89 E9 E8 {text:withdraw} " +
+            "@1736 4C 89 64 24 20 48 89 D9 48 89 EA 44 0F B6 44 24 68 45 89 F1 E8 {text:maxv} 89 44 24 68 " +
+            "@18E8 48 89 DA 45 89 F8 E8 {text:extra} 41 89 C6 41 89 C4 44 03 64 24 68 48 8B 8C 24 F8 01 00 00 " +
+            "@2E00 E8 {text:accept} @35EA E8 {text:submit} C3"),
+        ("accept", "E9 {text:acceptbody}"),
+        ("acceptbody", "@233 E8 {text:submit} C3"),
+        // the buying club's ceiling for a player, its extra, and the withdraw of an offer
+        ("maxv", "41 57 41 56 41 55 41 54 56 57 55 53 48 81 EC A8 00 00 00 0F 29 BC 24 90 00 00 00 0F 29 B4 24 80 00 00 00 " +
+            "48 8B 05 00 00 00 00 48 31 E0 48 89 44 24 78 44 89 4C 24 6C C3"),
+        ("extra", "55 41 56 56 57 53 48 81 EC 60 01 00 00 48 8D AC 24 80 00 00 00 0F 29 B5 D0 00 00 00 48 C7 85 C8 00 00 00 FE FF FF FF 44 89 C7 C3"),
+        ("withdraw", "41 57 41 56 41 55 41 54 56 57 55 53 48 83 EC 48 44 89 C7 48 89 D6 48 89 CB 48 8B 05 00 00 00 00 C3"),
+    };
+
+    // Vtable slots that hold a code piece; every other slot holds the one-byte return stub.
+    static readonly (string Class, int Slot, string Piece)[] SlotPieces =
+    {
+        (".?AVFULL_TRANSFER_OFFER@@", 14, "ret2"),
+        (".?AVGAME_ACTUAL_PLAYER@@", 26, "interest"),
     };
 
     const int O_POS = 0x150, O_ATTR = 0x15F, O_HEIGHT = 0x22E, O_SHARP = 0x258, O_FIT = 0x25C, O_REP_CUR = 0x25E,
@@ -94,12 +155,15 @@ public sealed unsafe class GameImage
         img.MapAssembly(Path.Combine(runDir, "GameAssembly.dll"));
         img.LayOut();
         img.Date = D(img.Data.Date);
-        return Current = img;
+        Current = img;
+        GameCode.Register(img);
+        return img;
     }
 
     public long ObjectOf(uint uid) => _people.TryGetValue(uid, out var p) ? p.obj : 0;
     public long PersonOf(uint uid) => _people.TryGetValue(uid, out var p) ? p.person : 0;
     public long Team(string clubKey) => _teams.TryGetValue(clubKey, out var t) ? t : 0;
+    public long Club(string clubKey) => _clubs.TryGetValue(clubKey, out var c) ? c : 0;
     public long Vtable(string rttiName, uint offset) => _vtables.TryGetValue((rttiName, offset), out var v) ? Base + v : 0;
     public long Code(string name) => _code.TryGetValue(name, out var c) ? c : 0;
 
@@ -153,9 +217,15 @@ public sealed unsafe class GameImage
         var rel = new List<(int at, string target)>();
         foreach (var (name, bytes) in Pieces)
         {
-            pieceOff[name] = text.Align(16);
-            foreach (var tok in bytes.Split(' '))
+            int start = pieceOff[name] = text.Align(16);
+            foreach (var tok in bytes.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 if (tok.StartsWith('{')) { rel.Add((text.B.Count, tok.Trim('{', '}'))); text.B.AddRange(new byte[4]); }
+                else if (tok.StartsWith('@'))
+                {
+                    int to = start + Convert.ToInt32(tok[1..], 16);
+                    if (text.B.Count > to) throw new InvalidDataException($"piece {name}: already past {tok}");
+                    while (text.B.Count < to) text.B.Add(0xCC);
+                }
                 else text.B.Add(Convert.ToByte(tok, 16));
         }
         text.Align(16);
@@ -181,7 +251,7 @@ public sealed unsafe class GameImage
                 vtOff[(name, off)] = rdata.B.Count;
                 for (int s = 0; s < Slots; s++)
                 {
-                    var stub = name == ".?AVFULL_TRANSFER_OFFER@@" && s == 14 ? "ret2" : "ret";
+                    var stub = SlotPieces.FirstOrDefault(x => x.Class == name && x.Slot == s).Piece ?? "ret";
                     fix.Add((rdata, rdata.B.Count)); U64(rdata, text.Rva + (uint)pieceOff[stub]);
                 }
             }
@@ -296,13 +366,21 @@ public sealed unsafe class GameImage
 
     void LayOut()
     {
+        // A club's record (id at +8) and its first team (TEAM: index and uid at +8/+0xC, a byte
+        // 0 at +0x2F for a team of a club, the club's record at +0x30).
         foreach (var c in Data.Clubs)
         {
-            long t = Alloc(0x40);
+            long club = Alloc(0x40), t = Alloc(0x40);
+            *(int*)(club + 8) = c.Index; *(uint*)(club + 0xC) = c.Uid;
             *(long*)t = Vtable(".?AVTEAM@db@@", 0);
             *(int*)(t + 8) = c.Index; *(uint*)(t + 0xC) = c.Uid;
-            _teams[c.Key] = t;
+            *(long*)(t + 0x30) = club;
+            _teams[c.Key] = t; _clubs[c.Key] = club;
         }
+        // A player object's +8 points at a small table whose int at +8 is the offset (from the
+        // object) of the holder of its contract pointer, less 0x88: the person's +0xA8.
+        long contractAt = Alloc(16);
+        *(int*)(contractAt + 8) = 0x288 + P_CONTRACT - 0x88;
         // First every object, so relations can point at any person.
         foreach (var p in Data.People)
         {
@@ -313,6 +391,7 @@ public sealed unsafe class GameImage
                     obj = Alloc(0x400); person = obj + 0x288;
                     *(long*)obj = Vtable(".?AVACTUAL_PLAYER@db@@", 0);
                     *(long*)person = Vtable(".?AVACTUAL_PLAYER@db@@", 0x288);
+                    *(long*)(obj + 8) = contractAt;
                     break;
                 case "staff":
                     obj = Alloc(0x200); person = obj + 0x100;

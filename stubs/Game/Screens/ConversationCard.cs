@@ -2,8 +2,9 @@
 // body language (under TextColourSetter), personality (under Personality), the person's line, and
 // the options in groups (each an ActionButton holding a button and its text; the exit button is
 // marked by an IsExitButton element). Picking an option fills the game's SpeakTo event through the
-// option's event context (owned by the button), then the person answers with the option's next
-// line; the exit ends the conversation and closes the card. The card is bound to a node with the
+// option's event context (owned by the button), then the person answers with the line the game's
+// talk chooser (GameCode.Talk) picks of the option's answers; the exit ends the conversation and
+// closes the card. The card is bound to a node with the
 // person's PersonReference under Player.
 using FM.UI;
 using SI.Bindable;
@@ -16,13 +17,16 @@ namespace StandIn.Screens;
 public sealed class ConversationCard : GameScreen
 {
     /// An option: its group, text, the game's ids for it, which context raises it (0 the card,
-    /// 1 a quick action, 2 a dropdown), and the person's answer with the body language it comes with.
-    sealed record Option(string Group, string Text, uint Action, uint Event, int Response, int Kind, string Reply, string Body);
+    /// 1 a quick action, 2 a dropdown), and the person's answer with the body language it comes with;
+    /// its statement type, and for some a first, warmer answer (id Response + 10) the chooser may give.
+    sealed record Option(string Group, string Text, uint Action, uint Event, int Response, int Kind, string Reply, string Body,
+        int Type = 1, string Warm = null, string WarmBody = null);
 
     static readonly Option[] Options =
     {
         new("Conversation", "Praise recent performances", 101, 7, 1, 0, "Thanks, boss. I've been working hard in training.", "Pleased"),
-        new("Conversation", "Discuss playing time", 102, 7, 2, 0, "I want to be playing more often than I am.", "Frustrated"),
+        new("Conversation", "Discuss playing time", 102, 7, 2, 0, "I want to be playing more often than I am.", "Frustrated",
+            2, "Fair enough, boss. I'll keep working for my chance.", "Content"),
         new("Future", "Ask about future plans", 103, 8, 3, 2, "I'm happy here, but I want to be winning things.", "Relaxed"),
         new("Quick Actions", "Tell them to keep it up", 104, 9, 4, 1, "I will, boss.", "Confident"),
     };
@@ -92,11 +96,15 @@ public sealed class ConversationCard : GameScreen
 
     void Pick(Option o, SIButton b)
     {
+        // The game's chooser picks the person's answer of those the option has.
+        int[] answers = o.Warm != null ? new[] { o.Response + 10, o.Response } : new[] { o.Response };
+        int answer = GameCode.Talk(Person, o.Type, o.Action, answers);
+        bool warm = answer != o.Response;
         var c = Context(o.Kind, b);
-        c.ActionId = o.Action; c.Event = o.Event; c.ResponseId = o.Response; c.ResponseActionId = (int)o.Action * 10 + o.Response;
+        c.ActionId = o.Action; c.Event = o.Event; c.ResponseId = answer; c.ResponseActionId = (int)o.Action * 10 + answer;
         c.Send();
         // The person answers a moment later.
-        Panel.schedule.Execute(() => { _line.text = o.Reply; _body.text = o.Body; }).StartingIn(400);
+        Panel.schedule.Execute(() => { _line.text = warm ? o.Warm : o.Reply; _body.text = warm ? o.WarmBody : o.Body; }).StartingIn(400);
     }
 
     void Exit(SIButton b)

@@ -2,7 +2,7 @@
 // the screens it opens over it one at a time (person pages, conversation cards, the contract
 // negotiation table, the transfer offer form), each an SI panel made, added to the main UI
 // document, bound to its own node of the binding graph and shown, as the game does; closing one
-// takes its panel and its node away.
+// takes its panel and its node away. The portal's Continue moves the game on a day and lists the news.
 using SI.Bindable;
 using SI.Core;
 using StandIn.Native;
@@ -63,6 +63,7 @@ public sealed class GameScreens
         Root = root;
         Data = data;
         Menus = new FloatingMenus(root);
+        PersonFields.Declare();
     }
 
     public PersonData Person(uint uid) => Data.Person(uid) ?? throw new ArgumentException("no person " + uid);
@@ -86,10 +87,21 @@ public sealed class GameScreens
             Portal.Add(Ui.Text("portal-title", club?.Name ?? "", 0, 22).At(40, 20, 0, 0));
             Portal.Add(Ui.Text("portal-date", Ui.Date(Data.Date), 0, 14).At(40, 56, 0, 0));
             Portal.Add(Ui.Text("portal-manager", Human?.Name ?? "", 0, 14).At(40, 80, 0, 0));
+            Portal.Add(Ui.Button("portal-continue", "Continue", NextDay, 120).At(40, 110, 0, 0));
+            Portal.Add(Ui.Box("portal-news").At(40, 160, 800, 0));
             Root.Insert(0, Portal);
             Portal.Bind(key);
         }
         Portal.Show();
+    }
+
+    /// Continue: the game moves on a day (GameCode.NextDay); what happened shows on the portal.
+    void NextDay()
+    {
+        var news = Portal.Q<VisualElement>("portal-news");
+        foreach (var line in GameCode.NextDay()) news.Add(Ui.Text("news-line", line, 0, 14).Gap(top: 4));
+        while (news.childCount > 8) news.RemoveAt(0);
+        Portal.Q<SIText>("portal-date").text = Ui.Date(Data.Date);
     }
 
     /// Opens a screen over the portal, in place of the one open.

@@ -7,6 +7,8 @@
 // type tells the page; its StartDate, EndDate and the possible end dates under it) and each row's
 // node under terms.<id> with its value under Value (the playing time, a level combobox, under
 // PlayingTime.PropertyValue beside its possible values, PlayingTimeComponentInfo.PossibleValues).
+// The game's own verdicts come from its native negotiation object (GameCode): the agent rates the
+// playing-time promise, the terms (A) and the final deal (B).
 using FM.UI;
 using SI.Bindable;
 using SI.Core;
@@ -48,7 +50,9 @@ public sealed class Negotiation : GameScreen
     VisualElement _table, _agent, _buttons;
     Bindings.Key _negotiation;
     DateTime _start;
-    int _next;
+    int _next, _wantedLevel;
+    long _native;
+    double _demand = 1.1;   // the wage wanted, over the current one
 
     public Negotiation(PersonData person) { Person = person; }
 
@@ -56,10 +60,16 @@ public sealed class Negotiation : GameScreen
 
     static ReferenceTypedValue Ref(Il2CppSystem.Object o) => new(o);
 
+    /// A playing-time level's rating for the agent: 100 for Star Player, 25 less a level down.
+    static int PromiseRating(long level) => 100 - 25 * ((int)level - 1);
+
     protected internal override void Build()
     {
         var p = Person;
         _start = DateTime.Parse(Game.Data.Date, System.Globalization.CultureInfo.InvariantCulture);
+        // The playing time the player wants: Important Player from an ability of 130, else Regular Starter.
+        _wantedLevel = p.Ca >= 130 ? 2 : 3;
+        _native = GameCode.NewNegotiation(p, PromiseRating(_wantedLevel));
         Key = NewNode("contract-negotiation");
         Bindings.SetAt(Key, "Player", Ref(new PersonReference(p.Index)));
         _negotiation = Bindings.SetAt(Key, "negotiation", Ref(new PreContractPromisesEditSessionReference()));
@@ -162,7 +172,7 @@ public sealed class Negotiation : GameScreen
             add.Add(AddControl("AddClauseSelectedValue", "Add Clause", ClauseMenu).Gap(left: 24));
             _table.Add(add);
             _buttons.Add(Ui.Button("suggest-terms", "Suggest Terms", SuggestTerms, 180));
-            _buttons.Add(Ui.Button("finalise-deal", "Finalise Deal", () => Say("Agent: We have a deal. My client will sign."), 180));
+            _buttons.Add(Ui.Button("finalise-deal", "Finalise Deal", FinaliseDeal, 180));
         }
         BindAdded();
     }
@@ -250,14 +260,22 @@ public sealed class Negotiation : GameScreen
         Redraw();
     }
 
+    protected internal override void Closed()
+    {
+        GameCode.FreeNegotiation(_native);
+        _native = 0;
+    }
+
+    bool PromiseStands() => GameCode.RatePromise(_native, (int)_promises[0].Amount, PromiseRating(_promises[0].Amount));
+
     void SuggestPromises()
     {
         var time = _promises[0];
-        if (time.Amount > 2)
+        if (!PromiseStands())
         {
-            time.Amount = 2;
+            time.Amount = _wantedLevel;
             Store(time);
-            Say("Agent: My client expects to be an Important Player.");
+            Say($"Agent: My client expects to be {(_wantedLevel == 2 ? "an " : "a ")}{Roles[_wantedLevel - 1]}.");
             Redraw();
         }
         else Say("Agent: My client is happy with those promises.");
@@ -265,16 +283,30 @@ public sealed class Negotiation : GameScreen
 
     void FinalisePromises()
     {
+        // Promises below what he wants cost more in wages.
+        bool stands = PromiseStands();
+        if (!stands) _demand = 1.2;
         OnPromises = false;
         Bindings.SetAt(Key, "negotiation", Ref(new ContractEditSessionReference()));
-        Say("Agent: Now for the contract itself.");
+        Say(stands ? "Agent: My client accepts those promises. Now for the contract itself."
+            : "Agent: My client isn't happy with those promises; he'll want more money.");
         Redraw();
     }
 
+    long Wanted => (long)((Person.Contract?.Wage ?? 1000) * _demand);
+    long Offered => _terms.FirstOrDefault(t => t.Label == "Wage")?.Amount ?? 0;
+
     void SuggestTerms()
     {
-        var wage = _terms.FirstOrDefault(t => t.Label == "Wage");
-        long want = (Person.Contract?.Wage ?? 1000) * 11 / 10;
-        Say(wage != null && wage.Amount < want ? $"Agent: We're looking for at least {Ui.Money(want)} p/w." : "Agent: Those terms look fair.");
+        // The terms' rating: the wage offered as a percentage of the wage wanted.
+        int rating = (int)Math.Min(int.MaxValue, 100 * Offered / Math.Max(1, Wanted));
+        Say(GameCode.RateTerms(_native, rating) ? "Agent: Those terms look fair." : $"Agent: We're looking for at least {Ui.Money(Wanted)} p/w.");
+    }
+
+    void FinaliseDeal()
+    {
+        // The player's demand: the wage wanted as a percentage of the wage offered.
+        int demand = (int)Math.Min(int.MaxValue, 100 * Wanted / Math.Max(1, Offered));
+        Say(GameCode.SignOff(_native, demand) ? "Agent: We have a deal. My client will sign." : "Agent: My client won't sign for that.");
     }
 }

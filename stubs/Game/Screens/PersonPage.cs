@@ -1,10 +1,14 @@
 // Stands in for the game's person pages: PlayerReport for a player, NonPlayerReport for staff and
 // managers. The page is bound to a node holding the person's PersonReference; its name, role and
-// contract are shown, and FrameActions holds the page's actions button (a menu to talk, negotiate
-// a contract or make an offer).
+// contract are shown (and another club's player's interest in joining), and FrameActions holds the page's actions button (a menu to talk, negotiate
+// a contract or make an offer). The page's content is cloned from its template, a tree asset named
+// after the page, as the game builds its pages. PersonFields: the properties a person reference
+// declares (its interop view of the person's row) and a person's reference holding them.
 using FM.UI;
 using SI.Bindable;
+using SI.Bindable.Reference.Core;
 using SI.Core;
+using SI.Interop;
 using StandIn.Native;
 using UnityEngine.UIElements;
 
@@ -20,8 +24,9 @@ public sealed class PersonPage : GameScreen
     {
         var p = Person;
         Key = NewNode("person-profile");
-        Bindings.SetAt(Key, "Person", new ReferenceTypedValue(new PersonReference(p.Index)));
-        Panel = NewPanel(p.IsPlayer ? "PlayerReport" : "NonPlayerReport", 60, 60, 1400, 900);
+        Bindings.SetAt(Key, "Person", new ReferenceTypedValue(PersonFields.Of(p)));
+        string id = p.IsPlayer ? "PlayerReport" : "NonPlayerReport";
+        Panel = NewPanel(id, 60, 60, 1400, 900);
 
         var head = new BindingRoot { name = "person-header", Path = "Person" }.At(20, 16, 1000, 0);
         head.Add(Ui.Text("PlayerName", p.Name, 0, 28));
@@ -29,18 +34,21 @@ public sealed class PersonPage : GameScreen
         head.Add(Ui.Text("person-role", p.Role + (club != null ? " · " + club.Name : " · Free Agent"), 0, 16).Gap(top: 4));
         if (p.Contract != null)
             head.Add(Ui.Text("person-contract", $"{Ui.Money(p.Contract.Wage)} p/w until {Ui.Date(p.Contract.End)}").Gap(top: 4));
-        Panel.Add(head);
+        // Another club's player: his interest in joining the manager's club, as the game works it out.
+        if (GameCode.InterestText(p) is { } interest) head.Add(Ui.Text("person-interest", interest).Gap(top: 4));
 
         var actions = Ui.Row("FrameActions", 40).At(20, 130, 0, 0);
         SIButton menu = null;
         menu = Ui.Button("actions-button", "Actions", () => Game.Menus.Open(menu, Actions()), 110);
         actions.Add(menu);
-        Panel.Add(actions);
 
         var details = Ui.Box("person-details").At(20, 190, 600, 0);
         foreach (var (name, value) in p.Attributes.Concat(p.Personality).Take(12))
             details.Add(Ui.Row("attribute-row", 24).With(Ui.Text("attribute-name", name, 220), Ui.Text("attribute-value", value.ToString())));
-        Panel.Add(details);
+
+        var template = new VisualTreeAsset(id, root => root.With(head, actions, details));
+        template.CloneTree(Panel);
+        UnityEngine.Object.Destroy(template);
     }
 
     List<MenuEntry> Actions()
@@ -51,6 +59,31 @@ public sealed class PersonPage : GameScreen
         if (p.IsPlayer && ours) list.Add(new("Offer New Contract", () => Game.Open(new Negotiation(p))));
         if (p.IsPlayer && !ours && Game.ClubOf(p) != null) list.Add(new("Make Transfer Offer", () => Game.Open(new TransferOffer(p, buying: true))));
         return list;
+    }
+}
+
+public static class PersonFields
+{
+    static uint _uid, _morale, _isPlayer;
+
+    /// Declared once, when the game starts (GameScreens), as its types carry them.
+    public static void Declare()
+    {
+        if (_uid != 0) return;
+        _uid = InteropReference.Declare(typeof(PersonReference), "UID", "unique id", new PropertyValueType(ValueKind.Numeric, typeof(int)));
+        _morale = InteropReference.Declare(typeof(PersonReference), "Morale", "morale", new PropertyValueType(ValueKind.Numeric, typeof(int)));
+        _isPlayer = InteropReference.Declare(typeof(PersonReference), "IsPlayer", "is a player", new PropertyValueType(ValueKind.Boolean, typeof(bool)));
+    }
+
+    /// A reference to the person's row with the declared properties' values.
+    public static PersonReference Of(PersonData p)
+    {
+        Declare();
+        var r = new PersonReference(p.Index);
+        r.SetProperty(_uid, new NumericTypedValue(p.Uid));
+        r.SetProperty(_morale, new NumericTypedValue(p.Morale));
+        r.SetProperty(_isPlayer, new BooleanTypedValue(p.IsPlayer));
+        return r;
     }
 }
 

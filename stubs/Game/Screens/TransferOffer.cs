@@ -7,7 +7,9 @@
 // the list the Entire Offer row (negotiable, deadline) and the bar buttons. The screen's node holds
 // the offer under transfer-offer/transferoffer (HumanIsBuying, TransferOfferType), the clubs
 // (BuyingClub, SellingClub, Human.Club, each with its Name), the Player with its Name, the amounts
-// under items.<id>.Value and the exchanged people under exchange.<id>.
+// under items.<id>.Value and the exchanged people under exchange.<id>. Make Offer makes the bid in
+// the game (GameCode.MakeOffer) and the form closes a moment later, which sends it; Negotiate Offer
+// puts the fee asked to the buying club, whose decision shows under the buttons.
 using FM.UI;
 using SI.Bindable;
 using SI.Core;
@@ -36,7 +38,9 @@ public sealed class TransferOffer : GameScreen
     public ClubData Seller { get; private set; }
     readonly List<Item> _items = new();
     VisualElement _list;
+    SIText _answer;
     int _next, _remappers;
+    long _bid, _offer;
 
     /// buying: the manager bids for another club's player; else another club bids for his.
     public TransferOffer(PersonData player, bool buying) { Player = player; Buying = buying; }
@@ -66,8 +70,8 @@ public sealed class TransferOffer : GameScreen
         var player = Bindings.SetAt(Key, "Player", Ref(new PersonReference(p.Index)));
         Bindings.SetAt(player, "Name", new ReferenceTypedValue(p.Name));
 
-        long fee = Math.Max(250_000, p.Ca * 40_000L);
-        New(new Item { Section = "basic", Label = "Transfer Fee", Kind = "money", Amount = fee, Step = 250_000,
+        long fee = _bid = Math.Max(250_000, p.Ca * 40_000L);
+        New(new Item { Section = "basic", Label = "Fee", Kind = "money", Amount = fee, Step = 250_000,
             Target = "Upfront", Targets = new[] { "Upfront", "Over 12 Months", "Over 24 Months" } });
         New(new Item { Section = "fees", Label = "Appearance Fee", Kind = "money", Amount = 50_000, Step = 5_000, Removable = true });
         New(new Item { Section = "clauses", Label = "Sell-On Clause", Kind = "money", Amount = 10, Step = 5, Percent = true, Removable = true });
@@ -87,15 +91,34 @@ public sealed class TransferOffer : GameScreen
             .With(Ui.Text("entire-offer-label", "Entire Offer", 280), negotiable.Drop, deadline.Drop.Gap(left: 12)));
         var bar = Ui.Row("offer-buttons", 40).At(20, 820, 0, 0);
         if (Buying)
-            bar.With(Ui.Button("make-offer", "Make Offer", Done, 160), Ui.Button("cancel-offer", "Cancel", Done, 120));
+            bar.With(Ui.Button("make-offer", "Make Offer", MakeOffer, 160), Ui.Button("cancel-offer", "Cancel", Done, 120));
         else
-            bar.With(Ui.Button("reject-offer", "Reject Offer", Done, 160), Ui.Button("negotiate-offer", "Negotiate Offer", () => { }, 180),
+            bar.With(Ui.Button("reject-offer", "Reject Offer", Done, 160), Ui.Button("negotiate-offer", "Negotiate Offer", Negotiate, 180),
                 Ui.Button("accept-offer", "Accept Offer", Done, 160));
         Panel.Add(bar);
+        Panel.Add(_answer = Ui.Text("offer-answer", "", 0, 14).At(20, 866, 0, 0));
         Redraw();
     }
 
     void Done() { if (Game.Current == this) Game.Close(); }
+
+    long Amount(string label) => _items.FirstOrDefault(i => i.Label == label)?.Amount ?? 0;
+
+    void MakeOffer()
+    {
+        if (_offer != 0) return;
+        long addOns = _items.Where(i => i.Section == "fees" && i.Kind == "money").Sum(i => i.Amount);
+        _offer = GameCode.MakeOffer(Player, Buyer, Seller, Amount("Fee"), addOns);
+        _answer.text = "Offer made";
+        Panel.schedule.Execute(Done).StartingIn(300);
+    }
+
+    void Negotiate() => _answer.text = GameCode.Counter(Player, Buyer, Seller, _bid, Amount("Fee"));
+
+    protected internal override void Closed()
+    {
+        if (_offer != 0) GameCode.CommitOffer(_offer);
+    }
 
     void New(Item i)
     {
