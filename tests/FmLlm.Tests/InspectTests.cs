@@ -164,7 +164,8 @@ public class InspectTests(HostFixture f) : IDisposable
         Assert.Equal(("transfer", "Harbour City", "Marco Bellini", true), (offer.GetProperty("kind").GetString(), offer.GetProperty("club").GetString(), offer.GetProperty("player").GetString(), offer.GetProperty("headerChecked").GetBoolean()));
         f.Host.Command($"show nego {Tom}");
         Assert.Equal("promises", D("/datagate/probe").GetProperty("nego").GetString());
-        Assert.Equal("2025-8-14", D("/gamedate").GetProperty("date").GetString());
+        var day = global::StandIn.Native.GameImage.Current.Date;   // the hooks' tests move it on
+        Assert.Equal($"{day.Year}-{day.Month}-{day.Day}", D("/gamedate").GetProperty("date").GetString());
     }
 
     [Fact]

@@ -2,7 +2,8 @@
 // MSVC x64 RTTI type descriptors, object locators and vtables, and the code byte patterns the plugin
 // searches for) and GameAssembly.dll (a code area for the runtime's method pointers), maps both into
 // this process so Process.Modules lists them, and lays the people of people.json out on the native
-// heap the way the game keeps them. The bytes in .text are data only: nothing here is ever executed.
+// heap the way the game keeps them. The bytes in .text are data, except the vtable slots the plugin calls
+// directly (a FULL_TRANSFER_OFFER's value, slot 7, and the stubs returning 0 or 2), which run as code.
 //
 // Host API:
 //   var img = GameImage.Load(runDir, peopleJsonPath);   // once, before the plugin looks for the game
@@ -61,8 +62,11 @@ public sealed unsafe class GameImage
     // E8/E9 it makes a call or jump to that piece); @hex pads the piece with CC up to that offset.
     static readonly (string Name, string Bytes)[] Pieces =
     {
-        ("ret", "C3"),
+        ("ret", "31 C0 C3"),    // xor eax, eax; ret: nothing, 0 (no players in exchange, slot 33)
         ("ret2", "B0 02 C3"),   // mov al, 2; ret: FULL_TRANSFER_OFFER slot 14
+        // mov eax, [rdi+58h]; add eax, [rdi+60h]; ret: fee + add-ons, FULL_TRANSFER_OFFER slot 7 (the
+        // offer in rdi: .NET calls a function pointer here with the System V convention)
+        ("offervalue", "8B 47 58 03 47 60 C3"),
         // movzx r14d, word [rip+date]; mov r8d, r14d; and r8d, 0x1FF
         ("dateload", "44 0F B7 35 {data:date} 45 89 F0 41 81 E0 FF 01 00 00 C3"),
         // the contract queue's walk: begin/end at +0x18/+0x20 of the CONTRACT_MANAGER, then a call
@@ -119,9 +123,10 @@ public sealed unsafe class GameImage
         ("withdraw", "41 57 41 56 41 55 41 54 56 57 55 53 48 83 EC 48 44 89 C7 48 89 D6 48 89 CB 48 8B 05 00 00 00 00 C3"),
     };
 
-    // Vtable slots that hold a code piece; every other slot holds the one-byte return stub.
+    // Vtable slots that hold a code piece; every other slot holds the stub returning 0.
     static readonly (string Class, int Slot, string Piece)[] SlotPieces =
     {
+        (".?AVFULL_TRANSFER_OFFER@@", 7, "offervalue"),
         (".?AVFULL_TRANSFER_OFFER@@", 14, "ret2"),
         (".?AVGAME_ACTUAL_PLAYER@@", 26, "interest"),
     };

@@ -33,7 +33,29 @@ public static class NativeFunctions
     }
 
     internal static T As<T>(Delegate d) where T : Delegate
-        => d as T ?? (T)Delegate.CreateDelegate(typeof(T), d.Target, d.Method);
+    {
+        if (d is T t) return t;
+        var to = typeof(T).GetMethod("Invoke")!;
+        var from = d.GetType().GetMethod("Invoke")!;
+        if (to.ReturnType == from.ReturnType && to.GetParameters().Select(p => p.ParameterType).SequenceEqual(from.GetParameters().Select(p => p.ParameterType)))
+            return (T)Delegate.CreateDelegate(typeof(T), d.Target, d.Method);
+        // Another signature for the same function, as a native caller may use: the integer and
+        // pointer arguments go over as the registers would carry them, missing ones as 0.
+        var ps = to.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
+        var args = from.GetParameters().Select((p, i) => i < ps.Length ? Word(ps[i], p.ParameterType) : Expression.Default(p.ParameterType));
+        Expression call = Expression.Invoke(Expression.Constant(d), args);
+        if (to.ReturnType == typeof(void)) call = Expression.Block(typeof(void), call);
+        else call = from.ReturnType == typeof(void) ? Expression.Block(call, Expression.Default(to.ReturnType)) : Word(call, to.ReturnType);
+        return Expression.Lambda<T>(call, ps).Compile();
+    }
+
+    /// An integer or pointer value as another integer or pointer type (through its 64 bits).
+    static Expression Word(Expression e, Type t)
+    {
+        if (e.Type == t) return e;
+        var bits = e.Type == typeof(long) ? e : Expression.Convert(e, typeof(long));
+        return Expression.Convert(bits, t);
+    }
 
     /// A delegate of type T that throws EntryPointNotFoundException when called.
     internal static T Missing<T>(nint address) where T : Delegate
