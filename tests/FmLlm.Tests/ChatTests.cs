@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static FmLlm.Tests.HostFixture;
 
 namespace FmLlm.Tests;
 
@@ -246,17 +247,5 @@ public class ChatTests : IDisposable
         Assert.Equal("sent", D("/chat/submit?text=" + Uri.EscapeDataString(line)).GetString());
         bool Answer(string x) => !x.StartsWith("我") && !x.StartsWith("系统") && x.Contains(line);
         return Until(Lines, l => l.Any(Answer)).Last(Answer);
-    }
-
-    static T Until<T>(Func<T> read, Func<T, bool> done, double seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            var v = read();
-            if (done(v)) return v;
-            if (DateTime.UtcNow > end) throw new TimeoutException("not reached in " + seconds + " s");
-            Thread.Sleep(200);
-        }
     }
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static FmLlm.Tests.HostFixture;
 
 namespace FmLlm.Tests;
 
@@ -220,16 +221,4 @@ public class HooksTests(HostFixture f) : IDisposable
         state.GetProperty("registrations").EnumerateArray().First(r => r.GetProperty("id").GetInt32() == id);
 
     JsonElement D(string path) => f.Get(path).GetProperty("data");
-
-    static T Until<T>(Func<T> read, Func<T, bool> ok, int seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            var v = read();
-            if (ok(v)) return v;
-            if (DateTime.UtcNow > end) throw new TimeoutException("still " + v);
-            Thread.Sleep(100);
-        }
-    }
 }

@@ -33,6 +33,20 @@ public sealed class HostFixture : IDisposable
     }
 
     public void Dispose() => Host.Stop();
+
+    /// Reads again every 100 ms until the answer is done; after `seconds` the timeout says what it
+    /// still was.
+    public static T Until<T>(Func<T> read, Func<T, bool> done, double seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            var v = read();
+            if (done(v)) return v;
+            if (DateTime.UtcNow > end) throw new TimeoutException($"not reached in {seconds} s: {v}");
+            Thread.Sleep(100);
+        }
+    }
 }
 
 [CollectionDefinition("host")]

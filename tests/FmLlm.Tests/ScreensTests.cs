@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static FmLlm.Tests.HostFixture;
 
 namespace FmLlm.Tests;
 
@@ -184,17 +185,5 @@ public class ScreensTests(HostFixture f) : IDisposable
         var r = Until(() => D(poll), o => o.ValueKind == JsonValueKind.Object && o.GetProperty("state").GetString() != "running");
         Assert.True(r.GetProperty("state").GetString() == state, r.ToString());
         return r;
-    }
-
-    static T Until<T>(Func<T> read, Func<T, bool> ok, int seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            var v = read();
-            if (ok(v)) return v;
-            if (DateTime.UtcNow > end) throw new TimeoutException("still " + v);
-            Thread.Sleep(100);
-        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
+using static FmLlm.Tests.HostFixture;
 
 namespace FmLlm.Tests;
 
@@ -207,17 +208,5 @@ public class SettingsTests : IDisposable
         f.Host.Command("type fmllm-custom-key " + key);
         f.Host.Command("click Save and test");
         return Until(Status, s => !s.StartsWith("Saved ("));
-    }
-
-    static T Until<T>(Func<T> read, Func<T, bool> done, double seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            var v = read();
-            if (done(v)) return v;
-            if (DateTime.UtcNow > end) throw new TimeoutException($"not reached in {seconds} s: {v}");
-            Thread.Sleep(200);
-        }
     }
 }
