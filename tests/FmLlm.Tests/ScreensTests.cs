@@ -132,6 +132,11 @@ public class ScreensTests(HostFixture f) : IDisposable
     {
         f.Host.Command($"show player {Tom}");
         D($"/click?panel=0&path={Until(() => Find("fmllm-talk-button"), t => t.Count == 1)[0]}");
+        // A language an earlier test left rebuilds the column within 30 frames of its showing, and
+        // the new input has no focus: those frames are waited out, and the focus given back.
+        long at = f.Host.OnMain(() => (long)UnityEngine.Time.frameCount);
+        Until(() => f.Host.OnMain(() => (long)UnityEngine.Time.frameCount), n => n > at + 31);
+        if (D("/debug/inputmgr").GetProperty("focused").GetString() != "TextInputBase:unity-text-input") D("/chat/focus");
         var m = Until(() => D("/debug/inputmgr"), x => x.GetProperty("keyboardBlock").GetProperty("active").GetBoolean());
         var names = m.GetProperty("keyboardBlock").GetProperty("names").EnumerateArray().Select(x => x.GetString()).ToList();
         Assert.Equal((true, 6), (m.GetProperty("keyboardFocus").GetBoolean(), m.GetProperty("blockRequests").GetInt32()));
