@@ -113,7 +113,7 @@ public class HooksTests(HostFixture f) : IDisposable
     [Fact]
     public void SellAllowRegistersWithinTheGamesCeilingReportsAndClears()
     {
-        f.Host.OnMain(() => Plugin.Instance.Config.Bind("Hooks", "SellHook", false, "").Value = true);
+        f.Cfg("Hooks", "SellHook", "true");
         try
         {
             Assert.Equal("ok", D("/data/status").GetProperty("selfcheck").GetProperty("sell").GetString());
@@ -125,7 +125,7 @@ public class HooksTests(HostFixture f) : IDisposable
             Assert.Equal(1, D($"/sellhook/clear?uid={Pepe}").GetProperty("cancelled").GetInt32());
             Assert.Equal("cancelled", Reg(D("/sellhook/state"), ok.GetProperty("id").GetInt32()).GetProperty("state").GetString());
         }
-        finally { f.Host.OnMain(() => Plugin.Instance.Config.Bind("Hooks", "SellHook", false, "").Value = false); }
+        finally { f.Cfg("Hooks", "SellHook", "false"); }
     }
 
     [Fact]
@@ -142,6 +142,7 @@ public class HooksTests(HostFixture f) : IDisposable
     [Fact]
     public void RivalsProbeLogsCallsAndTheContractQueueIsListedAndRedated()
     {
+        // The switch is bound on first use, so the file has no line for it yet: set where it is bound.
         f.Host.OnMain(() => Plugin.Instance.Config.Bind("Debug", "RivalsDebug", false, "").Value = true);
         try
         {

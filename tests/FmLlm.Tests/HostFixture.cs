@@ -34,6 +34,18 @@ public sealed class HostFixture : IDisposable
 
     public void Dispose() => Host.Stop();
 
+    /// One key of the plugin's config file changed by hand, then /config/reload, as a player does it.
+    public void Cfg(string section, string key, string value)
+    {
+        var lines = File.ReadAllLines(Host.ConfigFile);
+        string at = "";
+        for (int i = 0; i < lines.Length; i++)
+            if (lines[i].StartsWith('[')) at = lines[i].Trim('[', ']');
+            else if (at == section && lines[i].StartsWith(key + " =")) lines[i] = key + " = " + value;
+        File.WriteAllLines(Host.ConfigFile, lines);
+        Assert.True(Get("/config/reload").GetProperty("ok").GetBoolean());
+    }
+
     /// Reads again every 100 ms until the answer is done; after `seconds` the timeout says what it
     /// still was.
     public static T Until<T>(Func<T> read, Func<T, bool> done, double seconds = 20)

@@ -86,8 +86,8 @@ public class InspectTests(HostFixture f) : IDisposable
     {
         Assert.Equal("screenshots are off (Debug.AllowScreenshot=false)", Err("/screenshot"));
         string dir = Path.Combine(f.Host.RunDir, "shots-test"), old = CfgValue(f, "Debug", "ScreenshotDir");
-        Cfg(f, "Debug", "ScreenshotDir", dir);
-        Cfg(f, "Debug", "AllowScreenshot", "true");
+        f.Cfg("Debug", "ScreenshotDir", dir);
+        f.Cfg("Debug", "AllowScreenshot", "true");
         try
         {
             var file = D("/screenshot").GetString();
@@ -98,8 +98,8 @@ public class InspectTests(HostFixture f) : IDisposable
         }
         finally
         {
-            Cfg(f, "Debug", "AllowScreenshot", "false");
-            Cfg(f, "Debug", "ScreenshotDir", old);
+            f.Cfg("Debug", "AllowScreenshot", "false");
+            f.Cfg("Debug", "ScreenshotDir", old);
         }
         Assert.Equal("screenshots are off (Debug.AllowScreenshot=false)", Err("/screenshot"));
     }
@@ -110,22 +110,22 @@ public class InspectTests(HostFixture f) : IDisposable
         foreach (var route in new[] { "/fault/error", "/identity/stale", "/chat/unbind", "/identity/nope" })
             Assert.Equal("fault routes are off ([Debug] FaultRoutes = false)", Err(route));
         Assert.True(f.Get("/chat/health").GetProperty("ok").GetBoolean());
-        Cfg(f, "Debug", "FaultRoutes", "true");
+        f.Cfg("Debug", "FaultRoutes", "true");
         try
         {
             Assert.Equal("Error", D("/fault/error").GetProperty("logged").GetString());
             Assert.Equal("unknown route /identity/nope", Err("/identity/nope"));
             Assert.Equal("mode: none | display | grow | remove | after", D("/chat/fault?mode=x").GetProperty("error").GetString());
         }
-        finally { Cfg(f, "Debug", "FaultRoutes", "false"); }
+        finally { f.Cfg("Debug", "FaultRoutes", "false"); }
     }
 
     [Fact]
     public void FrameStatsCountFramesModulesAndRoutesWhileOn()
     {
         Assert.False(D("/debug/frames").GetProperty("on").GetBoolean());
-        Cfg(f, "Debug", "FrameStatsSeconds", "1");
-        Cfg(f, "Debug", "FrameStats", "true");
+        f.Cfg("Debug", "FrameStatsSeconds", "1");
+        f.Cfg("Debug", "FrameStats", "true");
         try
         {
             f.Get("/ping");
@@ -140,8 +140,8 @@ public class InspectTests(HostFixture f) : IDisposable
         }
         finally
         {
-            Cfg(f, "Debug", "FrameStats", "false");
-            Cfg(f, "Debug", "FrameStatsSeconds", "10");
+            f.Cfg("Debug", "FrameStats", "false");
+            f.Cfg("Debug", "FrameStatsSeconds", "10");
         }
     }
 

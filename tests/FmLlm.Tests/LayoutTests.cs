@@ -35,7 +35,7 @@ public class LayoutTests(HostFixture f) : IDisposable
         st = Until(() => D("/reserve/state"), x => x.GetProperty("writes").GetInt32() > writes);
         Assert.Equal(s.ToString("0.####"), st.GetProperty("container").GetProperty("scale").GetString());
         // Switched off in the config file: the document's own values come back.
-        Cfg(f, "UI", "ReserveSpace", "false");
+        f.Cfg("UI", "ReserveSpace", "false");
         try
         {
             st = Until(() => D("/reserve/state"), x => !x.GetProperty("active").GetBoolean());
@@ -43,7 +43,7 @@ public class LayoutTests(HostFixture f) : IDisposable
             Assert.Equal(("switched off", "0", "Null", "Null", "0,0,1920,1080"), (st.GetProperty("why").GetString(),
                 c.GetProperty("bottom").GetString(), c.GetProperty("scale").GetString(), c.GetProperty("origin").GetString(), c.GetProperty("world").GetString()));
         }
-        finally { Cfg(f, "UI", "ReserveSpace", "true"); }
+        finally { f.Cfg("UI", "ReserveSpace", "true"); }
         Until(() => D("/reserve/state"), x => x.GetProperty("active").GetBoolean());
         Chat(f, false);
         Assert.Equal("column hidden", Until(() => D("/reserve/state"), x => !x.GetProperty("active").GetBoolean()).GetProperty("why").GetString());
@@ -79,7 +79,7 @@ public class LayoutTests(HostFixture f) : IDisposable
     public void ClassicLayoutRebuildsTheColumnFlushAndSkipsTheContactsRoutes()
     {
         Chat(f, true);
-        Cfg(f, "UI", "ClassicChat", "true");
+        f.Cfg("UI", "ClassicChat", "true");
         try
         {
             var s = Until(() => D("/chat/state"), x => x.GetProperty("classic").GetBoolean());
@@ -90,7 +90,7 @@ public class LayoutTests(HostFixture f) : IDisposable
             foreach (var route in new[] { "/chat/contacts?text={}", "/contacts/own", "/chat/direct?uid=2001001" })
                 Assert.Equal("classic layout: not used", D(route).GetString());
         }
-        finally { Cfg(f, "UI", "ClassicChat", "false"); }
+        finally { f.Cfg("UI", "ClassicChat", "false"); }
         var m = Until(() => D("/chat/state"), x => !x.GetProperty("classic").GetBoolean() && x.GetProperty("reserved").GetBoolean());
         Assert.Equal("1512,8,400,1064", m.GetProperty("rect").GetString());
         Assert.NotEmpty(D("/find?name=fmllm-avatar").EnumerateArray());
@@ -107,7 +107,7 @@ public class LayoutTests(HostFixture f) : IDisposable
             // Korean comes from LangKo's table (the call site gives only Chinese and English).
             foreach (var (lang, end, script) in new[] { ("en", "End talk", "zh"), ("ko", "대화 종료", "ko"), ("zh", "结束谈话", "zh") })
             {
-                Cfg(f, "UI", "Language", lang);
+                f.Cfg("UI", "Language", lang);
                 Until(() => D("/find?name=fmllm-end")[0].GetProperty("x").GetString(), x => x == end);
                 Assert.Equal(lang, D("/chat/state").GetProperty("uiLang").GetString());
                 var font = D("/debug/font");
@@ -121,7 +121,7 @@ public class LayoutTests(HostFixture f) : IDisposable
         finally
         {
             D("/debug/font?reset=1");
-            Cfg(f, "UI", "Language", "auto");
+            f.Cfg("UI", "Language", "auto");
         }
         Assert.True(D("/debug/font").GetProperty("have").GetBoolean());
     }
@@ -136,18 +136,6 @@ public class LayoutTests(HostFixture f) : IDisposable
         if (f.Get("/chat/state").GetProperty("data").GetProperty("shown").GetBoolean() == shown) return;
         f.Host.Command("key F8");
         Until(() => f.Get("/chat/state").GetProperty("data").GetProperty("shown").GetBoolean(), s => s == shown);
-    }
-
-    /// One key of the plugin's config file changed by hand, then /config/reload.
-    internal static void Cfg(HostFixture f, string section, string key, string value)
-    {
-        var lines = File.ReadAllLines(f.Host.ConfigFile);
-        string at = "";
-        for (int i = 0; i < lines.Length; i++)
-            if (lines[i].StartsWith('[')) at = lines[i].Trim('[', ']');
-            else if (at == section && lines[i].StartsWith(key + " =")) lines[i] = key + " = " + value;
-        File.WriteAllLines(f.Host.ConfigFile, lines);
-        Assert.True(f.Get("/config/reload").GetProperty("ok").GetBoolean());
     }
 
     internal static string CfgValue(HostFixture f, string section, string key)

@@ -35,7 +35,7 @@ public class UpdateTests(HostFixture f)
         int sent = Sent();
         try
         {
-            Cfg("Update", "Heartbeat", "false");
+            f.Cfg("Update", "Heartbeat", "false");
             Assert.Equal(0, f.Get("/metrics/add?c=" + Uri.EscapeDataString("{\"talk.player\":2}")).GetProperty("data").GetProperty("accepted").GetInt32());
             Assert.Equal("off", f.Get("/metrics/send").GetProperty("data").GetProperty("result").GetString());
             var st = f.Get("/metrics/state").GetProperty("data");
@@ -43,7 +43,7 @@ public class UpdateTests(HostFixture f)
             Assert.Empty(st.GetProperty("pending").EnumerateArray());
             Assert.Equal(sent, Sent());
         }
-        finally { Cfg("Update", "Heartbeat", "true"); }
+        finally { f.Cfg("Update", "Heartbeat", "true"); }
     }
 
     [Fact]
@@ -58,7 +58,7 @@ public class UpdateTests(HostFixture f)
             Assert.False(Until(() => f.Get("/metrics/state").GetProperty("data"), d => !d.GetProperty("noticePending").GetBoolean())
                 .GetProperty("noticePending").GetBoolean());
             // The next day can't be waited for: with FaultRoutes a forced send skips that wait.
-            Cfg("Debug", "FaultRoutes", "true");
+            f.Cfg("Debug", "FaultRoutes", "true");
             Assert.Equal(1, f.Get("/metrics/add?c=" + Uri.EscapeDataString("{\"talk.player\":2,\"bogus\":5}")).GetProperty("data").GetProperty("accepted").GetInt32());
             Assert.Equal("HTTP 204", f.Get("/metrics/send").GetProperty("data").GetProperty("result").GetString());
             var bodies = Directory.GetFiles(Path.Combine(ServerDir, "metrics"))
@@ -69,7 +69,7 @@ public class UpdateTests(HostFixture f)
         }
         finally
         {
-            Cfg("Debug", "FaultRoutes", "false");
+            f.Cfg("Debug", "FaultRoutes", "false");
             if (!chatWasShown) f.Get("/chat/show?on=0");
         }
     }
@@ -102,19 +102,6 @@ public class UpdateTests(HostFixture f)
         return r.ReadToEnd();
     }
 
-    // One key of the plugin's config file changed by hand, then /config/reload, as a player does it.
-    internal static void Cfg(HostFixture f, string section, string key, string value)
-    {
-        var lines = File.ReadAllLines(f.Host.ConfigFile);
-        string at = "";
-        for (int i = 0; i < lines.Length; i++)
-            if (lines[i].StartsWith('[')) at = lines[i].Trim('[', ']');
-            else if (at == section && lines[i].StartsWith(key + " =")) lines[i] = key + " = " + value;
-        File.WriteAllLines(f.Host.ConfigFile, lines);
-        Assert.True(f.Get("/config/reload").GetProperty("ok").GetBoolean());
-    }
-
-    void Cfg(string section, string key, string value) => Cfg(f, section, key, value);
 
     // Asks again every half second until the answer fits (at most 60 s).
     internal static T Until<T>(Func<T> ask, Func<T, bool> done)
