@@ -576,7 +576,7 @@ namespace FmLlm
             // The player line can be drawn after the page: it is read again for up to 20 looks.
             if (_pwId.Length == 0 && _pwIdTries < 20) { _pwIdTries++; _pwId = WatchId(tool.El); }
             var (buttons, agent) = ButtonsAndAgent(tool.El);
-            bool promises = buttons.Any(b => PromisePageButton.IsMatch(Bare(b)));
+            bool promises = buttons.Any(IsPromisesButton);
             bool terms = buttons.Any(IsTermsButton), settled = buttons.Any(IsSettledButton);
             // A page that is not surely the promises page records nothing.
             if (!NegoStage.OnPromisesPage(Rows(tool.El), promises, terms, settled, false, "watch")) { _pwStable = 0; _pwLook = ""; return; }
