@@ -162,8 +162,17 @@ internal static class FeedbackCore
         Guard("BepInEx log", () => sb.Append(BepInExPart(inp.BepInExLog)));
         Part("chat service logs");
         Guard("chat service logs", () => sb.Append(ServicePart(inp.ServiceLogsDir)));
-        return RedactUserNames(RedactSecrets(sb.ToString()), inp.UserNames);
+        string Clean(string t) => RedactUserNames(RedactSecrets(t), inp.UserNames);
+        // A chat line is logged with its code points too: they are masked as the text they spell.
+        return Clean(CodePoints.Replace(sb.ToString(), m =>
+        {
+            string spelt = string.Concat(m.Value.Trim('[', ']').Split(' ').Select(c => (char)Convert.ToInt32(c[2..], 16)));
+            string clean = Clean(spelt);
+            return clean == spelt ? m.Value : "[" + string.Join(" ", clean.Select(c => $"U+{(int)c:X4}")) + "]";
+        }));
     }
+
+    static readonly Regex CodePoints = new(@"\[U\+[0-9A-F]{4}(?: U\+[0-9A-F]{4})*\]", Opt);
 
     static string Skins(string dir)
     {

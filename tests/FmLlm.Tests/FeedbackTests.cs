@@ -20,6 +20,13 @@ public class FeedbackTests(HostFixture f)
         bool chatWasShown = f.Get("/chat/state").GetProperty("data").GetProperty("shown").GetBoolean();
         var inbox = Path.Combine(f.Host.RunDir, "server", "feedback");
         int Posts() => Directory.Exists(inbox) ? Directory.GetDirectories(inbox).Length : 0;
+        // A chat line holding a key and the account name: the plugin logs it with its code points.
+        f.Host.Command("show player 2001001");
+        f.Host.Command("key F8");
+        string key = "sk-Abc123def456ghi789JKLmno", line = $"my key {key}, user {Environment.UserName}";
+        Assert.Equal(2001001u, UpdateTests.Until(() => Fb("/chat/state"), c => c.GetProperty("contextUid").GetUInt32() == 2001001).GetProperty("contextUid").GetUInt32());
+        Assert.Equal("sent", Fb("/chat/submit?text=" + Uri.EscapeDataString(line)).GetString());
+        f.Host.Command("close");
         Assert.True(Fb("/feedback/open").GetProperty("open").GetBoolean());
         try
         {
@@ -42,7 +49,14 @@ public class FeedbackTests(HostFixture f)
             var fields = post.GetProperty("fields");
             Assert.Equal("The offer froze; my key sk-***", fields.GetProperty("text").GetString());
             Assert.Equal("me@example.com", fields.GetProperty("contact").GetString());
-            Assert.Equal("log.txt", Assert.Single(post.GetProperty("files").EnumerateArray()).GetProperty("filename").GetString());
+            var file = Assert.Single(post.GetProperty("files").EnumerateArray());
+            Assert.Equal("log.txt", file.GetProperty("filename").GetString());
+            string log = File.ReadAllText(Path.Combine(inbox, id, file.GetProperty("stored").GetString()));
+            Assert.Contains("Chat input: 'my key sk-***, user <user>' [U+006D U+0079", log);
+            string Codes(string t) => string.Join(" ", t.Select(c => $"U+{(int)c:X4}"));
+            Assert.DoesNotContain(key[3..], log);
+            Assert.DoesNotContain(Codes(key[3..]), log);
+            Assert.DoesNotContain(Codes(Environment.UserName), log);
         }
         finally
         {
