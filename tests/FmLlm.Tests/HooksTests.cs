@@ -12,6 +12,8 @@ public class HooksTests(HostFixture f) : IDisposable
 {
     const uint Tom = 2001001, Daniel = 2001002, Pepe = 2001003, Bellini = 2004701, Russo = 2004702;
     const int TomIndex = 12001, DanielIndex = 12002, Own = 310, Rival = 471;
+    // The hooks find a person through the index of the game's people, built in the background.
+    readonly string _index = Until(() => f.Get("/data/status").GetProperty("data").GetProperty("index").GetString(), i => i == "ready");
 
     public void Dispose()
     {
@@ -124,17 +126,31 @@ public class HooksTests(HostFixture f) : IDisposable
             Assert.Equal("registered", Reg(D("/sellhook/state"), ok.GetProperty("id").GetInt32()).GetProperty("state").GetString());
             Assert.Equal(1, D($"/sellhook/clear?uid={Pepe}").GetProperty("cancelled").GetInt32());
             Assert.Equal("cancelled", Reg(D("/sellhook/state"), ok.GetProperty("id").GetInt32()).GetProperty("state").GetString());
+
+            // The buying club raises its bid. No return address of the game's code is on the stand-in's
+            // stack, so the hook sees no path and the sale stays unconfirmed, not accepted.
+            int id = D($"/sellhook/allow?uid={Pepe}&buyer={Rival}&seller={Own}&ask=6000000&bid=5160000").GetProperty("id").GetInt32();
+            f.Host.Command($"show offer sell {Pepe}");
+            D("/offer/type?label=Fee&value=6000000");
+            Until(() => D("/offer/state?lite=1").GetProperty("rows")[0].GetProperty("raw").GetInt64(), v => v == 6_000_000);
+            f.Host.Command("click Negotiate Offer");
+            Assert.StartsWith("Harbour City raised their bid", D("/find?name=offer-answer")[0].GetProperty("x").GetString());
+            var s = D("/sellhook/state");
+            Assert.Equal(("unconfirmed", 0), (Reg(s, id).GetProperty("state").GetString(), s.GetProperty("accepted").GetInt32()));
         }
         finally { f.Cfg("Hooks", "SellHook", "false"); }
     }
 
     [Fact]
-    public void TransferAllowMakesTheSellingClubAcceptTheRegisteredBid()
+    public void TransferAllowRegistersTheBidButCapsNoValuationOutsideTheRespondersCallSite()
     {
         Assert.Equal("Harbour City rejected your offer of €5,000,000 for Marco Bellini", Bid(register: false));
-        Assert.Equal("Harbour City accepted your offer of €5,000,000 for Marco Bellini", Bid(register: true));
+        // The stand-in game values the offer from managed code, not from the responder's call site:
+        // the registration binds but caps nothing, and the club answers as without it.
+        Assert.Equal("Harbour City rejected your offer of €5,000,000 for Marco Bellini", Bid(register: true));
         var reg = D($"/transferhook/state?uid={Bellini}").GetProperty("registrations")[0];
-        Assert.Equal(("used", "fee 5000000, value 5050000, exchanged 0"), (reg.GetProperty("state").GetString(), reg.GetProperty("bound").GetString()));
+        Assert.Equal(("void", "fee 5000000, value 5050000, exchanged 0"), (reg.GetProperty("state").GetString(), reg.GetProperty("bound").GetString()));
+        Assert.EndsWith("valuation call not seen", reg.GetProperty("result").GetString());
         // Registering needs his form open with the chat on it.
         Assert.Equal("noform", D($"/transferhook/allow?uid={Bellini}&club={Rival}&buyer={Own}&fee=5000000").GetProperty("code").GetString());
     }
