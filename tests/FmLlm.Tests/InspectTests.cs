@@ -27,7 +27,10 @@ public class InspectTests(HostFixture f) : IDisposable
         // The page's header is bound: its key, as the tree and the key list under the page give it.
         var page = D("/find?name=PlayerReport")[0].GetProperty("p").GetString();
         var key = D("/find?name=person-header")[0].GetProperty("key").GetString();
-        Assert.Equal(key, D($"/bindkeys?panel=0&path={page}")[0].GetProperty("key").GetString());
+        // Its key tells the person, once the index of the game's people is built.
+        Until(() => D("/data/status").GetProperty("index").GetString(), i => i == "ready");
+        var bound = D($"/bindkeys?panel=0&path={page}")[0];
+        Assert.Equal((key, Tom, "key is object/person pointer"), (bound.GetProperty("key").GetString(), bound.GetProperty("asUid").GetUInt32(), bound.GetProperty("how").GetString()));
         // A click on the button's caption goes to the button, which opens its menu.
         Assert.Equal("clicked SIButton '' (up 1)", D($"/click?panel=0&path={D("/find?text=^Actions$")[0].GetProperty("p").GetString()}").GetString());
         Assert.Single(D("/find?text=^Offer%20New%20Contract$").EnumerateArray());
@@ -58,6 +61,8 @@ public class InspectTests(HostFixture f) : IDisposable
         Assert.Equal((2001001, "Numeric System.Int32", 1), (props["unique id"].GetProperty("value").GetInt32(), props["unique id"].GetProperty("kind").GetString(), props["is a player"].GetProperty("value").GetInt32()));
         string morale = props["morale"].GetProperty("id").GetString(), was = props["morale"].GetProperty("value").GetInt32().ToString();
         Assert.Equal($"prop {morale}: {was} -> 20", D($"/interop/set?key={key}&prop={morale}&value=20").GetString());
+        Until(() => D("/data/status").GetProperty("index").GetString(), i => i == "ready");
+        Assert.Equal(20, D($"/player?uid={Tom}").GetProperty("morale_raw").GetInt32());
         Assert.Equal($"prop {morale}: 20 -> {was}", D($"/interop/set?key={key}&prop={morale}&value={was}").GetString());
         Assert.Equal(new[] { "IsPlayer", "Morale", "UID" }, D("/mind/props?type=FM.UI.PersonReference").EnumerateArray().Select(x => x.GetString()));
         Assert.Equal("FM.UI.PersonReference", D("/mind/owners?rx=^UID$").GetProperty("UID")[0].GetString());

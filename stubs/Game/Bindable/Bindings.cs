@@ -1,7 +1,8 @@
 // Stand-in for the game's binding graph (SI.Bindable.Bindings and BindingSubsystem): named nodes
 // under keys, each holding a typed value, found by dotted paths under a key, with callbacks that
 // are called when a node's value arrives. A path may also step into the properties of a record or
-// interop object a node holds; such a step makes a child node that goes once it is unused.
+// interop object a node holds; such a step makes a child node that goes once it is unused. A node
+// made holding a person's reference is keyed by the address of the person's native record.
 using SI.Bindable.Reference.Core;
 using SI.Core;
 using SI.Interop;
@@ -149,13 +150,15 @@ public class Bindings : Il2CppSystem.Object
         lock (_gate)
         {
             n = Find(parent);
-            foreach (var part in Parts(path))
+            var parts = Parts(path).ToList();
+            for (int i = 0; i < parts.Count; i++)
             {
-                var c = n.Child(part);
+                var c = n.Child(parts[i]);
                 if (c == null)
                 {
                     if (!setFlags.HasFlag(SetFlags.Create)) return default;
-                    c = Make(n, part, flags);
+                    // the last node is made with its value, as its key may tell the person it holds
+                    c = Make(n, parts[i], flags, i == parts.Count - 1 ? value : null);
                 }
                 n = c;
             }
@@ -229,7 +232,7 @@ public class Bindings : Il2CppSystem.Object
 
     private Node Make(Node parent, string name, NodeFlags flags, TypedValue value = null)
     {
-        var n = new Node { Name = name ?? "", Key = new Key(++_nextKey), Flags = flags, Value = value, Up = parent };
+        var n = new Node { Name = name ?? "", Key = new Key(NewKey(value)), Flags = flags, Value = value, Up = parent };
         _nodes[n.Key.m_key] = n;
         if (parent != null)
         {
@@ -239,6 +242,15 @@ public class Bindings : Il2CppSystem.Object
             parent.Count++;
         }
         return n;
+    }
+
+    /// A new node's key: its number, or for a node made holding a person's reference, the address of
+    /// the person's record in the game's memory while no other node has that key.
+    private ulong NewKey(TypedValue value)
+    {
+        ++_nextKey;
+        ulong at = (value as ReferenceTypedValue)?.m_value is FM.UI.PersonReference p ? (ulong)StandIn.Screens.PersonFields.PersonAt(p.m_index) : 0;
+        return at != 0 && !_nodes.ContainsKey(at) ? at : _nextKey;
     }
 
     /// Takes a node and its subtree out of the graph.

@@ -1,6 +1,6 @@
 // Stand-in for the game's FM.UI references: the database table kinds, a person reference (a record
-// reference with declared properties), the negotiation session references, and the image ids of
-// database objects.
+// reference with declared properties, read and written in the person's native records), the
+// negotiation session references, and the image ids of database objects.
 using SI.Bindable;
 using SI.Interop;
 
@@ -14,6 +14,8 @@ public class PersonReference : DatabaseRecordReference
 
     public PersonReference(int index, ulong data1 = 0) : base(DatabaseTableType.Person, index, data1) { }
     public PersonReference(IntPtr pointer) : base(pointer) { }
+
+    protected override (long At, int Size) KeptAt(uint id) => StandIn.Screens.PersonFields.KeptAt(m_index, id);
 
     /// The type's shared instance, through which its declared properties are read.
     public static PersonReference GetInstance() => _instance ??= new PersonReference(-1);

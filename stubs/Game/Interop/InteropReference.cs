@@ -1,6 +1,8 @@
 // Stand-in for the game's SI.Interop.InteropReference: a runtime object whose values are kept by
 // property id, and the properties each such type declares (id, description, value type). A view
-// made from an object's pointer shares that object's values, as a second wrapper would.
+// made from an object's pointer shares that object's values, as a second wrapper would. A type may
+// read and write a value where the game keeps it (KeptAt) instead of keeping its own copy.
+using System.Runtime.InteropServices;
 using SI.Bindable;
 using SI.Bindable.Reference.Core;
 
@@ -50,9 +52,16 @@ public class InteropReference : Il2CppSystem.Object
 
     public PropertyValueType GetPropertyTypeInternal(uint id) => AllDeclared().FirstOrDefault(d => d.Id == id)?.Type;
 
+    /// Where the game keeps the value under the id, outside this object: its address and size in
+    /// bytes (1 or 4); At 0 when the object keeps the value itself.
+    protected virtual (long At, int Size) KeptAt(uint id) => default;
+
+    private static int Peek((long At, int Size) k) => k.Size == 1 ? Marshal.ReadByte((nint)k.At) : Marshal.ReadInt32((nint)k.At);
+
     /// A numeric or boolean value held under the id, as an int.
     public bool TryGetValue(uint id, ref int value)
     {
+        if (KeptAt(id) is { At: not 0 } k) { value = Peek(k); return true; }
         lock (_values)
         {
             if (!_values.TryGetValue(id, out var v)) return false;
@@ -67,11 +76,14 @@ public class InteropReference : Il2CppSystem.Object
 
     public void SetValue(uint id, int value)
     {
-        lock (_values) _values[id] = new NumericTypedValue(value);
+        if (KeptAt(id) is not { At: not 0 } k) { lock (_values) _values[id] = new NumericTypedValue(value); }
+        else if (k.Size == 1) Marshal.WriteByte((nint)k.At, (byte)value);
+        else Marshal.WriteInt32((nint)k.At, value);
     }
 
     public TypedValue GetProperty(uint id)
     {
+        if (KeptAt(id) is { At: not 0 } k) return new NumericTypedValue(Peek(k));
         lock (_values) return _values.TryGetValue(id, out var v) ? v : null;
     }
 

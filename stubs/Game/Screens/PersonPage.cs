@@ -3,7 +3,8 @@
 // contract are shown (and another club's player's interest in joining), and FrameActions holds the page's actions button (a menu to talk, negotiate
 // a contract or make an offer). The page's content is cloned from its template, a tree asset named
 // after the page, as the game builds its pages. PersonFields: the properties a person reference
-// declares (its interop view of the person's row) and a person's reference holding them.
+// declares (its interop view of the person's row), where the game keeps their values, and a
+// person's reference.
 using FM.UI;
 using SI.Bindable;
 using SI.Bindable.Reference.Core;
@@ -75,15 +76,28 @@ public static class PersonFields
         _isPlayer = InteropReference.Declare(typeof(PersonReference), "IsPlayer", "is a player", new PropertyValueType(ValueKind.Boolean, typeof(bool)));
     }
 
-    /// A reference to the person's row with the declared properties' values.
+    /// A reference to the person's row; its uid and morale are where the game keeps them (KeptAt).
     public static PersonReference Of(PersonData p)
     {
         Declare();
         var r = new PersonReference(p.Index);
-        r.SetProperty(_uid, new NumericTypedValue(p.Uid));
-        r.SetProperty(_morale, new NumericTypedValue(p.Morale));
         r.SetProperty(_isPlayer, new BooleanTypedValue(p.IsPlayer));
         return r;
+    }
+
+    static PersonData At(int index) => GameImage.Current?.Data.People.FirstOrDefault(x => x.Index == index);
+
+    /// The address of the person part of the person at a row, as GameImage lays it out; 0 for none.
+    public static long PersonAt(int index) => At(index) is { } p ? GameImage.Current.PersonOf(p.Uid) : 0;
+
+    /// Where the game keeps a declared value of the person at a row: the uid in the person part
+    /// (+0x0C), a player's morale in the player object (+0x26C).
+    public static (long At, int Size) KeptAt(int index, uint id)
+    {
+        var p = At(index);
+        if (p == null || id == 0) return default;
+        if (id == _uid) return (PersonAt(index) + 0x0C, 4);
+        return id == _morale && p.IsPlayer ? (GameImage.Current.ObjectOf(p.Uid) + 0x26C, 1) : default;
     }
 }
 
