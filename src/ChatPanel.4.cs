@@ -778,8 +778,9 @@ internal static partial class ChatPanel
     }
 
     // The target chips follow who has the column: a direct talk speaks to its one person, so the
-    // row is hidden; the club chip shows only on the transfer offer form. While the feedback panel
-    // has the card, it owns what shows.
+    // row is hidden; the club chip shows only on the transfer offer form, the Send contract button
+    // only while the contract negotiation page is up. While the feedback panel has the card, it
+    // owns what shows.
     static void SyncTargetRow()
     {
         if (TargetButtons.Count == 0 || _fbOpen) return;
@@ -794,6 +795,8 @@ internal static partial class ChatPanel
             var row = TargetButtons["auto"].parent;
             var rowWant = direct ? DisplayStyle.None : DisplayStyle.Flex;
             if (row != null && row.style.display.value != rowWant) row.style.display = rowWant;
+            var contractWant = !direct && NegoUi.Tool() != null ? DisplayStyle.Flex : DisplayStyle.None;
+            if (_contractBtn != null && _contractBtn.style.display.value != contractWant) _contractBtn.style.display = contractWant;
         }
         catch (Exception e) { Plugin.L.LogWarning("Target row: " + e.Message); }
     }

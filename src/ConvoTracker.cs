@@ -111,9 +111,9 @@ internal static class ConvoTracker
             // Keeps only the newest 200 picks, dropping the oldest first.
             if (Picks.Count > 200) Picks.RemoveRange(0, Picks.Count - 200);
 
-            Plugin.L.LogInfo($"SpeakTo action: ctx={p.Context} action={p.ActionId} event={p.Event} response={p.ResponseId} responseAction={p.ResponseActionId} npc={p.NpcIndex} exit={p.Exit} quick={p.Quick} dropdown={p.Dropdown} owner={p.OwnerType} text='{ConvoUi.LastPickedText}' by={ConvoUi.LastPickedBy}");
             // ownerButton is null when no SIButton was found.
             ConvoUi.OnNativePick(p.Exit, ownerButton);
+            Plugin.L.LogInfo($"SpeakTo action: ctx={p.Context} action={p.ActionId} event={p.Event} response={p.ResponseId} responseAction={p.ResponseActionId} npc={p.NpcIndex} exit={p.Exit} quick={p.Quick} dropdown={p.Dropdown} owner={p.OwnerType} text='{ConvoUi.LastPickedText}' by={ConvoUi.LastPickedBy}");
         }
         catch (System.Exception e) { Plugin.Err("PostFill", e); }
     }

@@ -588,7 +588,7 @@ namespace FmLlm
             if (++_pwStable != 2 || table.Count == 0) return;
             if (PromisesFirst == null) { PromisesFirst = table; _pwAgentSig = agentSig; PromisesSeq++; return; }
             var last = PromisesAgent ?? PromisesFirst;
-            if (table.Count == last.Count && table.All(kv => last.TryGetValue(kv.Key, out var v) && v == kv.Value)) return;
+            if (table.Count == last.Count && table.All(kv => last.TryGetValue(kv.Key, out var v) && v == kv.Value)) { _pwAgentSig = agentSig; return; }
             if (agentSig != _pwAgentSig) { PromisesAgent = table; _pwAgentSig = agentSig; PromisesSeq++; }
             else _pwEdited = true;
         }

@@ -734,9 +734,9 @@ internal static class SettingsTab
     /// 原因记在 _cgWhy，变了才记一行日志（成功不记）</summary>
     static (bool OK, string Email) ChatGptLogin()
     {
-        // _cgLastError is cleared first so that a missing file does not leave an old sign-in error
-        // on the page.
-        string path = ""; _cgLastError = "";
+        // _cgLastError and _cgWhy are cleared first so that a missing or mended file does not leave
+        // an old sign-in error or reason on the page.
+        string path = ""; _cgLastError = ""; _cgWhy = "";
         try
         {
             path = ChatGptAuthPath();

@@ -357,7 +357,6 @@ internal static class UpdateFlow
             ["selfRestarts"] = ServiceSelfRestarts,
             ["latest"] = Updater.Latest,
             ["check"] = Updater.State,
-            ["checkError"] = Updater.State == "error" ? Updater.Error : "",
             ["pending"] = Updater.Pending(),
             ["notUpdatable"] = NotUpdatable() ?? "",
             ["lastRefusal"] = LastRefusal,

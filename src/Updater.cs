@@ -215,7 +215,7 @@ static class Updater
             {
                 // Told apart so the panel can say whether the server was unreachable or the list was rejected.
                 _errTimeout = e is TaskCanceledException;
-                _errUnsigned = e is FormatException and not UriFormatException;
+                _errUnsigned = e is FormatException;
                 _errMsg = e.Message;
                 State = "error";
             }

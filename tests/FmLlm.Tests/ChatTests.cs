@@ -209,6 +209,16 @@ public class ChatTests : IDisposable
         Assert.Contains("fmllm-input-hint", h.GetProperty("layout").GetString());
     }
 
+    [Fact]
+    public void SendContractShowsOnTheNegotiationPageAndSendsTheTablesTerms()
+    {
+        Open(Tom);
+        Assert.Empty(D("/find?name=fmllm-send-contract").EnumerateArray());
+        f.Host.Command($"show nego {Tom}");
+        ClickAt(Until(() => D("/find?name=fmllm-send-contract"), a => a.GetArrayLength() == 1)[0].GetProperty("p").GetString());
+        Until(Lines, l => l.Any(x => x.Contains("\n· Playing Time")));
+    }
+
     // ---- the player's steps and what the bridge reads ----------------------------------------
 
     JsonElement D(string path) => f.Get(path).GetProperty("data");

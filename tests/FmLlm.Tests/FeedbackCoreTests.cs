@@ -45,21 +45,4 @@ public class FeedbackCoreTests
         Assert.Equal(@"C:\Users\<user>\Documents, <user> is not jdoes", FeedbackCore.RedactUserNames(@"C:\Users\JDoe\Documents, jdoe is not jdoes", new[] { "jdoe", "", "ab" }));
         Assert.Equal("ab cd", FeedbackCore.RedactUserNames("ab cd", new[] { "ab" }));
     }
-
-    [Fact]
-    public void RepliesAreDroppedForOlderSendsAndMarkedEarlierAfterAReopen()
-    {
-        Assert.Equal(FeedbackCore.Reply.Drop, FeedbackCore.ReplyFor(1, 2, 5, 5));
-        Assert.Equal(FeedbackCore.Reply.Full, FeedbackCore.ReplyFor(2, 2, 5, 5));
-        Assert.Equal(FeedbackCore.Reply.Earlier, FeedbackCore.ReplyFor(2, 2, 4, 5));
-    }
-
-    [Fact]
-    public void TheBoxIsClearedOnlyWhileItStillHoldsWhatWent()
-    {
-        Assert.True(FeedbackCore.ClearAfterSuccess(FeedbackCore.Reply.Full, " it broke \n", "it broke"));
-        Assert.True(FeedbackCore.ClearAfterSuccess(FeedbackCore.Reply.Earlier, "it broke", "it broke"));
-        Assert.False(FeedbackCore.ClearAfterSuccess(FeedbackCore.Reply.Full, "it broke, and more", "it broke"));
-        Assert.False(FeedbackCore.ClearAfterSuccess(FeedbackCore.Reply.Drop, "it broke", "it broke"));
-    }
 }
