@@ -1,6 +1,6 @@
 // The stand-in game's screens (stubs/Game/Screens) in the main UI document, and the game actions
 // the player takes on them: "show portal|prefs|player <uid>|staff <uid>|card <uid>|nego <uid>|offer
-// buy|sell <uid>" opens a screen over the portal, "close" closes it, "click <name or caption>"
+// buy|sell|loan <uid>" opens a screen over the portal, "close" closes it, "click <name or caption>"
 // clicks a button on it. The portal is shown on the first frame after the plugin loaded, as the
 // career's first screen after a save loads.
 using StandIn.Screens;
@@ -26,7 +26,7 @@ public sealed partial class GameHost
 
     string ShowCommand(string[] a)
     {
-        const string use = "show portal | prefs | player <uid> | staff <uid> | card <uid> | nego <uid> | offer buy|sell <uid>";
+        const string use = "show portal | prefs | player <uid> | staff <uid> | card <uid> | nego <uid> | offer buy|sell|loan <uid>";
         if (a.Length == 0) return use;
         if (a[0] == "portal") { Screens.ShowPortal(); return "shown PortalScreen"; }
         if (a[0] == "prefs") return "shown " + Screens.Open(new Preferences()).Panel.PanelID.name;
@@ -38,7 +38,7 @@ public sealed partial class GameHost
             "staff" when !p.IsPlayer => new PersonPage(p),
             "card" => new ConversationCard(p),
             "nego" when p.IsPlayer => new Negotiation(p),
-            "offer" when p.IsPlayer && a[1] is "buy" or "sell" => new TransferOffer(p, buying: a[1] == "buy"),
+            "offer" when p.IsPlayer && a[1] is "buy" or "sell" or "loan" => new TransferOffer(p, buying: a[1] != "sell", loan: a[1] == "loan"),
             _ => null,
         };
         if (s == null) return use;

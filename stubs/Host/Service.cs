@@ -1,7 +1,7 @@
 // The dialogue service's folder ([Service] Dir = run/service) as its installer would leave it: run.bat
 // (here a shell script that starts the stand-in service, stubs/Service, lying beside the host),
-// version.txt, config.json, logs/ and state/. The plugin's Start button starts it through run.bat;
-// the host command "service" does the same by hand, stops it, or tells its state.
+// version.txt, config.json, chatgpt_login.bat, logs/ and state/. The plugin's Start button starts it
+// through run.bat; the host command "service" does the same by hand, stops it, or tells its state.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
@@ -26,6 +26,8 @@ public sealed partial class GameHost
         if (!File.Exists(version)) File.WriteAllText(version, ServiceVersion + "\n");
         var config = Path.Combine(ServiceDir, "config.json");
         if (!File.Exists(config)) File.WriteAllText(config, FirstConfig().ToJsonString(new() { WriteIndented = true }));
+        var login = Path.Combine(ServiceDir, "chatgpt_login.bat");
+        if (!File.Exists(login)) File.WriteAllText(login, ChatGptLoginScript);
         Commands["service"] = (h, a) => h.ServiceCommand(a.Length > 0 ? a[0] : "state");
         // The service runs detached (its own window on Windows); it goes with the host, also when
         // the host is told to stop by a signal (which runs no ProcessExit).
@@ -34,6 +36,22 @@ public sealed partial class GameHost
     }
 
     PosixSignalRegistration _onTerm;
+
+    // Stands in for the service's ChatGPT sign-in script (the settings page's sign-in and sign-out
+    // buttons start it): no sign-in service is asked; signing in writes the sign-in file where the
+    // plugin reads it, with tokens, the plan's scope and the account's e-mail (the host's
+    // FMLLM_CHATGPT_EMAIL); "logout" takes the file away.
+    const string ChatGptLoginScript = """
+        #!/bin/sh
+        # Sign in with ChatGPT (stand-in): the sign-in file as a finished sign-in leaves it; "logout" signs out.
+        auth=${FMLLM_CHATGPT_AUTH:-$HOME/.fm-llm/chatgpt-auth.json}
+        if [ "$1" = logout ]; then rm -f "$auth"; exit 0; fi
+        mkdir -p "$(dirname "$auth")"
+        token() { od -An -tx1 -N24 /dev/urandom | tr -d ' \n'; }
+        printf '{"tokens":{"access_token":"%s","refresh_token":"%s"},"scope":"openid email offline_access chatgpt.tokens.use.direct","account":{"email":"%s"}}\n' \
+            "$(token)" "$(token)" "${FMLLM_CHATGPT_EMAIL:-player@example.com}" >"$auth.tmp" && mv "$auth.tmp" "$auth"
+
+        """;
 
     static JsonObject FirstConfig()
     {

@@ -47,6 +47,10 @@ public class ScreensTests(HostFixture f) : IDisposable
         var options = card.GetProperty("options").EnumerateArray().ToList();
         Assert.Equal(("Conversation", "Discuss playing time"), (options[1].GetProperty("group").GetString(), options[1].GetProperty("text").GetString()));
         Assert.True(options[^1].GetProperty("exit").GetBoolean());
+        // The player's own click: its log line names this pick, made by the player.
+        f.Host.Command("click Praise recent performances");
+        using (var log = new StreamReader(new FileStream(Path.Combine(f.Host.GameDir, "BepInEx", "LogOutput.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            Assert.EndsWith("text='Praise recent performances' by=player", log.ReadToEnd().Split('\n').Last(l => l.Contains("SpeakTo action:")).TrimEnd());
         Assert.Equal("chose [1] Discuss playing time", D("/convo/choose?i=1").GetString());
         Until(() => D("/convo/state"), s => s.GetProperty("npcLine").GetString() == "I want to be playing more often than I am.");
         var pick = D("/convo/picks?n=1")[0];
@@ -66,6 +70,19 @@ public class ScreensTests(HostFixture f) : IDisposable
         Until(() => D("/nego/state"), s => s.GetProperty("promisesSeq").GetInt32() > 0);
         f.Host.Command("click Suggest Promises");
         Until(() => D("/nego/state").GetProperty("promisesAgent"), a => a.ValueKind != JsonValueKind.Null && a.GetProperty("Playing Time").GetString() == "Important Player");
+        // The manager's edit, the agent's suggestion bringing the table back, the manager's edit again:
+        // both edits are the manager's, so what the agent last asked stays.
+        int seq = D("/nego/state").GetProperty("promisesSeq").GetInt32();
+        foreach (var step in new[] { "/nego/set?label=Playing%20Time&value=4", "click Suggest Promises", "/nego/set?label=Playing%20Time&value=3" })
+        {
+            int Looks() => D("/nego/state").GetProperty("promisesWatch").GetProperty("looks").GetInt32();
+            int looks = Looks();
+            if (step.StartsWith('/')) D(step); else f.Host.Command(step);
+            // The watch takes a table once it has looked the same three times.
+            Until(Looks, n => n >= looks + 5);
+        }
+        var promises = D("/nego/state");
+        Assert.Equal((seq, "Important Player"), (promises.GetProperty("promisesSeq").GetInt32(), promises.GetProperty("promisesAgent").GetProperty("Playing Time").GetString()));
         f.Host.Command("click Finalise Promises");
         var wage = Row(D("/nego/state"), "Wage");
         Assert.Equal(("money", 14500, "p/w", true), (wage.GetProperty("kind").GetString(), wage.GetProperty("raw").GetInt32(), wage.GetProperty("target").GetString(), wage.GetProperty("steppers").GetBoolean()));
@@ -170,6 +187,21 @@ public class ScreensTests(HostFixture f) : IDisposable
         var wrong = Op("/nego/add?menu=Add%20Bonus&path=@3/5&expect=3", "/nego/op", "failed");
         Assert.Contains("holds 4, not 3", wrong.GetProperty("text").GetString());
         Assert.Contains("the game's list 4", Op("/nego/add?menu=Add%20Bonus&path=@1/4", "/nego/op", "failed").GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public void LoanOfferFormsClausesAreListedAddedAndRemoved()
+    {
+        f.Host.Command($"show offer loan {Bellini}");
+        var s = D("/offer/state");
+        Assert.Equal(("loanflag", "loanoptions"), (Row(s, "Option to Extend").GetProperty("kind").GetString(), Row(s, "Option to Extend").GetProperty("section").GetString()));
+        string g = "&guard=" + s.GetProperty("offerGuard").GetString();
+        Assert.Equal(new[] { "Monthly Fee", "Recall Clause" }, Op("/offer/list?menu=loanclauses" + g, "/offer/op").GetProperty("disabled").EnumerateArray().Select(x => x.GetString()));
+        var added = Op("/offer/add?menu=loanclauses&path=Playing%20Time%20Clause" + g, "/offer/op").GetProperty("row");
+        Assert.Equal(("Playing Time Clause", "loanclauses"), (added.GetProperty("label").GetString(), added.GetProperty("section").GetString()));
+        // The loan form's own scroll comes before the click.
+        Assert.StartsWith("show el ", Op("/offer/remove?label=Recall%20Clause" + g, "/offer/op").GetProperty("log")[0].GetString());
+        Assert.DoesNotContain(D("/offer/state?lite=1").GetProperty("rows").EnumerateArray(), r => r.GetProperty("label").GetString() == "Recall Clause");
     }
 
     // ---- the bridge's answers ---------------------------------------------------------------

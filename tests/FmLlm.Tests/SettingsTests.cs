@@ -174,6 +174,27 @@ public class SettingsTests : IDisposable
         Assert.Null(new CustomKeyStore().Get());
     }
 
+    [Fact]
+    public void ChatGptSignInSignsInAsTheAccountAndSignOutSignsOut()
+    {
+        Environment.SetEnvironmentVariable("FMLLM_CHATGPT_EMAIL", "ana.sousa@example.com");
+        // A broken sign-in file: its e-mail can't be read, and the page says why until it is mended.
+        var auth = D("/settings/state").GetProperty("chatgpt").GetProperty("path").GetString();
+        Directory.CreateDirectory(Path.GetDirectoryName(auth)!);
+        string signedIn = "{\"access_token\":\"t\",\"scope\":\"chatgpt.tokens.use.direct\"";
+        string Why() => D("/settings/state").GetProperty("chatgpt").GetProperty("why").GetString();
+        File.WriteAllText(auth, signedIn);
+        Assert.StartsWith("e-mail not readable", Why());
+        File.WriteAllText(auth, signedIn + ",\"account\":{\"email\":\"a@example.com\"}}");
+        Assert.StartsWith("ok: ", Why());
+        File.Delete(auth);
+        Assert.StartsWith("pressed 'Continue with ChatGPT'", f.Host.Command("pref ChatGPT plan"));
+        Until(() => f.Host.Command("prefs ChatGPT plan"), t => t.StartsWith("ChatGPT plan: Signed in Sign out"));
+        Assert.StartsWith("ana.sousa@example.com (", D("/find?name=fmllm-settings-email")[0].GetProperty("x").GetString());
+        Assert.StartsWith("pressed 'Sign out'", f.Host.Command("pref ChatGPT plan"));
+        Until(() => f.Host.Command("prefs ChatGPT plan"), t => t.StartsWith("ChatGPT plan: Not signed in Continue with ChatGPT"));
+    }
+
     string ConfigJson => Path.Combine(f.Host.ServiceDir, "config.json");
     JsonNode Config() => JsonNode.Parse(File.ReadAllText(ConfigJson))!;
     JsonElement D(string path) => f.Get(path).GetProperty("data");

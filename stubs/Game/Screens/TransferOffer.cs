@@ -10,6 +10,10 @@
 // under items.<id>.Value and the exchanged people under exchange.<id>. Make Offer makes the bid in
 // the game (GameCode.MakeOffer) and the form closes a moment later, which sends it; Negotiate Offer
 // puts the fee asked to the buying club, whose decision shows under the buttons.
+// As a loan offer (the manager asks to borrow another club's player; TransferOfferType 3) the list
+// holds the loan-offer-contents: the Loan Clauses and Loan Options sections, each a template with its
+// "+ Add" dropdown on its title's line, their money rows and their flags (a line with its delete
+// icon); the bar has only Cancel (no loan is made in the game).
 using FM.UI;
 using SI.Bindable;
 using SI.Core;
@@ -31,9 +35,11 @@ public sealed class TransferOffer : GameScreen
     }
 
     static readonly (string Section, string Caption)[] Sections = { ("basic", "Basics"), ("fees", "Add-ons"), ("clauses", "Clauses") };
+    static readonly (string Section, string Caption)[] LoanSections = { ("loanclauses", "Loan Clauses"), ("loanoptions", "Loan Options") };
 
     public PersonData Player { get; }
     public bool Buying { get; }
+    public bool Loan { get; }
     public ClubData Buyer { get; private set; }
     public ClubData Seller { get; private set; }
     readonly List<Item> _items = new();
@@ -42,8 +48,9 @@ public sealed class TransferOffer : GameScreen
     int _next, _remappers;
     long _bid, _offer;
 
-    /// buying: the manager bids for another club's player; else another club bids for his.
-    public TransferOffer(PersonData player, bool buying) { Player = player; Buying = buying; }
+    /// buying: the manager bids for another club's player; else another club bids for his. loan: the
+    /// bid is to borrow him.
+    public TransferOffer(PersonData player, bool buying, bool loan = false) { Player = player; Buying = buying; Loan = loan; }
 
     static ReferenceTypedValue Ref(Il2CppSystem.Object o) => new(o);
     static DatabaseRecordReference ClubRef(ClubData c) => new(DatabaseTableType.None, c.Index);
@@ -60,7 +67,7 @@ public sealed class TransferOffer : GameScreen
         Key = NewNode("transfer-offer-editor");
         var offer = Bindings.SetAt(Key, "transfer-offer.transferoffer", Ref(new Il2CppSystem.Object()));
         Bindings.SetAt(offer, "HumanIsBuying", new BooleanTypedValue(Buying));
-        Bindings.SetAt(offer, "TransferOfferType", new NumericTypedValue(1));
+        Bindings.SetAt(offer, "TransferOfferType", new NumericTypedValue(Loan ? 3 : 1));
         foreach (var (path, club) in new[] { ("BuyingClub", Buyer), ("SellingClub", Seller), ("Human.Club", own) })
         {
             var n = Bindings.SetAt(Key, path, Ref(ClubRef(club)));
@@ -71,11 +78,21 @@ public sealed class TransferOffer : GameScreen
         Bindings.SetAt(player, "Name", new ReferenceTypedValue(p.Name));
 
         long fee = _bid = Math.Max(250_000, p.Ca * 40_000L);
-        New(new Item { Section = "basic", Label = "Fee", Kind = "money", Amount = fee, Step = 250_000,
-            Target = "Upfront", Targets = new[] { "Upfront", "Over 12 Months", "Over 24 Months" } });
-        New(new Item { Section = "fees", Label = "Appearance Fee", Kind = "money", Amount = 50_000, Step = 5_000, Removable = true });
-        New(new Item { Section = "clauses", Label = "Sell-On Clause", Kind = "money", Amount = 10, Step = 5, Percent = true, Removable = true });
-        New(new Item { Section = "clauses", Label = "Friendly Match", Removable = true });
+        if (Loan)
+        {
+            New(new Item { Section = "loanclauses", Label = "Wage Contribution", Kind = "money", Amount = 50, Step = 5, Percent = true });
+            New(new Item { Section = "loanclauses", Label = "Monthly Fee", Kind = "money", Amount = 20_000, Step = 5_000, Removable = true });
+            New(new Item { Section = "loanclauses", Label = "Recall Clause", Removable = true });
+            New(new Item { Section = "loanoptions", Label = "Option to Extend", Removable = true });
+        }
+        else
+        {
+            New(new Item { Section = "basic", Label = "Fee", Kind = "money", Amount = fee, Step = 250_000,
+                Target = "Upfront", Targets = new[] { "Upfront", "Over 12 Months", "Over 24 Months" } });
+            New(new Item { Section = "fees", Label = "Appearance Fee", Kind = "money", Amount = 50_000, Step = 5_000, Removable = true });
+            New(new Item { Section = "clauses", Label = "Sell-On Clause", Kind = "money", Amount = 10, Step = 5, Percent = true, Removable = true });
+            New(new Item { Section = "clauses", Label = "Friendly Match", Removable = true });
+        }
 
         Panel = NewPanel("TransferOfferTool", 60, 60, 1400, 900);
         Panel.Add(Ui.Text("offer-header", $"To: {theirs.Name} ({p.Name})", 0, 18).At(20, 16, 0, 0));
@@ -90,7 +107,9 @@ public sealed class TransferOffer : GameScreen
         Panel.Add(Ui.Row("entire-offer", 44).At(20, 700, 0, 0)
             .With(Ui.Text("entire-offer-label", "Entire Offer", 280), negotiable.Drop, deadline.Drop.Gap(left: 12)));
         var bar = Ui.Row("offer-buttons", 40).At(20, 820, 0, 0);
-        if (Buying)
+        if (Loan)
+            bar.With(Ui.Button("cancel-offer", "Cancel", Done, 120));
+        else if (Buying)
             bar.With(Ui.Button("make-offer", "Make Offer", MakeOffer, 160), Ui.Button("cancel-offer", "Cancel", Done, 120));
         else
             bar.With(Ui.Button("reject-offer", "Reject Offer", Done, 160), Ui.Button("negotiate-offer", "Negotiate Offer", Negotiate, 180),
@@ -134,10 +153,20 @@ public sealed class TransferOffer : GameScreen
         Unbind(_list);
         _list.Clear();
         _remappers = 0;
-        foreach (var (section, caption) in Sections)
+        VisualElement contents = null;
+        if (Loan) _list.Add(contents = Ui.Box("loan-offer-contents"));
+        foreach (var (section, caption) in Loan ? LoanSections : Sections)
         {
-            _list.Add(Ui.Text("section-title", caption, 0, 16).Gap(top: 10));
-            foreach (var i in _items.Where(x => x.Section == section)) _list.Add(RowOf(i));
+            var at = _list;
+            if (Loan)
+            {
+                var name = section == "loanclauses" ? "loan-clauses" : "loan-options";
+                contents.Add(at = Ui.Box(name + "-template"));
+                at.Add(Ui.Row("loan-section-title", 36).Gap(top: 10).With(Ui.Text("section-title", caption, 0, 16),
+                    AddControl(name + "-add-dropdown", () => LoanMenu(section)).Gap(left: 16)));
+            }
+            else _list.Add(Ui.Text("section-title", caption, 0, 16).Gap(top: 10));
+            foreach (var i in _items.Where(x => x.Section == section)) at.Add(RowOf(i));
             if (section == "fees") _list.Add(AddControl("fees-add-dropdown", FeeMenu));
             if (section == "clauses") _list.Add(AddControl("clauses-add-dropdown", ClauseMenu));
         }
@@ -220,6 +249,16 @@ public sealed class TransferOffer : GameScreen
             Flag("Relegation Release Clause", 13),
             Flag("Matching Offer Clause", 14),
         };
+    }
+
+    List<MenuEntry> LoanMenu(string section)
+    {
+        MenuEntry Entry(string label, double type, long amount = 0, long step = 1) =>
+            new(label, () => Add(new Item { Section = section, Label = label, Kind = amount > 0 ? "money" : "flag", Amount = amount, Step = step,
+                Removable = true })) { Type = type, Disabled = Has(label) };
+        return section == "loanclauses"
+            ? new() { Entry("Monthly Fee", 21, 20_000, 5_000), Entry("Recall Clause", 22), Entry("Playing Time Clause", 23) }
+            : new() { Entry("Option to Buy", 24, 1_000_000, 250_000), Entry("Option to Extend", 25) };
     }
 
     void Add(Item i)
