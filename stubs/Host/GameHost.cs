@@ -84,6 +84,7 @@ public sealed partial class GameHost
         SetUpService();
         SetUpScreens();
         SetUpSite();
+        SetUpLanguage();
 
         var main = new Thread(Loop) { Name = "main", IsBackground = true };
         var loaded = new ManualResetEventSlim(false);
@@ -146,6 +147,7 @@ public sealed partial class GameHost
     partial void SetUpService();
     partial void SetUpScreens();
     partial void SetUpSite();
+    partial void SetUpLanguage();
 
     /// Starts a stand-in program that lies beside the host; it is stopped with the host.
     public Process StartChild(string dll, params string[] args)

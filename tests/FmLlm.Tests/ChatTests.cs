@@ -56,7 +56,7 @@ public class ChatTests : IDisposable
             var answer = Until(Lines, l => l.Any(x => x.StartsWith("Daniel Okafor：") && x.Contains(line))).Last(x => x.StartsWith("Daniel Okafor："));
             Assert.Contains("我：" + line, Lines());
             // The bubble is a label in the transcript's scroll view.
-            Assert.Contains(D("/find?text=" + Uri.EscapeDataString(answer[(answer.IndexOf('：') + 1)..])).EnumerateArray(), e => e.GetProperty("t").GetString() == "Label");
+            Assert.Contains(D("/find?text=" + Uri.EscapeDataString(System.Text.RegularExpressions.Regex.Escape(answer[(answer.IndexOf('：') + 1)..]))).EnumerateArray(), e => e.GetProperty("t").GetString() == "Label");
         }
     }
 

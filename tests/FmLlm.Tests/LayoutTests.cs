@@ -100,19 +100,18 @@ public class LayoutTests(HostFixture f) : IDisposable
     public void LanguageSwitchesTheLabelsAndTheFontFollowsTheScript()
     {
         Chat(f, true);
-        // With no language file of the game, auto stays Chinese whatever the system's language.
-        Assert.Equal(("auto", "zh"), (CfgValue(f, "UI", "Language"), D("/chat/state").GetProperty("uiLang").GetString()));
         try
         {
             // Korean comes from LangKo's table (the call site gives only Chinese and English).
-            foreach (var (lang, end, script) in new[] { ("en", "End talk", "zh"), ("ko", "대화 종료", "ko"), ("zh", "结束谈话", "zh") })
+            foreach (var (lang, end, script) in new[] { ("ko", "대화 종료", "ko"), ("zh", "结束谈话", "zh"), ("en", "End talk", "zh") })
             {
                 f.Cfg("UI", "Language", lang);
                 Until(() => D("/find?name=fmllm-end")[0].GetProperty("x").GetString(), x => x == end);
                 Assert.Equal(lang, D("/chat/state").GetProperty("uiLang").GetString());
+                // The game's labels' font draws Chinese; Korean falls back to the system's font.
                 var font = D("/debug/font");
-                Assert.Equal((true, script, $"system font 'FM LLM system {(script == "ko" ? "Korean" : "Chinese")} font'"),
-                    (font.GetProperty("have").GetBoolean(), font.GetProperty("script").GetString(), font.GetProperty("source").GetString()));
+                Assert.Equal((true, script), (font.GetProperty("have").GetBoolean(), font.GetProperty("script").GetString()));
+                Assert.StartsWith(script == "ko" ? "system font 'FM LLM system Korean font'" : "game font 'Game Sans SDF'", font.GetProperty("source").GetString());
             }
             // No font draws the script: nothing is taken, the search is retried later.
             var none = D("/debug/font?reset=1&fail=1");
@@ -157,5 +156,22 @@ public class LayoutTests(HostFixture f) : IDisposable
             if (done(v) || DateTime.UtcNow > end) return v;
             Thread.Sleep(200);
         }
+    }
+
+    [Fact]
+    public void AutoFollowsTheGamesLanguageFileThenTheSystems()
+    {
+        Chat(f, true);
+        string End(string want) => Until(() => D("/find?name=fmllm-end")[0].GetProperty("x").GetString(), x => x == want);
+        // The game in English (the host's first start): auto goes on to the system's language, English here.
+        Assert.Equal(("auto", "End talk", "en"), (CfgValue(f, "UI", "Language"), End("End talk"), D("/chat/state").GetProperty("uiLang").GetString()));
+        try
+        {
+            // The player switches the game to Chinese in its preferences: the game writes its file again.
+            f.Host.Command("language Chinese");
+            Assert.Equal(("结束谈话", "zh"), (End("结束谈话"), D("/chat/state").GetProperty("uiLang").GetString()));
+        }
+        finally { f.Host.Command("language English"); }
+        Assert.Equal("End talk", End("End talk"));
     }
 }

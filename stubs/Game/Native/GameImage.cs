@@ -3,7 +3,8 @@
 // searches for) and GameAssembly.dll (a code area for the runtime's method pointers), maps both into
 // this process so Process.Modules lists them, and lays the people of people.json out on the native
 // heap the way the game keeps them. The bytes in .text are data, except the vtable slots the plugin calls
-// directly (a FULL_TRANSFER_OFFER's value, slot 7, and the stubs returning 0 or 2), which run as code.
+// directly (a FULL_TRANSFER_OFFER's value, slot 7, and the stubs returning 0 or 2), which run as code:
+// x86-64 code, or on an Arm machine (the process's architecture) the same pieces in A64 code.
 //
 // Host API:
 //   var img = GameImage.Load(runDir, peopleJsonPath);   // once, before the plugin looks for the game
@@ -123,6 +124,18 @@ public sealed unsafe class GameImage
         ("withdraw", "41 57 41 56 41 55 41 54 56 57 55 53 48 83 EC 48 44 89 C7 48 89 D6 48 89 CB 48 8B 05 00 00 00 00 C3"),
     };
 
+    // The pieces the plugin calls through vtable slots, in A64 code for an Arm process (first argument
+    // in x0, result in w0; little-endian words): mov w0, #0; ret / mov w0, #2; ret /
+    // ldr w1, [x0, #0x58]; ldr w2, [x0, #0x60]; add w0, w1, w2; ret. The slots point at these there;
+    // written in the file before it is mapped executable, they need no instruction-cache flush.
+    static readonly bool Arm = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
+    static readonly (string Name, string Bytes)[] ArmPieces =
+    {
+        ("arm ret", "00 00 80 52 C0 03 5F D6"),
+        ("arm ret2", "40 00 80 52 C0 03 5F D6"),
+        ("arm offervalue", "01 58 40 B9 02 60 40 B9 20 00 02 0B C0 03 5F D6"),
+    };
+
     // Vtable slots that hold a code piece; every other slot holds the stub returning 0.
     static readonly (string Class, int Slot, string Piece)[] SlotPieces =
     {
@@ -220,7 +233,7 @@ public sealed unsafe class GameImage
         // .text: the code pieces, with their rip-relative targets patched once every RVA is known.
         var pieceOff = new Dictionary<string, int>();
         var rel = new List<(int at, string target)>();
-        foreach (var (name, bytes) in Pieces)
+        foreach (var (name, bytes) in Arm ? Pieces.Concat(ArmPieces) : Pieces)
         {
             int start = pieceOff[name] = text.Align(16);
             foreach (var tok in bytes.Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -257,6 +270,7 @@ public sealed unsafe class GameImage
                 for (int s = 0; s < Slots; s++)
                 {
                     var stub = SlotPieces.FirstOrDefault(x => x.Class == name && x.Slot == s).Piece ?? "ret";
+                    if (pieceOff.ContainsKey("arm " + stub)) stub = "arm " + stub;
                     fix.Add((rdata, rdata.B.Count)); U64(rdata, text.Rva + (uint)pieceOff[stub]);
                 }
             }

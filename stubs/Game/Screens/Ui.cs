@@ -1,14 +1,19 @@
 // Stands in for the game's screen building blocks: how its screens make their elements (labels,
-// buttons, boxes placed by style), click handling on non-button controls, and the money format.
+// buttons, boxes placed by style), click handling on non-button controls, and the money format. Its
+// labels carry the game's font, a face with Latin and the Chinese ideographs (no Korean).
 using System.Globalization;
 using SI.Bindable;
 using UnityEngine;
+using UnityEngine.TextCore.Text;
 using UnityEngine.UIElements;
 
 namespace StandIn.Screens;
 
 public static class Ui
 {
+    static readonly FontAsset Font = FontAsset.Create("Game Sans SDF",
+        Enumerable.Range(0x20, 0x5F).Concat(Enumerable.Range(0x4E00, 0x5200)).Select(c => (char)c));
+
     /// An element with a name and classes.
     public static T Make<T>(string name, params string[] classes) where T : VisualElement, new()
     {
@@ -34,6 +39,7 @@ public static class Ui
     {
         var t = Make<SIText>(name, classes);
         t.text = text ?? "";
+        t.style.unityFontDefinition = new StyleFontDefinition(Font);
         if (width > 0) t.style.width = width;
         if (fontSize > 0) t.style.fontSize = fontSize;
         return t;
