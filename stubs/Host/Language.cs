@@ -36,8 +36,9 @@ public sealed partial class GameHost
 
     static string WriteLanguage(string name)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(LanguageFile));
-        File.WriteAllText(LanguageFile, $"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<language value=\"{name}\"/>\n");
+        var file = LanguageFile;
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, $"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<language value=\"{name}\"/>\n");
         return "game language " + name;
     }
 }

@@ -24,7 +24,7 @@ public class FeedbackTests(HostFixture f)
         f.Host.Command("show player 2001001");
         f.Host.Command("key F8");
         string key = "sk-Abc123def456ghi789JKLmno", line = $"my key {key}, user {Environment.UserName}";
-        Assert.Equal(2001001u, UpdateTests.Until(() => Fb("/chat/state"), c => c.GetProperty("contextUid").GetUInt32() == 2001001).GetProperty("contextUid").GetUInt32());
+        HostFixture.Until(() => Fb("/chat/state"), c => c.GetProperty("contextUid").GetUInt32() == 2001001);
         Assert.Equal("sent", Fb("/chat/submit?text=" + Uri.EscapeDataString(line)).GetString());
         f.Host.Command("close");
         Assert.True(Fb("/feedback/open").GetProperty("open").GetBoolean());

@@ -12,8 +12,8 @@ public class HooksTests(HostFixture f) : IDisposable
 {
     const uint Tom = 2001001, Daniel = 2001002, Pepe = 2001003, Bellini = 2004701, Russo = 2004702;
     const int TomIndex = 12001, DanielIndex = 12002, Own = 310, Rival = 471;
-    // The hooks find a person through the index of the game's people, built in the background.
-    readonly string _index = Until(() => f.Get("/data/status").GetProperty("data").GetProperty("index").GetString(), i => i == "ready");
+    // The hooks find a person through the index of the game's people.
+    readonly string _index = f.IndexReady();
 
     public void Dispose()
     {

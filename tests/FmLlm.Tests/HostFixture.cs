@@ -46,6 +46,16 @@ public sealed class HostFixture : IDisposable
         Assert.True(Get("/config/reload").GetProperty("ok").GetBoolean());
     }
 
+    /// The plugin's lines in the loader's log so far.
+    public string Log()
+    {
+        using var r = new StreamReader(new FileStream(Path.Combine(Host.GameDir, "BepInEx", "LogOutput.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return r.ReadToEnd();
+    }
+
+    /// Waits for the index of the game's people, built in the background, through which persons are found.
+    public string IndexReady() => Until(() => Get("/data/status").GetProperty("data").GetProperty("index").GetString(), i => i == "ready");
+
     /// Reads again every 100 ms until the answer is done; after `seconds` the timeout says what it
     /// still was.
     public static T Until<T>(Func<T> read, Func<T, bool> done, double seconds = 20)

@@ -28,7 +28,7 @@ public class InspectTests(HostFixture f) : IDisposable
         var page = D("/find?name=PlayerReport")[0].GetProperty("p").GetString();
         var key = D("/find?name=person-header")[0].GetProperty("key").GetString();
         // Its key tells the person, once the index of the game's people is built.
-        Until(() => D("/data/status").GetProperty("index").GetString(), i => i == "ready");
+        f.IndexReady();
         var bound = D($"/bindkeys?panel=0&path={page}")[0];
         Assert.Equal((key, Tom, "key is object/person pointer"), (bound.GetProperty("key").GetString(), bound.GetProperty("asUid").GetUInt32(), bound.GetProperty("how").GetString()));
         // A click on the button's caption goes to the button, which opens its menu.
@@ -61,7 +61,7 @@ public class InspectTests(HostFixture f) : IDisposable
         Assert.Equal((2001001, "Numeric System.Int32", 1), (props["unique id"].GetProperty("value").GetInt32(), props["unique id"].GetProperty("kind").GetString(), props["is a player"].GetProperty("value").GetInt32()));
         string morale = props["morale"].GetProperty("id").GetString(), was = props["morale"].GetProperty("value").GetInt32().ToString();
         Assert.Equal($"prop {morale}: {was} -> 20", D($"/interop/set?key={key}&prop={morale}&value=20").GetString());
-        Until(() => D("/data/status").GetProperty("index").GetString(), i => i == "ready");
+        f.IndexReady();
         Assert.Equal(20, D($"/player?uid={Tom}").GetProperty("morale_raw").GetInt32());
         Assert.Equal($"prop {morale}: 20 -> {was}", D($"/interop/set?key={key}&prop={morale}&value={was}").GetString());
         Assert.Equal(new[] { "IsPlayer", "Morale", "UID" }, D("/mind/props?type=FM.UI.PersonReference").EnumerateArray().Select(x => x.GetString()));

@@ -49,8 +49,7 @@ public class ScreensTests(HostFixture f) : IDisposable
         Assert.True(options[^1].GetProperty("exit").GetBoolean());
         // The player's own click: its log line names this pick, made by the player.
         f.Host.Command("click Praise recent performances");
-        using (var log = new StreamReader(new FileStream(Path.Combine(f.Host.GameDir, "BepInEx", "LogOutput.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            Assert.EndsWith("text='Praise recent performances' by=player", log.ReadToEnd().Split('\n').Last(l => l.Contains("SpeakTo action:")).TrimEnd());
+        Assert.EndsWith("text='Praise recent performances' by=player", f.Log().Split('\n').Last(l => l.Contains("SpeakTo action:")).TrimEnd());
         Assert.Equal("chose [1] Discuss playing time", D("/convo/choose?i=1").GetString());
         Until(() => D("/convo/state"), s => s.GetProperty("npcLine").GetString() == "I want to be playing more often than I am.");
         var pick = D("/convo/picks?n=1")[0];

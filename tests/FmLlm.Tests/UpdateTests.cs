@@ -18,7 +18,7 @@ public class UpdateTests(HostFixture f)
         Assert.Equal("", s.GetProperty("latest").GetString());
         Assert.Equal("Idle", s.GetProperty("phase").GetString());
         Assert.Contains("\tfm-llm/0.30.17\t?t=", File.ReadAllText(Path.Combine(ServerDir, "latest.log")));
-        Assert.Contains("Update check: latest.json: the signature does not match the release key", Log());
+        Assert.Contains("Update check: latest.json: the signature does not match the release key", f.Log());
     }
 
     [Fact]
@@ -95,12 +95,6 @@ public class UpdateTests(HostFixture f)
     }
 
     int Sent() => Directory.Exists(Path.Combine(ServerDir, "metrics")) ? Directory.GetFiles(Path.Combine(ServerDir, "metrics")).Length : 0;
-
-    string Log()
-    {
-        using var r = new StreamReader(new FileStream(Path.Combine(f.Host.GameDir, "BepInEx", "LogOutput.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-        return r.ReadToEnd();
-    }
 
 
     // Asks again every half second until the answer fits (at most 60 s).

@@ -144,9 +144,9 @@ public sealed unsafe class GameImage
         (".?AVGAME_ACTUAL_PLAYER@@", 26, "interest"),
     };
 
-    const int O_POS = 0x150, O_ATTR = 0x15F, O_HEIGHT = 0x22E, O_SHARP = 0x258, O_FIT = 0x25C, O_REP_CUR = 0x25E,
+    internal const int O_POS = 0x150, O_ATTR = 0x15F, O_HEIGHT = 0x22E, O_SHARP = 0x258, O_FIT = 0x25C, O_REP_CUR = 0x25E,
         O_REP_WORLD = 0x260, O_CA = 0x264, O_PA = 0x266, O_MORALE = 0x26C;
-    const int P_INDEX = 0x08, P_UID = 0x0C, P_FIRST = 0x50, P_SECOND = 0x58, P_COMMON = 0x60, P_PERSONALITY = 0x70,
+    internal const int P_INDEX = 0x08, P_UID = 0x0C, P_FIRST = 0x50, P_SECOND = 0x58, P_COMMON = 0x60, P_PERSONALITY = 0x70,
         P_RELATIONS = 0x78, P_DOB = 0x88, P_CONTRACT = 0xA8;
     const int K_TEAM = 0x10, K_FIRST_TEAM = 0x18, K_WAGE = 0x20, K_JOB = 0x26, K_START = 0x44, K_END = 0x48, K_JOINED = 0x4C;
 

@@ -90,14 +90,14 @@ public static class PersonFields
     /// The address of the person part of the person at a row, as GameImage lays it out; 0 for none.
     public static long PersonAt(int index) => At(index) is { } p ? GameImage.Current.PersonOf(p.Uid) : 0;
 
-    /// Where the game keeps a declared value of the person at a row: the uid in the person part
-    /// (+0x0C), a player's morale in the player object (+0x26C).
+    /// Where the game keeps a declared value of the person at a row: the uid in the person part,
+    /// a player's morale in the player object, as GameImage lays them out.
     public static (long At, int Size) KeptAt(int index, uint id)
     {
         var p = At(index);
         if (p == null || id == 0) return default;
-        if (id == _uid) return (PersonAt(index) + 0x0C, 4);
-        return id == _morale && p.IsPlayer ? (GameImage.Current.ObjectOf(p.Uid) + 0x26C, 1) : default;
+        if (id == _uid) return (GameImage.Current.PersonOf(p.Uid) + GameImage.P_UID, 4);
+        return id == _morale && p.IsPlayer ? (GameImage.Current.ObjectOf(p.Uid) + GameImage.O_MORALE, 1) : default;
     }
 }
 
