@@ -72,6 +72,9 @@ public sealed partial class GameHost
                 ["deepseek"] = Provider("openai", "https://api.deepseek.example/v1", "deepseek-chat", "DEEPSEEK_API_KEY", "DeepSeek", "DeepSeek"),
                 ["zhipu"] = Provider("openai", "https://open.zhipu.example/api/paas/v4", "glm-4-flash", "ZHIPU_API_KEY", "智谱 GLM", "Zhipu GLM"),
                 ["claude"] = Provider("anthropic", "https://api.anthropic.example", "claude-sonnet", "ANTHROPIC_API_KEY", "Claude", "Claude"),
+                // Sign-in providers: no key variable; the page's ChatGPT sign-in or Codex's auth.json makes them usable.
+                ["chatgpt"] = Provider("chatgpt", "", "gpt-6.1-sol", "", "ChatGPT 套餐 · GPT-6.1-Sol", "ChatGPT plan · GPT-6.1-Sol"),
+                ["codex"] = Provider("codex", "", "gpt-6.1-sol", "", "Codex 订阅 · GPT-6.1-Sol", "Codex subscription · GPT-6.1-Sol"),
             },
             ["features"] = features,
             ["effects"] = new JsonObject { ["morale_max"] = 2, ["relationship_max"] = 5 },

@@ -188,11 +188,18 @@ public class SettingsTests : IDisposable
         File.WriteAllText(auth, signedIn + ",\"account\":{\"email\":\"a@example.com\"}}");
         Assert.StartsWith("ok: ", Why());
         File.Delete(auth);
+        // The config's ChatGPT plan model is a backup row only while signed in.
+        Edit(c => { c["provider"] = "deepseek"; c["fallback"] = new JsonArray(); });
+        const string model = "ChatGPT plan · GPT-6.1-Sol";
+        Assert.StartsWith("status: ", f.Host.Command("prefs " + model));
         Assert.StartsWith("pressed 'Continue with ChatGPT'", f.Host.Command("pref ChatGPT plan"));
         Until(() => f.Host.Command("prefs ChatGPT plan"), t => t.StartsWith("ChatGPT plan: Signed in Sign out"));
         Assert.StartsWith("ana.sousa@example.com (", D("/find?name=fmllm-settings-email")[0].GetProperty("x").GetString());
+        Assert.StartsWith("pressed 'Off' on '" + model + "'", f.Host.Command("pref " + model));
+        Assert.Equal("chatgpt", (string)Config()["fallback"]!.AsArray().Single());
         Assert.StartsWith("pressed 'Sign out'", f.Host.Command("pref ChatGPT plan"));
         Until(() => f.Host.Command("prefs ChatGPT plan"), t => t.StartsWith("ChatGPT plan: Not signed in Continue with ChatGPT"));
+        Assert.StartsWith("status: ", f.Host.Command("prefs " + model));
     }
 
     string ConfigJson => Path.Combine(f.Host.ServiceDir, "config.json");

@@ -3,8 +3,9 @@
 // searches for) and GameAssembly.dll (a code area for the runtime's method pointers), maps both into
 // this process so Process.Modules lists them, and lays the people of people.json out on the native
 // heap the way the game keeps them. The bytes in .text are data, except the vtable slots the plugin calls
-// directly (a FULL_TRANSFER_OFFER's value, slot 7, and the stubs returning 0 or 2), which run as code:
-// x86-64 code, or on an Arm machine (the process's architecture) the same pieces in A64 code.
+// directly (a FULL_TRANSFER_OFFER's value, slot 7, and the stub returning 0), which run as code:
+// x86-64 code, or on an Arm machine (the process's architecture) the same pieces in A64 code. Slot 14
+// (mov al, 2; ret) is only compared with its bytes by the hooks, so it stays x86-64 on Arm too.
 //
 // Host API:
 //   var img = GameImage.Load(runDir, peopleJsonPath);   // once, before the plugin looks for the game
@@ -125,14 +126,14 @@ public sealed unsafe class GameImage
     };
 
     // The pieces the plugin calls through vtable slots, in A64 code for an Arm process (first argument
-    // in x0, result in w0; little-endian words): mov w0, #0; ret / mov w0, #2; ret /
+    // in x0, result in w0; little-endian words): mov w0, #0; ret /
     // ldr w1, [x0, #0x58]; ldr w2, [x0, #0x60]; add w0, w1, w2; ret. The slots point at these there;
-    // written in the file before it is mapped executable, they need no instruction-cache flush.
+    // written in the file before it is mapped executable, they need no instruction-cache flush. Slot 14's
+    // ret2 is searched for by its x86-64 bytes (B0 02 C3) and never called, so it has no A64 piece.
     static readonly bool Arm = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
     static readonly (string Name, string Bytes)[] ArmPieces =
     {
         ("arm ret", "00 00 80 52 C0 03 5F D6"),
-        ("arm ret2", "40 00 80 52 C0 03 5F D6"),
         ("arm offervalue", "01 58 40 B9 02 60 40 B9 20 00 02 0B C0 03 5F D6"),
     };
 
