@@ -513,7 +513,8 @@ namespace FmLlm
                     int guard = 0;
                     var stack = new Stack<VisualElement>();
                     stack.Push(root);
-                    while (!TestIgnorePageName && _context.Length == 0 && stack.Count > 0
+                    bool named = _context.Length > 0;
+                    while (!TestIgnorePageName && !named && stack.Count > 0
                            && guard++ < 4000)
                     {
                         var el = stack.Pop();
