@@ -168,9 +168,10 @@ static class ContractHook {
                 call.ScoreUsed = used;
                 call.Ret = ret;
                 call.RespAfter = Marshal.ReadByte(self, 0x481);
-                if (DumpBytes > 0 && Now < DumpUntil) {
-                    call.Dump = new byte[DumpBytes];
-                    Marshal.Copy(self, call.Dump, 0, DumpBytes);
+                int dumpBytes = DumpBytes;
+                if (dumpBytes > 0 && Now < DumpUntil) {
+                    call.Dump = new byte[dumpBytes];
+                    Marshal.Copy(self, call.Dump, 0, dumpBytes);
                 }
                 lock (Lock) {
                     Calls.Add(call);
@@ -232,20 +233,21 @@ static class ContractHook {
                 else a.Terms[p.Name] = p.Value.GetInt64();
             }
         }
-        _allow = a;
-        RegMark.Note("contract", person, ChatPanel.ContextUid, ChatPanel.Transcript.Count);
         // The new whitelist stays inert in Hook until a table check sets TableMatches again.
         TableMatches = false;
         TableWhy = "notchecked";
+        _allow = a;
+        RegMark.Note("contract", person, ChatPanel.ContextUid, ChatPanel.Transcript.Count);
         return $"whitelisted person {person} for {seconds}s: " + string.Join(", ", a.Terms.Select(kv => $"{kv.Key}={kv.Value}"))
             + (a.Years > 0 ? $", 合同长度={a.Years}年" : "");
     }
 
     public static Dictionary<string, object> State() {
+        var allow = _allow;
         return new() {
-            ["allow"] = _allow != null ? new Dictionary<string, object> {
-                ["person"] = _allow.Person, ["left"] = Math.Max(0d, Math.Round(_allow.Until - Now)),
-                ["used"] = _allow.Used, ["terms"] = _allow.Terms, ["years"] = _allow.Years } : null,
+            ["allow"] = allow != null ? new Dictionary<string, object> {
+                ["person"] = allow.Person, ["left"] = Math.Max(0d, Math.Round(allow.Until - Now)),
+                ["used"] = allow.Used, ["terms"] = allow.Terms, ["years"] = allow.Years } : null,
             ["toolOpen"] = ToolOpen, ["tableMatches"] = TableMatches, ["tableWhy"] = TableWhy,
             ["status"] = Status, ["calls"] = _seq, ["force"] = ForceMode,
             ["forceLeft"] = Math.Max(0d, Math.Round(ForceUntil - Now, 1)),
