@@ -85,6 +85,12 @@ internal static class Fonts
         // Unpatch runs before _system is cleared, because it finds the inserted font by _system's
         // pointer.
         Unpatch();
+        if (_system != null)
+        {
+            // The runtime system font is never unloaded by Unity, so it and its atlas are destroyed here.
+            try { foreach (var tex in _system.atlasTextures) if (tex != null) UnityEngine.Object.Destroy(tex); } catch { }
+            try { UnityEngine.Object.Destroy(_system); } catch { }
+        }
         _have = false; _font = null; _nextTry = 0f; _warned = false; _source = ""; _systemTried = false; _system = null;
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.TextCore.Text.FontAsset: a font asset holds the set
-// of characters it can draw and a fallback list searched when asked to. No glyphs are rendered. A
+// Stand-in for UnityEngine.TextCore.Text.FontAsset: a font asset holds the set of characters it can
+// draw, a fallback list searched when asked to and an atlas texture. No glyphs are rendered. A
 // font made from OS family names has the characters of the families the host installed
 // (FontAsset.InstallFamily); a family nobody installed makes no font.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -13,7 +13,11 @@ namespace UnityEngine.TextCore.Text
         private readonly Dictionary<int, FontAsset> _fallbackCache = new();
 
         public FontAsset(IntPtr pointer) : base(pointer) { _chars = new(); }
-        private FontAsset(string name, IEnumerable<int> chars) { this.name = name; _chars = new(chars); }
+        private FontAsset(string name, IEnumerable<int> chars)
+        {
+            this.name = name; _chars = new(chars);
+            atlasTextures = new[] { new Texture2D(1, 1, TextureFormat.Alpha8, false) { name = name + " atlas" } };
+        }
 
         /// Makes an OS font family known, with the characters it can draw (for the host).
         public static void InstallFamily(string family, IEnumerable<char> characters)
@@ -23,6 +27,9 @@ namespace UnityEngine.TextCore.Text
         public static FontAsset Create(string name, IEnumerable<char> characters) => new(name, characters.Select(c => (int)c));
 
         public Il2CppSystem.Collections.Generic.List<FontAsset> fallbackFontAssetTable { get; set; }
+
+        /// The glyph atlas textures (one blank texture each here, as nothing is rendered).
+        public Texture2D[] atlasTextures { get; set; }
 
         public static FontAsset CreateFontAssetFromFamilyName(string familyName, int pointSize)
         {
