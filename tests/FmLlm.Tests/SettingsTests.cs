@@ -95,6 +95,10 @@ public class SettingsTests : IDisposable
         Until(() => f.Host.Command("prefs Main model"), t => t.StartsWith("Main model: ‹ Zhipu GLM ›"));
         var c = Config();
         Assert.Equal(("zhipu", "deepseek"), ((string)c["provider"], (string)c["fallback"]!.AsArray().Single()));
+        // In Korean the saved line keeps the space between the arrow and the model.
+        f.Host.OnMain(() => Plugin.Language.Value = "ko");
+        Until(() => f.Host.Command("prefs 메인 모델"), t => t.StartsWith("메인 모델: ‹ Zhipu GLM ›"));
+        Assert.Contains("메인 모델 → deepseek", f.Host.Command("pref 메인 모델 ›"));
     }
 
     [Fact]
