@@ -19,6 +19,7 @@ namespace FmLlm
         };
 
         private static readonly object SaveLock = new object(); // tick + service thread
+        private static readonly object SendLock = new object(); // guards the _sending check and set
         private static volatile bool _sending;               // observable by the service thread
         internal static volatile string LastResult = "";     // outcome of the last send attempt
         private static DateTime _lastSend = DateTime.MinValue;
@@ -183,14 +184,17 @@ namespace FmLlm
                                                  : "held until the day after the notice (" + Core.NoticeDay + ")";
             // _sending keeps a forced send from overlapping the loop's send. Only unforced ticks
             // honour the 5-minute gap.
-            if (_sending || (!force && DateTime.UtcNow - _lastSend < TimeSpan.FromMinutes(5)))
-                return "waiting";
-            if (Core.Due().Count == 0) return "nothing to send";
+            lock (SendLock)
+            {
+                if (_sending || (!force && DateTime.UtcNow - _lastSend < TimeSpan.FromMinutes(5)))
+                    return "waiting";
+                if (Core.Due().Count == 0) return "nothing to send";
 
-            _sending = true;
-            // The time is stamped before the request. A failed or slow send still waits the 5
-            // minutes before an unforced retry.
-            _lastSend = DateTime.UtcNow;
+                _sending = true;
+                // The time is stamped before the request. A failed or slow send still waits the 5
+                // minutes before an unforced retry.
+                _lastSend = DateTime.UtcNow;
+            }
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
