@@ -171,8 +171,8 @@ internal static class PopoutDraft
             {
                 // A pair is appended only when both halves fit, so the MaxChars cap never splits
                 // it. A high surrogate without a low one after it is dropped.
-                if (i + 1 < s.Length && char.IsLowSurrogate(s[i + 1]) && sb.Length + 2 <= MaxChars)
-                { sb.Append(c).Append(s[i + 1]); i++; }
+                if (i + 1 < s.Length && char.IsLowSurrogate(s[i + 1]))
+                { if (sb.Length + 2 > MaxChars) break; sb.Append(c).Append(s[i + 1]); i++; }
                 continue;
             }
             // A low surrogate that gets here has no high surrogate before it.
