@@ -84,8 +84,8 @@ internal static class Routes
                 // Press at (x1,y1), move to (x2,y2), release unless noup=1.
                 return Runner.RunOnMain(() => Json.Ok(InputSim.Drag(
                     UiTracker.Resolve(I(q, "panel", 0), "", null),
-                    float.Parse(S(q, "x1")), float.Parse(S(q, "y1")),
-                    float.Parse(S(q, "x2")), float.Parse(S(q, "y2")),
+                    float.Parse(S(q, "x1"), CultureInfo.InvariantCulture), float.Parse(S(q, "y1"), CultureInfo.InvariantCulture),
+                    float.Parse(S(q, "x2"), CultureInfo.InvariantCulture), float.Parse(S(q, "y2"), CultureInfo.InvariantCulture),
                     I(q, "clicks", 1), S(q, "noup") != "1")));
             // Click at (x,y), or at the centre of the element at path/ptr.
             case "/input/click":
@@ -95,7 +95,7 @@ internal static class Routes
                     float cx, cy;
                     if (q.ContainsKey("x"))
                     {
-                        cx = float.Parse(S(q, "x")); cy = float.Parse(S(q, "y"));
+                        cx = float.Parse(S(q, "x"), CultureInfo.InvariantCulture); cy = float.Parse(S(q, "y"), CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -174,10 +174,10 @@ internal static class Routes
                     if (S(q, "what") == "dock") { ChatDrag.Dock(root); return Json.Ok("docked"); }
                     if (S(q, "edge").Length > 0)
                         return Json.Ok(ChatDrag.SimulateEdge(root, S(q, "edge"),
-                            S(q, "dx").Length > 0 ? float.Parse(S(q, "dx")) : 0,
-                            S(q, "dy").Length > 0 ? float.Parse(S(q, "dy")) : 0));
+                            S(q, "dx").Length > 0 ? float.Parse(S(q, "dx"), CultureInfo.InvariantCulture) : 0,
+                            S(q, "dy").Length > 0 ? float.Parse(S(q, "dy"), CultureInfo.InvariantCulture) : 0));
                     return Json.Ok(ChatDrag.Simulate(root, S(q, "what"),
-                        float.Parse(S(q, "dx")), float.Parse(S(q, "dy"))));
+                        float.Parse(S(q, "dx"), CultureInfo.InvariantCulture), float.Parse(S(q, "dy"), CultureInfo.InvariantCulture)));
                 });
             case "/debug/relations":
                 return Json.Ok(GameData.Relations(uint.Parse(S(q, "uid"))));
@@ -307,7 +307,7 @@ internal static class Routes
                     if (GameData.Base == 0) return Json.Err("game_plugin.dll not loaded");
                     var installed = ContractHook.Install(new IntPtr(GameData.Base));
                     if (!installed.StartsWith("installed")) return Json.Err(installed);
-                    return Json.Ok(ContractHook.SetAllow(I(q, "person", 0), double.TryParse(S(q, "seconds"), out var ac) ? ac : 1800, S(q, "terms"), S(q, "tableSig"), I(q, "of", 0)));
+                    return Json.Ok(ContractHook.SetAllow(I(q, "person", 0), double.TryParse(S(q, "seconds"), NumberStyles.Float, CultureInfo.InvariantCulture, out var ac) ? ac : 1800, S(q, "terms"), S(q, "tableSig"), I(q, "of", 0)));
                 });
             case "/debug/addr":
                 return Json.Ok(AddrMap.Resolve(S(q, "rva").Split(',')));
@@ -340,7 +340,7 @@ internal static class Routes
             case "/hook/trace":
                 return Json.Ok(ContractHook.Trace(I(q, "n", 50), S(q, "dump") == "1"));
             case "/hook/arm":
-                return Json.Ok(ContractHook.Arm(S(q, "what"), double.TryParse(S(q, "seconds"), out var ag) ? ag : 10, I(q, "bytes", 1280)));
+                return Json.Ok(ContractHook.Arm(S(q, "what"), double.TryParse(S(q, "seconds"), NumberStyles.Float, CultureInfo.InvariantCulture, out var ag) ? ag : 10, I(q, "bytes", 1280)));
             case "/chat/target":
                 return Runner.RunOnMain(() => { ChatPanel.SetTarget(S(q, "to")); return Json.Ok(ChatPanel.Target); });
             case "/debug/stalebackspace":
