@@ -328,6 +328,8 @@ internal static class TalkHook
         if (err != null)
             return new Dictionary<string, object> { ["error"] = err };
         var cur = _allow;
+        if (cur.Length != 0 && Clock.ElapsedMilliseconds > Interlocked.Read(ref _allowUntilMs))
+            cur = Array.Empty<long>();
         // Closing leaves the deadline as it is. An empty list disables forcing.
         _allow = on
             ? cur.Concat(ps).Distinct().ToArray()

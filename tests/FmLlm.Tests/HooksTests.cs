@@ -55,6 +55,12 @@ public class HooksTests(HostFixture f) : IDisposable
         }
         finally { D($"/talk/allow?uid={Daniel}&on=0"); }
         Assert.Equal("I want to be playing more often than I am.", Answer(Daniel));
+        // A grant that ran out unused doesn't come back with the next person's grant.
+        D($"/talk/allow?uid={Daniel}");
+        Thread.Sleep(TalkHook.AllowMs + 500);
+        D($"/talk/allow?uid={Tom}");
+        try { Assert.Equal("I want to be playing more often than I am.", Answer(Daniel)); }
+        finally { D($"/talk/allow?uid={Tom}&on=0"); }
     }
 
     [Fact]
