@@ -276,6 +276,7 @@ internal static class UpdateFlow
         if (exited && M.State != UpdateLogic.Phase.Downloading && M.State != UpdateLogic.Phase.Installing) _run = null;
         // Launch runs after M.Tick because the tick can queue the next command, for example once a
         // download-only run has ended.
+        UpdateLogic.Phase beforeLaunch = M.State;
         if (M.Pending != UpdateLogic.Cmd.None) Launch();
         UiDirty = true;
         if (M.Changed)
@@ -287,7 +288,7 @@ internal static class UpdateFlow
             if (M.State != before)
                 Plugin.L.LogInfo($"Update: {before} -> {M.State} ({M.Target})");
             if (M.State != before && M.State == UpdateLogic.Phase.Done) Finish(true, M.Result.ToString());
-            if (M.State != before && M.State == UpdateLogic.Phase.Failed) Finish(false, M.Error);
+            if (M.State != before && M.State == UpdateLogic.Phase.Failed && beforeLaunch == UpdateLogic.Phase.Failed) Finish(false, M.Error);
         }
     }
 
