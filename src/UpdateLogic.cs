@@ -773,6 +773,7 @@ internal static class UpdateLogic
         private readonly Process _p;
         private readonly string _log;
         private bool _flushed;
+        private int? _code;
         private readonly List<string> _lines = new List<string>();
         private readonly ManualResetEventSlim _outDone = new ManualResetEventSlim(false);
         private readonly ManualResetEventSlim _errDone = new ManualResetEventSlim(false);
@@ -826,7 +827,7 @@ internal static class UpdateLogic
 
         public int ExitCode
         {
-            get { try { return _p.ExitCode; } catch { return -1; } }
+            get { if (_code.HasValue) return _code.Value; try { return _p.ExitCode; } catch { return -1; } }
         }
 
         public string Tail(int n = 30)
@@ -853,6 +854,9 @@ internal static class UpdateLogic
                 File.WriteAllText(_log, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} exit {ExitCode}\r\n{text}\r\n", new UTF8Encoding(false));
             }
             catch { }
+            // The exit code is kept so it still reads the same once the handle is released.
+            _code = ExitCode;
+            try { _p.Dispose(); } catch { }
         }
     }
 }
