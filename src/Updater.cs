@@ -34,6 +34,8 @@ static class Updater
     /// </summary>
     static bool _announced;
 
+    static readonly object _checkLock = new();
+
     static volatile string _errMsg;
     static volatile bool _errTimeout;
     static volatile bool _errUnsigned;
@@ -173,9 +175,12 @@ static class Updater
     public static void Check(bool startup)
     {
         // Stops a second check from starting while one is running.
-        if (State == "checking")
-            return;
-        State = "checking";
+        lock (_checkLock)
+        {
+            if (State == "checking")
+                return;
+            State = "checking";
+        }
         Dirty = true;
         // The time query makes every URL different, so a cached copy of the list isn't returned.
         var url = Plugin.UpdateUrl.Value.TrimEnd('/') + "/latest.json?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
