@@ -47,7 +47,7 @@ internal static partial class ChatPanel
             ["segment"] = _segBound != null,
         };
 
-    private static string FeedbackUa => (FeedbackTestUa ? "fm-llm-test/" : "fm-llm/") + "0.30.17";
+    private static string FeedbackUa => (FeedbackTestUa ? "fm-llm-test/" : "fm-llm/") + Plugin.Version;
     /// <summary>
     /// A non-empty override always wins. TrimEnd keeps a base that ends in '/' from producing a
     /// double slash before "feedback".

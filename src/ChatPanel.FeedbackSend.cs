@@ -51,15 +51,15 @@ internal static partial class ChatPanel
             bool withShot = captured && _fbWantShot;
             if (_fbNote != null)
                 _fbNote.text = Lang.T(
-                    "会发送：插件版本 " + "0.30.17" + "、你写的文字和联系方式"
+                    "会发送：插件版本 " + Plugin.Version + "、你写的文字和联系方式"
                         + (withShot ? "、这张截图" : "")
                         + (_fbWantLog ? "、插件日志（含对话服务日志，也就是发给模型的提示词和回复；聊天栏最近的内容；其它插件的错误行。已尽量去掉密钥和电脑用户名，可以先点“查看将发送的日志”看全文）" : "")
                         + "。只发给作者本人，不公开。",
-                    "What is sent: plugin version " + "0.30.17" + ", your text and contact"
+                    "What is sent: plugin version " + Plugin.Version + ", your text and contact"
                         + (withShot ? ", this screenshot" : "")
                         + (_fbWantLog ? ", the plugin's logs (they include the chat service's log, i.e. the prompts sent to the AI model and its replies, the chat column's recent lines and other plugins' error lines; keys and your Windows user name are removed as far as possible; \"View the log to send\" shows it all first)" : "")
                         + ". It goes to the author only and is never made public.",
-                    "전송되는 내용: 플러그인 버전 " + "0.30.17" + ", 작성한 글과 연락처"
+                    "전송되는 내용: 플러그인 버전 " + Plugin.Version + ", 작성한 글과 연락처"
                         + (withShot ? ", 이 스크린샷" : "")
                         + (_fbWantLog ? ", 플러그인 로그(대화 서비스 로그, 즉 AI 모델에 보낸 프롬프트와 답변, 채팅 칼럼의 최근 내용, 다른 플러그인의 오류 줄이 포함됩니다. 키와 Windows 사용자 이름은 최대한 제거되며, \"보낼 로그 보기\"로 전체를 먼저 볼 수 있습니다)" : "")
                         + ". 작성자에게만 전달되며 공개되지 않습니다.")
@@ -336,7 +336,7 @@ internal static partial class ChatPanel
         byte[] shot = withShot ? _fbShot : null;
         string shotType = _fbShotType;
 
-        string version = "0.30.17", uiLang = Lang.Ui, gameLang = Lang.Game, url = FeedbackUrl, ua = FeedbackUa;
+        string version = Plugin.Version, uiLang = Lang.Ui, gameLang = Lang.Game, url = FeedbackUrl, ua = FeedbackUa;
         // The send number is bumped before the task starts, so a later send makes this one's
         // result recognisable as older in FeedbackDone.
         int seq = ++_fbSendSeq;

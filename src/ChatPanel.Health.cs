@@ -23,7 +23,7 @@ static partial class ChatPanel
         var inp = new FeedbackCore.LogInputs();
         var head = inp.Header;
         head.Add($"time: {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}; opened from: {_fbFrom}");
-        head.Add($"plugin: {"0.30.17"}; service: {ServiceVersion()}; updatable: {Updater.NotUpdatable() ?? "yes"}");
+        head.Add($"plugin: {Plugin.Version}; service: {ServiceVersion()}; updatable: {Updater.NotUpdatable() ?? "yes"}");
         head.Add($"game: {Application.version}; unity: {Application.unityVersion}; screen: {Screen.width}x{Screen.height}");
         head.Add($"language: game {Lang.Game} ({Lang.GameRaw}); plugin {Lang.Ui} (setting {Plugin.Language.Value}); windows chinese: {Lang.WindowsChinese}; windows korean: {Lang.WindowsKorean}");
         // A failing self-check is written into the header instead of stopping the report.

@@ -288,7 +288,7 @@ internal static partial class ChatPanel
             ["contextKind"] = m.PersonKind,
             ["gameLang"] = Lang.Game,
             ["uiLang"] = Lang.Ui,
-            ["pluginVersion"] = "0.30.17",
+            ["pluginVersion"] = Plugin.Version,
             ["quickReply"] = true,
             ["bindMode"] = m.Mode,
             ["directIndex"] = m.DirectIndex,

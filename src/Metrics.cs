@@ -13,7 +13,7 @@ namespace FmLlm
     // heartbeat setting is off.
     internal static class Metrics
     {
-        internal static readonly MetricsCore Core = new MetricsCore("0.30.17")
+        internal static readonly MetricsCore Core = new MetricsCore(Plugin.Version)
         {
             Enabled = delegate { return false; },   // replaced in Start, after Plugin.Heartbeat is bound
         };
@@ -199,7 +199,7 @@ namespace FmLlm
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
                 http.DefaultRequestHeaders.UserAgent.ParseAdd(
-                    (Plugin.FaultRoutes.Value ? "fm-llm-test/" : "fm-llm/") + "0.30.17");
+                    (Plugin.FaultRoutes.Value ? "fm-llm-test/" : "fm-llm/") + Plugin.Version);
                 // Trimming avoids a double slash: "base/" and "base" both give "base/metrics".
                 var url = Plugin.UpdateUrl.Value.TrimEnd('/') + "/metrics";
                 // The setting is passed as a callback, so it is read whenever SendDue calls it,

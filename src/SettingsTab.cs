@@ -982,7 +982,7 @@ internal static class SettingsTab
         var warn = new Color(0.95f, 0.65f, 0.35f);
         // Starts from the built-in version text. A running or failed update replaces it, then a
         // pending install does, and otherwise the check state is appended.
-        string verText = "0.30.17";
+        string verText = Plugin.Version;
         var verColor = new Color(0.82f, 0.84f, 0.88f);
         if (UpdateFlow.M.Running || UpdateFlow.M.State == UpdateLogic.Phase.Failed)
         { verText = UpdateLogic.StatusLine(UpdateFlow.M, Lang.En); verColor = warn; }

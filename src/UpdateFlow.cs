@@ -143,7 +143,7 @@ internal static class UpdateFlow
         // Whether an automatic install will follow decides how loud the notice is.
         bool auto = AutoUpdate.Value && UpdateLogic.AutoShouldStart(true, true, M, w, Updater.Latest);
         UpdateLogic.Notice notice = UpdateLogic.NoticeFor(fromStartup, Plugin.NotifyUpdates.Value, Important, auto);
-        Plugin.L.LogInfo($"Update notice: 0.30.17 -> {Updater.Latest} (important={Important}, startup={fromStartup}, auto={auto}): {notice}");
+        Plugin.L.LogInfo($"Update notice: {Plugin.Version} -> {Updater.Latest} (important={Important}, startup={fromStartup}, auto={auto}): {notice}");
         if (notice.Subtitle) Announced = true;
         if (notice.Banner) BannerWanted = true;
         if (notice.ChatLine)
@@ -183,7 +183,7 @@ internal static class UpdateFlow
                 Updater.Dirty = true;
                 return null;
             }
-            Plugin.L.LogInfo($"Update started from {source}: 0.30.17 -> {M.Target} ({(auto ? "automatic, download first" : "one click")}; service {(w.ServiceAlive ? "running " + _svcVersion + (w.ServiceSelfRestarts ? ", restarts itself" : "") : "not running")})");
+            Plugin.L.LogInfo($"Update started from {source}: {Plugin.Version} -> {M.Target} ({(auto ? "automatic, download first" : "one click")}; service {(w.ServiceAlive ? "running " + _svcVersion + (w.ServiceSelfRestarts ? ", restarts itself" : "") : "not running")})");
             string line = UpdateLogic.StartLine(M, Lang.En);
             if (line.Length > 0) ChatPanel.Say("系统", line);
             Launch();

@@ -103,7 +103,7 @@ static class Updater
             // A recorded version at or below this copy counts as already installed. For example,
             // "0.30.18" is returned but "0.30.17" gives "". A missing or non-string "to" also
             // gives "".
-            return Newer(to, "0.30.17") ? to : "";
+            return Newer(to, Plugin.Version) ? to : "";
         }
         catch
         {
@@ -139,7 +139,7 @@ static class Updater
     {
         await Task.Delay(TimeSpan.FromSeconds(30));
         using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("fm-llm/0.30.17");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("fm-llm/" + Plugin.Version);
         var failures = 0;
         while (true)
         {
@@ -189,7 +189,7 @@ static class Updater
             try
             {
                 using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(12) };
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("fm-llm/0.30.17");
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("fm-llm/" + Plugin.Version);
                 // A list that can't be read or verified counts as an error, not as "same".
                 var js = await http.GetStringAsync(url);
                 var m = UpdateLogic.ParseLatest(js, out var reason);
@@ -206,7 +206,7 @@ static class Updater
                 Notes = notes;
                 NotesEn = notesEn;
                 LatestImportant = important;
-                State = Newer(Latest, "0.30.17") ? "newer" : "same";
+                State = Newer(Latest, Plugin.Version) ? "newer" : "same";
                 if (State == "newer" && !_announced)
                 {
                     _announced = true;
