@@ -127,10 +127,10 @@ internal static class ChatDrag
     /// <summary>The saved dock width, clamped to what the panel allows.</summary>
     public static float DockWidth(float panelW = -1)
         => ChatEdgeMath.ClampDock(Plugin.ChatDockW.Value, panelW > 0 ? panelW : PanelW(),
-            ChatPanel.ContactsListWanted, 270f);
+            ChatPanel.ContactsListWanted, ChatPanel.ContactsWidth);
     static float DragMax(UnityEngine.UIElements.VisualElement root)
         => ChatEdgeMath.DockMax(PanelW(root), UnityEngine.Screen.width, ChatReserve.MinScale(),
-            Plugin.ReserveSpace.Value, ChatPanel.ContactsListWanted, 270f, ChatEdgeMath.ReservePadFor(ChatPanel.Classic));
+            Plugin.ReserveSpace.Value, ChatPanel.ContactsListWanted, ChatPanel.ContactsWidth, ChatEdgeMath.ReservePadFor(ChatPanel.Classic));
     /// <summary>Fits the docked column to its width again after the contacts list changed.</summary>
     public static void FitDock()
     {
@@ -526,7 +526,7 @@ internal static class ChatDrag
         // Auto, so IsDockLeft reads it as right.
         st.left = auto; st.right = new UnityEngine.UIElements.StyleLength(l);
         st.top = new UnityEngine.UIElements.StyleLength(t); st.bottom = new UnityEngine.UIElements.StyleLength(b);
-        st.width = new UnityEngine.UIElements.StyleLength(400f);
+        st.width = new UnityEngine.UIElements.StyleLength(ChatEdgeMath.DockDefault);
         st.height = auto;
         // The same value Apply gives a 400-wide card (400 - 100).
         ChatLook.BubbleMax = 300;

@@ -46,7 +46,7 @@ static partial class ChatPanel
         s.right = cardRight;
         s.top = cardTop;
         s.bottom = cardBottom;
-        s.width = 400f;
+        s.width = ChatEdgeMath.DockDefault;
         s.backgroundColor = ChatLook.PanelBg; ChatLook.Radius(s, ChatEdgeMath.CardRadiusFor(classic));
         if (classic) { s.borderLeftWidth = 1; s.borderLeftColor = ChatLook.Line; }
         else {

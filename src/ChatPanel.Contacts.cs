@@ -25,7 +25,7 @@ internal static partial class ChatPanel
             rs.position = new StyleEnum<Position>(Position.Absolute);
             rs.left = new StyleLength(0);
             rs.top = new StyleLength(56);
-            rs.width = new StyleLength(270);
+            rs.width = new StyleLength(ContactsWidth);
             rs.height = new StyleLength(400);
             rs.backgroundColor = new StyleColor(ChatLook.PanelBg);
             ChatLook.Radius(rs, 16);
@@ -397,7 +397,7 @@ internal static partial class ChatPanel
             _cTitleLeft = sl;
             ContactsTitleSide(sl);
         }
-        float left = ContactsCore.ListLeft(rr.x - cr.x, rr.width, cr.width, 270f, 8f);
+        float left = ContactsCore.ListLeft(rr.x - cr.x, rr.width, cr.width, ContactsWidth, 8f);
         float prt = rr.y - cr.y;
         float top = ChatEdgeMath.ListTop(prt, ChatReserve.Active);
         // The list runs from its own top to the panel's bottom, with a floor of 120. For example,
@@ -406,7 +406,7 @@ internal static partial class ChatPanel
 
         // Height never drops below 120, so the zeroed _cLastRect never matches and the first call
         // after show always writes the style. Width is fixed at 270 and is not compared.
-        var r = new Rect(left, top, 270f, height);
+        var r = new Rect(left, top, ContactsWidth, height);
         // Moves under half a pixel are ignored, so style writes do not churn every frame.
         if (System.Math.Abs(r.x - _cLastRect.x) < 0.5f
             && System.Math.Abs(r.y - _cLastRect.y) < 0.5f
@@ -447,7 +447,7 @@ internal static partial class ChatPanel
         if (float.IsNaN(rr.width) || rr.width < 20f || float.IsNaN(cr.width) || cr.width < 100f) return;
         float prt = rr.y - cr.y;
         float left = ContactsCore.FoldLeft(rr.x - cr.x, rr.width, cr.width,
-            270f, 8f);
+            ContactsWidth, 8f);
         float top = ContactsCore.FoldTop(ChatEdgeMath.ListTop(prt, ChatReserve.Active), cr.height);
         bool sl = ContactsCore.ListOnLeft(rr.x - cr.x, rr.width, cr.width);
         _cSideLeft = sl;

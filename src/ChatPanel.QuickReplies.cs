@@ -118,13 +118,13 @@ internal static partial class ChatPanel {
     private static Dictionary<string, object> PopoutView() {
         // The window gets at most the last 150 lines, e.g. 400 lines start at 250 and 90 lines
         // start at 0.
-        int from = Math.Max(0, Transcript.Count - 150);
+        int from = Math.Max(0, Transcript.Count - PopoutLinesCache.MaxLines);
         // The cache key includes the start index and the UI language, so a language switch or a
         // moved window rebuilds the lines.
         return PopoutViewWith(LinesCache.Get(PopoutLinesCache.Key(Transcript, from, Lang.Ui), PopClock.Now, () => PopoutLines(from)));
     }
 
-    // Строки для окна, от from до конца переписки.
+    // The window's lines, from `from` to the end of the transcript.
     private static List<object> PopoutLines(int from) {
         var lines = new List<object>();
         for (int i = from; i < Transcript.Count; i++) {
@@ -146,7 +146,7 @@ internal static partial class ChatPanel {
                 ["i"] = i, ["kind"] = kind, ["group"] = group,
                 ["name"] = kind == "sys" ? "" : ChatLook.ShownName(who, me),
                 ["text"] = shownText,
-                // Готовый отображаемый текст.
+                // The text as it is shown.
                 ["shown"] = PopoutLine.Shown(kind, shownText),
             };
             // System lines carry the name of their note.
