@@ -385,7 +385,7 @@ internal static class ChatLook
         float rowMax = ChatEdgeMath.BubbleRowMax(BubbleMax, mine, classic);   // two-sided inset at 81+% (ClassicLayout.cs)
         // Children go into the row, or into the name-and-bubble column when an avatar is shown.
         var host = row;
-        // 原版 look (#28): NPC rows get an avatar + name block outside the
+        // 原版 look: NPC rows get an avatar + name block outside the
         // bubble; "我" rows stay right-aligned; synthetic player/native
         // rows (我（…）, AI-picked choices, 对方（原生回应）) keep purple text/
         // border but still need their name line to be distinguishable.

@@ -528,7 +528,7 @@ static partial class OfferUi
             // Icons not taken by a control row claim the flag text to their left.
             var rowBoxes = rows.Where(r => r.DeleteIcon != null)
                 .Select(r => r.DeleteIcon.worldBound).ToList();
-            var wholeRight = box.width > 100f ? box.width * 0.55f : float.MaxValue;
+            var maxGap = box.width > 100f ? box.width * 0.55f : float.MaxValue;
             var loanTexts = loanForm
                 ? texts
                     .Select(t => (key: OfferUiText.LoanSectionKey(Txt(t)), y: t.worldBound.y, x: t.worldBound.x))
@@ -570,7 +570,7 @@ static partial class OfferUi
                         var b = t.worldBound;
                         return (b.x, b.y, b.width, b.height, IsDateText(t), OutsideList(t) || OfferUiText.IsBarButton(Txt(t)));
                     }).ToList(),
-                    boxes, labelColumn, wholeRight, flagCols);
+                    boxes, labelColumn, maxGap, flagCols);
                 if (at < 0) continue;
                 var label = candidates[at];
                 var lb = label.worldBound;
