@@ -15,7 +15,7 @@ internal static class OfferData
     private static string Tag(UiTracker.SiPanel tool) => OfferUi.Guard(tool) + ":" + GameData.Generation;
     private static string KindTag(UiTracker.SiPanel tool) => Tag(tool) + ":" + (Time.frameCount / 60);
 
-    internal static string Name(string v) => ConvoUi.Clean(Link.Replace(v ?? "", "$1").Replace("\u0001", "").Replace("\u0002", "")).Trim();
+    internal static string Name(string v) => ConvoUi.Clean(Link.Replace(v ?? "", "$2").Replace("\u0001", "").Replace("\u0002", "")).Trim();
 
     // "loan" | "transfer" from TransferOfferType: 3 is a loan, 1 and 2 are a transfer.
     public static string Kind(UiTracker.SiPanel tool)

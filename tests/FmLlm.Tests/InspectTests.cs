@@ -167,6 +167,8 @@ public class InspectTests(HostFixture f) : IDisposable
         f.Host.Command("show offer buy 2004701");
         var offer = D("/datagate/probe").GetProperty("offer");
         Assert.Equal(("transfer", "Harbour City", "Marco Bellini", true), (offer.GetProperty("kind").GetString(), offer.GetProperty("club").GetString(), offer.GetProperty("player").GetString(), offer.GetProperty("headerChecked").GetBoolean()));
+        // A clickable name comes wrapped in a link tag: the visible name is the name, not the link's target.
+        Assert.Equal("Harbour City", FmLlm.OfferData.Name("<link=\"club:471\">Harbour City</link>"));
         f.Host.Command($"show nego {Tom}");
         Assert.Equal("promises", D("/datagate/probe").GetProperty("nego").GetString());
         var day = global::StandIn.Native.GameImage.Current.Date;   // the hooks' tests move it on
